@@ -1,0 +1,13 @@
+namespace CalbeFen.Contract.Struct
+{
+    /// <summary>
+    /// Per-monitor scale factor, resolution and horizontal offset.
+    /// </summary>
+    public class MonitorInformation
+    {
+        public double scaleFactor { get; set; }
+        public int resolutionX { get; set; }
+        public int resolutionY { get; set; }
+        public int offsetX { get; set; }
+    }
+}

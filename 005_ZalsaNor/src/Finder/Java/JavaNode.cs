@@ -1,0 +1,67 @@
+using System.Collections.Generic;
+using WindowsAccessBridgeInterop;
+
+namespace ZalsaNor.Finder.Java
+{
+    /// <summary>
+    /// Wraps either a window root or an accessible node. A root node has null Properties.
+    /// </summary>
+    public class JavaNode
+    {
+        private readonly AccessibleWindow _window;
+        private readonly AccessibleNode _node;
+
+        private JavaNode _parent;
+        private JavaNode _previous;
+        private JavaNode _next;
+        public JavaNode Parent
+        {
+            // For a node built from an AccessibleNode, _window is null, so Parent, Previous and
+            // Next always read as null.
+            get => _window == null ? null : _parent;
+            set => _parent = value;
+        }
+
+        public JavaNode Previous
+        {
+            get => _window == null ? null : _previous;
+            set => _previous = value;
+        }
+
+        public JavaNode Next
+        {
+            get => _window == null ? null : _next;
+            set => _next = value;
+        }
+
+        public AccessibleNode Data => _node;
+        public NodeProperties Properties { get; }
+        public int Depth = 0;
+
+        private JavaNode()
+        {
+            Parent = null;
+            Previous = null;
+            Next = null;
+        }
+
+        public JavaNode(AccessibleWindow window) :
+            this()
+        {
+            _window = window;
+        }
+
+        public JavaNode(AccessibleNode node) :
+            this()
+        {
+            _node = node;
+            Properties = new NodeProperties(_node);
+        }
+
+        public IEnumerable<AccessibleNode> GetChildren()
+        {
+            // The root lists the window's children; any other node lists its own.
+            return (_window ?? _node).GetChildren();
+        }
+    }
+}

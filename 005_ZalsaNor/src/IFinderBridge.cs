@@ -1,0 +1,13 @@
+using CalbeFen.Contract;
+using static CalbeFen.Utilities.DebugLog;
+
+namespace ZalsaNor
+{
+    /// <summary>
+    /// Gives details of the target application named by a request.
+    /// </summary>
+    public interface IFinderBridge
+    {
+        AppDetails GetTargetAppDetails(Request request);
+    }
+}

@@ -1,0 +1,14 @@
+using CalbeFen.Contract;
+using ZalsaNor.Interface;
+using static CalbeFen.Utilities.DebugLog;
+
+namespace ZalsaNor
+{
+    /// <summary>
+    /// Picks an automation wrapper that fits the given request.
+    /// </summary>
+    public interface IFinderFactory
+    {
+        IAutomationWrapper AutomationWrapperInstance(Request request);
+    }
+}
