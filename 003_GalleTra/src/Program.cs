@@ -532,7 +532,7 @@ namespace GalleTra
                     string defaultHost = null;
                     string defaultDevDomain = null;
                     string defaultInAppRulesAutoUpdateUrl = null;
-                    ServerUrlsHelper.GetServerUrls(playerPath, ref defaultHost, ref defaultDevDomain, ref defaultInAppRulesAutoUpdateUrl);
+                    ServerUrlsHelper.GetServerUrls(playerPath, out defaultHost, out defaultDevDomain, out defaultInAppRulesAutoUpdateUrl);
 
                     if (string.IsNullOrWhiteSpace(hostedPath) || !Uri.IsWellFormedUriString(hostedPath, UriKind.RelativeOrAbsolute))
                         hostedPath = defaultHost;
@@ -621,7 +621,7 @@ namespace GalleTra
             try
             {
                 Log.Info("Stopping GalleTra");
-                KillTaldabexProcesses(LogData.ApplicationStopLogData.ParentKey);
+                KillTaldabexProcesses(CalbeFen.LoggerUtil.LogData.ApplicationStopLogData.ParentKey);
                 KillHealthChecker();
                 Thread.Sleep(1000);
                 LogInfoAndShowPopUpMessage("GalleTra is stopped.");
@@ -640,7 +640,7 @@ namespace GalleTra
             if (showPopUp == false)
             {
                 var userName = TaldabexHelper.getUserName();
-                TaldabexHelper.KillProcessByProcessNameandOwner("ZenroNex.exe", userName, LogData.ApplicationStopLogData.ParentKey);
+                TaldabexHelper.KillProcessByProcessNameandOwner("ZenroNex.exe", userName, CalbeFen.LoggerUtil.LogData.ApplicationStopLogData.ParentKey);
             }
         }
 

@@ -76,6 +76,11 @@ namespace CalbeFen
             return true;
         }
 
+        public static string ToUnicode(this string text)
+        {
+            return CommonUtil.ToUnicode(text);
+        }
+
         /// <summary>
         /// Created, WaitingToRun, WaitingForActivation and Running all count as still in progress.
         /// Only completed, faulted or cancelled tasks count as not running.

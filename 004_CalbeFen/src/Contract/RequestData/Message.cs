@@ -38,6 +38,8 @@ namespace CalbeFen.Contract.RequestData
         IframeIsHidden = 23,
         FocusOnProcessWindow = 24,
         getshadowuicache = 25,
-        updatesegmentationconfig = 26
+        updatesegmentationconfig = 26,
+        sendlog = (int)EventType.LogFromNative,
+        WFXFLOW_DATA = (int)EventType.LaunchFlow
     }
 }

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using CalbeFen.Contract.RequestData;
 
 namespace CalbeFen.Contract.ResponseData
 {

@@ -1,0 +1,12 @@
+namespace CalbeFen.WindowsAPI.Enum
+{
+    public enum MouseEventType
+    {
+        None,
+        MouseDown,
+        MouseUp,
+        MouseMove,
+        DoubleClick,
+        MouseWheel
+    }
+}
