@@ -19,13 +19,13 @@ public class ProgramRun : IDisposable
     {
         get
         {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(ProgramRun).Assembly.Location));
             while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
             return dir.FullName;
         }
     }
 
-    public static string Configuration => new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+    public static string Configuration => new DirectoryInfo(Path.GetDirectoryName(typeof(ProgramRun).Assembly.Location)).Parent.Name;
 
     public ProgramRun(string part, string exe)
     {

@@ -1,6 +1,6 @@
 // Stand-in for Windows UI Automation (the COM interop assembly UIAutomationClient), which Mono on
 // Linux does not have. It declares the types and members this repository calls, with the ids UI
-// Automation gives them.
+// Automation gives them; Desktop.cs answers them from the stand-in desktop file.
 using System;
 
 namespace UIAutomationClient
@@ -39,6 +39,7 @@ namespace UIAutomationClient
         public const int UIA_AutomationIdPropertyId = 30011;
         public const int UIA_ClassNamePropertyId = 30012;
         public const int UIA_HelpTextPropertyId = 30013;
+        public const int UIA_IsControlElementPropertyId = 30016;
         public const int UIA_NativeWindowHandlePropertyId = 30020;
         public const int UIA_IsOffscreenPropertyId = 30022;
         public const int UIA_FrameworkIdPropertyId = 30024;
@@ -103,22 +104,5 @@ namespace UIAutomationClient
         IUIAutomationCacheRequest CreateCacheRequest();
         int CompareElements(IUIAutomationElement el1, IUIAutomationElement el2);
         int CompareRuntimeIds(Array runtimeId1, Array runtimeId2);
-    }
-
-    /// <summary>
-    /// The automation object. There is no desktop behind it yet, so every call throws.
-    /// </summary>
-    public class CUIAutomation : IUIAutomation
-    {
-        public IUIAutomationTreeWalker ControlViewWalker => throw new NotImplementedException();
-        public IUIAutomationElement GetRootElement() => throw new NotImplementedException();
-        public IUIAutomationElement ElementFromHandle(IntPtr hwnd) => throw new NotImplementedException();
-        public IUIAutomationCondition CreateTrueCondition() => throw new NotImplementedException();
-        public IUIAutomationCondition CreatePropertyCondition(int propertyId, object value) => throw new NotImplementedException();
-        public IUIAutomationCondition CreateAndConditionFromArray(IUIAutomationCondition[] conditions) => throw new NotImplementedException();
-        public IUIAutomationCondition CreateOrConditionFromArray(IUIAutomationCondition[] conditions) => throw new NotImplementedException();
-        public IUIAutomationCacheRequest CreateCacheRequest() => throw new NotImplementedException();
-        public int CompareElements(IUIAutomationElement el1, IUIAutomationElement el2) => throw new NotImplementedException();
-        public int CompareRuntimeIds(Array runtimeId1, Array runtimeId2) => throw new NotImplementedException();
     }
 }
