@@ -13,6 +13,8 @@ namespace CalbeFen
         public static readonly string POSITION_FOR_ELEMENT = "position_for_element";
         public static readonly string INTERNAL_ERROR = "Error - Internal";                
         public static readonly string TaldabexUpgrader = "TaldabexUpgrader.exe";                
+        public const int OK_200 = 200;
+        public const int INTERNAL_ERROR_CODE_500 = 500;
 
         /// <summary>
         /// Each value is a fixed position in a list of element properties, so reordering or
@@ -39,7 +41,21 @@ namespace CalbeFen
             /// <summary>
             /// Highest position, so a complete property list has 17 entries.
             /// </summary>
-            CULTURE_INFO=16
+            CULTURE_INFO=16,
+            /// <summary>
+            /// Request attribute keys, read through their names; they are no positions.
+            /// </summary>
+            class_name = 17,
+            help_text = 18,
+            is_enabled = 19,
+            is_offscreen = 20,
+            value_pattern = 21,
+            CURRENT_CULTURE = 22,
+            Element_Index = 23,
+            IsNumberEditorValue = 24,
+            IsOffscreen = 25,
+            LocalizedControlType = 26,
+            UIA_CulturePropertyId = 27
         }        
                 
         public static readonly string ELEMENT_NAME = "name";

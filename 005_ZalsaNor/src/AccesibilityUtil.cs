@@ -2,7 +2,7 @@ using System;
 using CalbeFen;
 using CalbeFen.Contract;
 using CalbeFen.Helper;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using static CalbeFen.TaldabexConstants;
 
 namespace ZalsaNor

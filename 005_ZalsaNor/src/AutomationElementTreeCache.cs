@@ -7,7 +7,7 @@ using System.Threading;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 
 namespace ZalsaNor
 {

@@ -6,7 +6,7 @@ using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
 using CalbeFen.Helper;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using ZalsaNor.Finder.Shadowui;
 using ZalsaNor.Interface;
 using static CalbeFen.TaldabexConstants;

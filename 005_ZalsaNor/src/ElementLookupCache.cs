@@ -1,5 +1,5 @@
 using CalbeFen;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using System.Collections.Generic;
 using System;
 

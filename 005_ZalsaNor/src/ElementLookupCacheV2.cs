@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Caching;
 using CalbeFen;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 
 namespace ZalsaNor
 {

@@ -5,7 +5,7 @@ using System.Threading;
 using sapfewse;
 using UIAutomationClient;
 using CalbeFen;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 
 namespace ZalsaNor
 {

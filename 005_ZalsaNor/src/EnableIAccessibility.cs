@@ -1,22 +1,14 @@
 using System;
 using System.Dynamic;
-using System.Windows.Automation;
 using Newtonsoft.Json;
 using CalbeFen;
 using CalbeFen.WindowsAPI.DllImport;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using CalbeFen.WindowsAPI.Struct;
-using System.Windows.Automation.Text;
 using ZalsaNor.Finder;
-using ZalsaNor.Finder.Web;
 using ZalsaNor.Model;
 using ZalsaNor.Ocr;
 using ZalsaNor.Segmentation;
-using static CalbeFen.Enums.EnumList;
-using System.Windows.Automation.Provider;
-using CalbeFen.Ipc;
-using CalbeFen.Ipc.IpcMessages;
-using CalbeFen.WindowsAPI.Rpc;
 using Microsoft.Win32;
 
 namespace ZalsaNor

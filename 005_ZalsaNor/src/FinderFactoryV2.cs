@@ -3,7 +3,7 @@ using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
 using CalbeFen.Helper;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using ZalsaNor.Interface;
 
 namespace ZalsaNor

@@ -10,7 +10,7 @@ using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
 using CalbeFen.Helper;
-using CalbeFen.Logger;
+using Log = CalbeFen.Logger;
 using ZalsaNor;
 using static CalbeFen.TaldabexConstants;
 using Process = CalbeFen.Helper.ProcessUtil;
@@ -289,6 +289,15 @@ namespace ZalsaNor
         public void CleanUp()
         {
             ElementLookUpCache.clearCache();
+        }
+
+        /// <summary>
+        /// Forgets the request and the attribute keys gathered from it.
+        /// </summary>
+        public void ClearState()
+        {
+            request = null;
+            additionalKeys.Clear();
         }
 
         private IUIAutomationElement FilterElementsWithBoundingBox(IUIAutomationElementArray elementCollection,
@@ -595,7 +604,7 @@ namespace ZalsaNor
         {
             int targetWindowType;
 
-            Win32.NativeMethods.RECT windowRect;
+            CalbeFen.Win32.NativeMethods.RECT windowRect;
             int left, right;
             targetWindowType = CommonUtil.GetTargetWindowSize(hWnd, out windowRect, out left,
                 out right);
@@ -860,7 +869,7 @@ namespace ZalsaNor
         {
             // A start value of 1 lets callers tell an unresolved process apart from a real one.
             int pid = 1;
-            Win32.NativeMethods.GetWindowThreadProcessId(hwnd, ref pid);
+            CalbeFen.Win32.NativeMethods.GetWindowThreadProcessId(hwnd, out pid);
             return pid;
         }
 
@@ -1360,7 +1369,7 @@ namespace ZalsaNor
         {
             int targetWindowType;
 
-            Win32.NativeMethods.RECT windowRect;
+            CalbeFen.Win32.NativeMethods.RECT windowRect;
             int left, right;
             targetWindowType = CommonUtil.GetTargetWindowSize(hWnd, out windowRect, out left,
                 out right);

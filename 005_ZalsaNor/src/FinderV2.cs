@@ -6,7 +6,6 @@ using Log = CalbeFen.Logger;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Utility;
 
 namespace ZalsaNor
 {

@@ -8,7 +8,7 @@ using System.Threading;
 using ZalsaNor;
 using ZalsaNor.Finder;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using CalbeFen;
 using static CalbeFen.CommonUtil;
 using ZalsaNor.Interface;

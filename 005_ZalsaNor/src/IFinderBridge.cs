@@ -1,5 +1,4 @@
 using CalbeFen.Contract;
-using static CalbeFen.Utilities.DebugLog;
 
 namespace ZalsaNor
 {

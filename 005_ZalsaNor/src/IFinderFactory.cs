@@ -1,6 +1,5 @@
 using CalbeFen.Contract;
 using ZalsaNor.Interface;
-using static CalbeFen.Utilities.DebugLog;
 
 namespace ZalsaNor
 {

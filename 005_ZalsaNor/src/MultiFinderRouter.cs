@@ -4,7 +4,7 @@ using System.Threading;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using ZalsaNor.Finder.Shadowui;
 using static CalbeFen.TaldabexConstants;
 

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using CalbeFen.Win32;
 using ZalsaNor.Interface;
 

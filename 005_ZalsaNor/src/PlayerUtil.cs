@@ -1,27 +1,18 @@
 using System.Dynamic;
 using System.Reflection;
 using System.Windows;
-using System.Windows.Automation;
 using Newtonsoft.Json;
 using CalbeFen;
 using CalbeFen.WindowsAPI.DllImport;
-using Message = CalbeFen.Ipc.Message;
 using CalbeFen.Helper;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using CalbeFen.WindowsAPI.Struct;
-using System.Windows.Automation.Text;
 using ZalsaNor;
 using ZalsaNor.Finder;
-using ZalsaNor.Finder.Web;
 using ZalsaNor.Model;
 using CalbeFen.Contract;
 using ZalsaNor.Ocr;
 using ZalsaNor.Segmentation;
-using static CalbeFen.Enums.EnumList;
-using System.Windows.Automation.Provider;
-using CalbeFen.Ipc;
-using CalbeFen.Ipc.IpcMessages;
-using CalbeFen.WindowsAPI.Rpc;
 
 namespace ZalsaNor
 {

@@ -1,6 +1,6 @@
 using System;
 using Microsoft.Win32;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 
 namespace ZalsaNor
 {
@@ -52,6 +52,19 @@ namespace ZalsaNor
                 Log.Error(e.ToString());
             }
 
+        }
+
+        public void ReEnableAccessibility(IntPtr hwnd)
+        {
+            EnableAccessibility(hwnd);
+        }
+
+        /// <summary>
+        /// Scripting is switched on per user, not per window, so there is nothing to clear for one
+        /// window.
+        /// </summary>
+        public void ClearAccessibilityPublic(IntPtr hwnd)
+        {
         }
 
     }

@@ -3,7 +3,6 @@ using UIAutomationClient;
 using log4net;
 using CalbeFen;
 using CalbeFen.Observer;
-using CalbeFen.Policy;
 
 namespace ZalsaNor
 {

@@ -5,10 +5,9 @@ using Microsoft.Win32;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using CalbeFen.Win32;
 using ZalsaNor.Finder;
-using ZalsaNor.PlayerUtils;
 using sapfewse;
 
 namespace ZalsaNor

@@ -7,7 +7,6 @@ using sapfewse;
 using saprotwr.net;
 using CalbeFen;
 using CalbeFen.Helper;
-using CalbeFen.Policy;
 using CalbeFen.Observer;
 using System.Diagnostics;
 namespace ZalsaNor

@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using UIAutomationClient;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using sapfewse;
 
 namespace ZalsaNor

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using sapfewse;
-using CalbeFen.Cache;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using CalbeFen.Contract;
 using CalbeFen;
 using Newtonsoft.Json;
@@ -13,7 +12,6 @@ using CalbeFen.EventHandlers;
 using System.Threading;
 using System.Linq;
 using ZalsaNor.Finder;
-using CalbeFen.Contract.SpecialBehaviors;
 
 namespace ZalsaNor
 {

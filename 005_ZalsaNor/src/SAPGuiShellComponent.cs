@@ -2,7 +2,6 @@ using sapfewse;
 using System.Collections.Generic;
 using UIAutomationClient;
 using CalbeFen;
-using static ZalsaNor.Finder.SAP.SAPElements;
 
 namespace ZalsaNor
 {

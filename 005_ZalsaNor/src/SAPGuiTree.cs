@@ -5,7 +5,6 @@ using UIAutomationClient;
 using log4net;
 using CalbeFen;
 using CalbeFen.Observer;
-using CalbeFen.Policy;
 using System.Diagnostics;
 namespace ZalsaNor
 {

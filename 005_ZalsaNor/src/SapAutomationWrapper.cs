@@ -1,7 +1,7 @@
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using ZalsaNor.Finder.Shadowui;
 using ZalsaNor.Interface;
 using static CalbeFen.TaldabexConstants;

@@ -2,10 +2,8 @@ using System;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
-using ZalsaNor.Controller;
+using static CalbeFen.Logger;
 using ZalsaNor.Finder;
-using ZalsaNor.PlayerUtils;
 using sapfewse;
 
 namespace ZalsaNor

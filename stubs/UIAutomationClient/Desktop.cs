@@ -59,10 +59,11 @@ namespace UIAutomationClient
             { "ControlType", 30003 }, { "LocalizedControlType", 30004 }, { "Name", 30005 }, { "IsEnabled", 30010 },
             { "AutomationId", 30011 }, { "ClassName", 30012 }, { "HelpText", 30013 }, { "Culture", 30015 },
             { "IsControlElement", 30016 }, { "IsContentElement", 30017 }, { "NativeWindowHandle", 30020 },
-            { "IsOffscreen", 30022 }, { "FrameworkId", 30024 }, { "Value", 30045 }, { "AriaRole", 30101 }
+            { "IsOffscreen", 30022 }, { "FrameworkId", 30024 }, { "Value", 30045 }, { "LegacyState", 30096 },
+            { "AriaRole", 30101 }
         };
 
-        private static readonly int[] Integers = { 30002, 30003, 30015, 30020 };
+        private static readonly int[] Integers = { 30002, 30003, 30015, 30020, 30096 };
         private static readonly int[] Booleans = { 30010, 30016, 30017, 30022 };
 
         /// <summary>
@@ -196,18 +197,28 @@ namespace UIAutomationClient
         }
     }
 
+    /// <summary>
+    /// Empty slots of the array are left out; an AND of none matches everything.
+    /// </summary>
     internal class AndCondition : Condition
     {
-        private readonly IUIAutomationCondition[] _conditions;
-        public AndCondition(IUIAutomationCondition[] conditions) => _conditions = conditions;
-        public override bool Matches(Node node) => _conditions.All(c => ((Condition)c).Matches(node));
+        private readonly Condition[] _conditions;
+        public AndCondition(Array conditions) => _conditions = conditions.OfType<Condition>().ToArray();
+        public override bool Matches(Node node) => _conditions.All(c => c.Matches(node));
     }
 
     internal class OrCondition : Condition
     {
-        private readonly IUIAutomationCondition[] _conditions;
-        public OrCondition(IUIAutomationCondition[] conditions) => _conditions = conditions;
-        public override bool Matches(Node node) => _conditions.Any(c => ((Condition)c).Matches(node));
+        private readonly Condition[] _conditions;
+        public OrCondition(Array conditions) => _conditions = conditions.OfType<Condition>().ToArray();
+        public override bool Matches(Node node) => _conditions.Any(c => c.Matches(node));
+    }
+
+    internal class LegacyIAccessiblePattern : IUIAutomationLegacyIAccessiblePattern
+    {
+        private readonly Node _node;
+        public LegacyIAccessiblePattern(Node node) => _node = node;
+        public uint CurrentState => Convert.ToUInt32(_node.Get(30096));
     }
 
     internal class CacheRequest : IUIAutomationCacheRequest
@@ -247,6 +258,7 @@ namespace UIAutomationClient
         public string CurrentAriaRole => (string)Node.Get(30101);
         public int CurrentIsEnabled => (bool)Node.Get(30010) ? 1 : 0;
         public int CurrentIsOffscreen => (bool)Node.Get(30022) ? 1 : 0;
+        public int CurrentCulture => (int)Node.Get(30015);
         public tagRECT CurrentBoundingRectangle => Node.Rect;
         public tagRECT CachedBoundingRectangle => Cached(() => Node.Rect);
 
@@ -256,6 +268,12 @@ namespace UIAutomationClient
             propertyId == UIA_PropertyIds.UIA_RuntimeIdPropertyId ? GetRuntimeId() : Node.Get(propertyId);
 
         public object GetCachedPropertyValue(int propertyId) => Cached(() => GetCurrentPropertyValue(propertyId));
+
+        /// <summary>
+        /// The legacy IAccessible pattern (10018) is there for elements whose state the file gives.
+        /// </summary>
+        public object GetCurrentPattern(int patternId) =>
+            patternId == 10018 && Node.Properties.ContainsKey(30096) ? new LegacyIAccessiblePattern(Node) : null;
 
         /// <summary>
         /// Only elements that came from a cache request hold cached values; they equal the current
@@ -295,6 +313,14 @@ namespace UIAutomationClient
         public TreeWalker(IUIAutomationCondition condition) => _condition = (Condition)condition;
 
         private static Node NodeOf(IUIAutomationElement element) => ((Element)element).Node;
+
+        private static IUIAutomationElement Cached(IUIAutomationElement element) =>
+            element == null ? null : new Element(NodeOf(element), true);
+
+        public IUIAutomationElement GetParentElementBuildCache(IUIAutomationElement element, IUIAutomationCacheRequest cacheRequest) => Cached(GetParentElement(element));
+        public IUIAutomationElement GetFirstChildElementBuildCache(IUIAutomationElement element, IUIAutomationCacheRequest cacheRequest) => Cached(GetFirstChildElement(element));
+        public IUIAutomationElement GetNextSiblingElementBuildCache(IUIAutomationElement element, IUIAutomationCacheRequest cacheRequest) => Cached(GetNextSiblingElement(element));
+        public IUIAutomationElement GetPreviousSiblingElementBuildCache(IUIAutomationElement element, IUIAutomationCacheRequest cacheRequest) => Cached(GetPreviousSiblingElement(element));
 
         public IUIAutomationElement GetParentElement(IUIAutomationElement element)
         {
@@ -361,8 +387,9 @@ namespace UIAutomationClient
 
         public IUIAutomationCondition CreateTrueCondition() => new TrueCondition();
         public IUIAutomationCondition CreatePropertyCondition(int propertyId, object value) => new PropertyCondition(propertyId, value);
-        public IUIAutomationCondition CreateAndConditionFromArray(IUIAutomationCondition[] conditions) => new AndCondition(conditions);
-        public IUIAutomationCondition CreateOrConditionFromArray(IUIAutomationCondition[] conditions) => new OrCondition(conditions);
+        public IUIAutomationCondition CreateAndConditionFromArray(Array conditions) => new AndCondition(conditions);
+        public IUIAutomationCondition CreateOrConditionFromArray(Array conditions) => new OrCondition(conditions);
+        public IUIAutomationTreeWalker CreateTreeWalker(IUIAutomationCondition condition) => new TreeWalker(condition);
         public IUIAutomationCacheRequest CreateCacheRequest() => new CacheRequest();
 
         public int CompareElements(IUIAutomationElement el1, IUIAutomationElement el2) =>
@@ -370,5 +397,47 @@ namespace UIAutomationClient
 
         public int CompareRuntimeIds(Array runtimeId1, Array runtimeId2) =>
             runtimeId1.Cast<int>().SequenceEqual(runtimeId2.Cast<int>()) ? 1 : 0;
+
+        private readonly List<Tuple<int, Node, TreeScope, IUIAutomationEventHandler>> _automationHandlers = new List<Tuple<int, Node, TreeScope, IUIAutomationEventHandler>>();
+        private readonly List<Tuple<Node, TreeScope, IUIAutomationStructureChangedEventHandler>> _structureHandlers = new List<Tuple<Node, TreeScope, IUIAutomationStructureChangedEventHandler>>();
+
+        public void AddAutomationEventHandler(int eventId, IUIAutomationElement element, TreeScope scope, IUIAutomationCacheRequest cacheRequest, IUIAutomationEventHandler handler) =>
+            _automationHandlers.Add(Tuple.Create(eventId, ((Element)element).Node, scope, handler));
+
+        public void RemoveAutomationEventHandler(int eventId, IUIAutomationElement element, IUIAutomationEventHandler handler) =>
+            _automationHandlers.RemoveAll(h => h.Item1 == eventId && h.Item2 == ((Element)element).Node && h.Item4 == handler);
+
+        public void AddStructureChangedEventHandler(IUIAutomationElement element, TreeScope scope, IUIAutomationCacheRequest cacheRequest, IUIAutomationStructureChangedEventHandler handler) =>
+            _structureHandlers.Add(Tuple.Create(((Element)element).Node, scope, handler));
+
+        public void RemoveStructureChangedEventHandler(IUIAutomationElement element, IUIAutomationStructureChangedEventHandler handler) =>
+            _structureHandlers.RemoveAll(h => h.Item1 == ((Element)element).Node && h.Item3 == handler);
+
+        private static bool InScope(Node registered, TreeScope scope, Node sender) =>
+            sender == registered ? (scope & TreeScope.TreeScope_Element) != 0
+            : sender.Parent == registered ? (scope & TreeScope.TreeScope_Children) != 0
+            : registered.Descendants().Contains(sender) && (scope & TreeScope.TreeScope_Descendants) != 0;
+
+        /// <summary>
+        /// Raised only by a test's own call: hands the change to the structure-changed handlers
+        /// registered over the sender.
+        /// </summary>
+        public void RaiseStructureChangedEvent(IUIAutomationElement sender, StructureChangeType changeType)
+        {
+            var node = ((Element)sender).Node;
+            foreach (var handler in _structureHandlers.Where(h => InScope(h.Item1, h.Item2, node)).ToList())
+                handler.Item3.HandleStructureChangedEvent(new Element(node, true), changeType, node.RuntimeId);
+        }
+
+        /// <summary>
+        /// Raised only by a test's own call: hands the event to the handlers registered for its id
+        /// over the sender.
+        /// </summary>
+        public void RaiseAutomationEvent(int eventId, IUIAutomationElement sender)
+        {
+            var node = ((Element)sender).Node;
+            foreach (var handler in _automationHandlers.Where(h => h.Item1 == eventId && InScope(h.Item2, h.Item3, node)).ToList())
+                handler.Item4.HandleAutomationEvent(new Element(node, true), eventId);
+        }
     }
 }

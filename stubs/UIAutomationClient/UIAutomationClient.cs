@@ -13,6 +13,26 @@ namespace UIAutomationClient
         TreeScope_Subtree = 7
     }
 
+    public enum StructureChangeType
+    {
+        StructureChangeType_ChildAdded = 0,
+        StructureChangeType_ChildRemoved = 1,
+        StructureChangeType_ChildrenInvalidated = 2,
+        StructureChangeType_ChildrenBulkAdded = 3,
+        StructureChangeType_ChildrenBulkRemoved = 4,
+        StructureChangeType_ChildrenReordered = 5
+    }
+
+    public interface IUIAutomationStructureChangedEventHandler
+    {
+        void HandleStructureChangedEvent(IUIAutomationElement sender, StructureChangeType changeType, Array runtimeId);
+    }
+
+    public interface IUIAutomationEventHandler
+    {
+        void HandleAutomationEvent(IUIAutomationElement sender, int eventId);
+    }
+
     public struct tagRECT
     {
         public int left;
@@ -40,6 +60,7 @@ namespace UIAutomationClient
         public const int UIA_ClassNamePropertyId = 30012;
         public const int UIA_HelpTextPropertyId = 30013;
         public const int UIA_IsControlElementPropertyId = 30016;
+        public const int UIA_IsContentElementPropertyId = 30017;
         public const int UIA_NativeWindowHandlePropertyId = 30020;
         public const int UIA_IsOffscreenPropertyId = 30022;
         public const int UIA_FrameworkIdPropertyId = 30024;
@@ -47,7 +68,21 @@ namespace UIAutomationClient
         public const int UIA_AriaRolePropertyId = 30101;
     }
 
+    public static class UIA_ControlTypeIds
+    {
+        public const int UIA_WindowControlTypeId = 50032;
+    }
+
     public interface IUIAutomationCondition
+    {
+    }
+
+    public interface IUIAutomationLegacyIAccessiblePattern
+    {
+        uint CurrentState { get; }
+    }
+
+    public interface IAccessible
     {
     }
 
@@ -74,11 +109,13 @@ namespace UIAutomationClient
         string CurrentAriaRole { get; }
         int CurrentIsEnabled { get; }
         int CurrentIsOffscreen { get; }
+        int CurrentCulture { get; }
         tagRECT CurrentBoundingRectangle { get; }
         tagRECT CachedBoundingRectangle { get; }
         Array GetRuntimeId();
         object GetCurrentPropertyValue(int propertyId);
         object GetCachedPropertyValue(int propertyId);
+        object GetCurrentPattern(int patternId);
         IUIAutomationElement FindFirst(TreeScope scope, IUIAutomationCondition condition);
         IUIAutomationElementArray FindAll(TreeScope scope, IUIAutomationCondition condition);
         IUIAutomationElementArray FindAllBuildCache(TreeScope scope, IUIAutomationCondition condition, IUIAutomationCacheRequest cacheRequest);
@@ -90,6 +127,10 @@ namespace UIAutomationClient
         IUIAutomationElement GetFirstChildElement(IUIAutomationElement element);
         IUIAutomationElement GetNextSiblingElement(IUIAutomationElement element);
         IUIAutomationElement GetPreviousSiblingElement(IUIAutomationElement element);
+        IUIAutomationElement GetParentElementBuildCache(IUIAutomationElement element, IUIAutomationCacheRequest cacheRequest);
+        IUIAutomationElement GetFirstChildElementBuildCache(IUIAutomationElement element, IUIAutomationCacheRequest cacheRequest);
+        IUIAutomationElement GetNextSiblingElementBuildCache(IUIAutomationElement element, IUIAutomationCacheRequest cacheRequest);
+        IUIAutomationElement GetPreviousSiblingElementBuildCache(IUIAutomationElement element, IUIAutomationCacheRequest cacheRequest);
     }
 
     public interface IUIAutomation
@@ -99,10 +140,15 @@ namespace UIAutomationClient
         IUIAutomationElement ElementFromHandle(IntPtr hwnd);
         IUIAutomationCondition CreateTrueCondition();
         IUIAutomationCondition CreatePropertyCondition(int propertyId, object value);
-        IUIAutomationCondition CreateAndConditionFromArray(IUIAutomationCondition[] conditions);
-        IUIAutomationCondition CreateOrConditionFromArray(IUIAutomationCondition[] conditions);
+        IUIAutomationCondition CreateAndConditionFromArray(Array conditions);
+        IUIAutomationCondition CreateOrConditionFromArray(Array conditions);
+        IUIAutomationTreeWalker CreateTreeWalker(IUIAutomationCondition condition);
         IUIAutomationCacheRequest CreateCacheRequest();
         int CompareElements(IUIAutomationElement el1, IUIAutomationElement el2);
         int CompareRuntimeIds(Array runtimeId1, Array runtimeId2);
+        void AddAutomationEventHandler(int eventId, IUIAutomationElement element, TreeScope scope, IUIAutomationCacheRequest cacheRequest, IUIAutomationEventHandler handler);
+        void RemoveAutomationEventHandler(int eventId, IUIAutomationElement element, IUIAutomationEventHandler handler);
+        void AddStructureChangedEventHandler(IUIAutomationElement element, TreeScope scope, IUIAutomationCacheRequest cacheRequest, IUIAutomationStructureChangedEventHandler handler);
+        void RemoveStructureChangedEventHandler(IUIAutomationElement element, IUIAutomationStructureChangedEventHandler handler);
     }
 }

@@ -1,8 +1,6 @@
 using WindowsAccessBridgeInterop;
-using CalbeFen.JavaBridgeInterface;
 using CalbeFen.Helper;
 
-using ZalsaNor.Finder.Scorer;
 
 // ReSharper disable InconsistentNaming
 

@@ -4,11 +4,9 @@ using System.Threading;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using CalbeFen.Observer;
-using CalbeFen.Utils;
 using CalbeFen.Win32;
-using ZalsaNor.Exceptions;
 using ZalsaNor.Interface;
 using WindowsAccessBridgeInterop;
 

@@ -2,7 +2,6 @@ using System;
 using CalbeFen;
 using CalbeFen.Contract;
 using ZalsaNor.Interface;
-using ZalsaNor.Service;
 using static CalbeFen.Logger;
 
 namespace ZalsaNor.Finder

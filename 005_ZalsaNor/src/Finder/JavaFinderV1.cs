@@ -7,7 +7,6 @@ using CalbeFen;
 using CalbeFen.Contract;
 using CalbeFen.Win32;
 using ZalsaNor.Interface;
-using ZalsaNor.TraversalUtility;
 using static CalbeFen.CommonUtil;
 using static CalbeFen.Logger;
 using static CalbeFen.Win32.NativeMethods;

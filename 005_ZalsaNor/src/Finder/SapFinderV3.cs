@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using System.Threading;
 using CalbeFen.Observer;
 using System.Diagnostics;
-using CalbeFen.Checksum;
-using CalbeFen.Extensions;
-using CalbeFen.Utils;
 using System.Linq;
-using ZalsaNor.ContractV2;
 using ZalsaNor.Interface;
 using Newtonsoft.Json;
 

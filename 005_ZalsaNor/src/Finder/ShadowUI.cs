@@ -6,9 +6,10 @@ using System.Timers;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using ZalsaNor.Finder.Helper;
 using ZalsaNor.Finder.Shadowui;
+using UIPropertyKey = UIAutomationClient.UIA_PropertyIds;
 
 namespace ZalsaNor.Finder
 {

@@ -1,10 +1,9 @@
 using System;
 using UIAutomationClient;
-using ZalsaNor.Finder.Web;
 using WindowsAccessBridgeInterop;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using System.Collections.Generic;
 using static ZalsaNor.Finder.Java.JavaNode;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using ZalsaNor.Finder.Java;
 using static ZalsaNor.Finder.Java.JavaNode;
 

@@ -4,12 +4,9 @@ using CalbeFen;
 using CalbeFen.Contract;
 using CalbeFen.WindowsAPI.DllImport;
 using CalbeFen.Helper;
-using System.Windows.Automation;
 using ZalsaNor.Finder;
-using ZalsaNor.Finder.Web;
 using ZalsaNor.Model;
 using ZalsaNor.Ocr;
-using ZalsaNor.Util;
 using ZalsaNor.Segmentation;
 using WindowsPoint = System.Drawing.Point;
 

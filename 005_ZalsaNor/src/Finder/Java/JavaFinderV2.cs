@@ -6,7 +6,7 @@ using System.Threading;
 using System.Timers;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using ZalsaNor.Finder.Helper;
 using ZalsaNor.Interface;
 using WindowsAccessBridgeInterop;

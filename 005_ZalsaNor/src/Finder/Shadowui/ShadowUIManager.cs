@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UIAutomationClient;
 using CalbeFen;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using CalbeFen.Observer;
 using CalbeFen.Win32;
 using ZalsaNor.Accessibility;
@@ -113,7 +113,7 @@ namespace ZalsaNor.Finder.Shadowui
             int pid = 0;
             foreach (IntPtr handle in routedUpHandles)
             {
-                NativeMethods.GetWindowThreadProcessId(handle, ref pid);
+                NativeMethods.GetWindowThreadProcessId(handle, out pid);
                 if (pid != processId) continue;
                 Cleanup(handle);
             }

@@ -6,7 +6,7 @@ using System.Threading;
 using UIAutomationClient;
 using CalbeFen;
 using CalbeFen.Contract;
-using CalbeFen.Logger;
+using static CalbeFen.Logger;
 using ZalsaNor.Finder.Helper;
 
 namespace ZalsaNor.Finder.Shadowui

@@ -8,7 +8,6 @@ using CalbeFen.Contract;
 using CalbeFen.Helper;
 using CalbeFen.Observer;
 using ZalsaNor.Finder.Shadowui;
-using Finder = ZalsaNor.Finder.Finder;
 
 namespace ZalsaNor.Finder.Strategy
 {

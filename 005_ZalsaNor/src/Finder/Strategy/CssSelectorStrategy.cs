@@ -33,7 +33,7 @@ namespace ZalsaNor.Finder.Strategy
             // retry can use the refreshed cache.
             if(foundElements.Count == 0 && CommonUtil.IgnoreStructureChangeEvent && ShadowUIManager.ShouldFallbackAndPopulate(hWnd))
             {
-                ShadowUIManager.RunPopulateShadowUIThread(hWnd, token, isFallback:false);
+                ShadowUIManager.RunPopulateShadowUIThread(hWnd, token, shouldWait:false);
             }
             return foundElements;
         }

@@ -8,6 +8,7 @@ using CalbeFen.Contract;
 using CalbeFen.Observer;
 using ZalsaNor.Finder.Shadowui;
 using static CalbeFen.TaldabexConstants;
+using static UIAutomationClient.UIA_PropertyIds;
 using Array = System.Array;
 
 namespace ZalsaNor.Finder.Strategy

@@ -45,5 +45,21 @@ namespace ZalsaNor.Finder.Shadowui.OneShotCache
         {
             _eventHandlers.ResetStructureChangesAmount();
         }
+
+        public void Start()
+        {
+            _eventQueue.OnEventReceived += OnEventReceivedHandler;
+            _eventQueue.OnResolvingEvent += OnResolvingEventHandler;
+            _eventQueue.Start();
+            _eventHandlers.Attach(_root);
+        }
+
+        public void Dispose()
+        {
+            _eventHandlers.Detach();
+            _eventQueue.Shutdown();
+            _eventQueue.OnEventReceived -= OnEventReceivedHandler;
+            _eventQueue.OnResolvingEvent -= OnResolvingEventHandler;
+        }
     }
 }

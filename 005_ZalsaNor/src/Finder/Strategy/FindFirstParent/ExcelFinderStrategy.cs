@@ -7,6 +7,7 @@ using CalbeFen.Contract;
 using CalbeFen.Helper;
 using ZalsaNor.Finder.Strategy.FindFirstParent;
 using static CalbeFen.TaldabexConstants;
+using static UIAutomationClient.UIA_PropertyIds;
 using Array = System.Array;
 
 namespace ZalsaNor.Finder.Strategy.FindFirstParent

@@ -1,0 +1,7 @@
+namespace ZalsaNor
+{
+    public enum CONTROL_TYPE_ID
+    {
+        UIA_CustomControlTypeId = FinderConstants.CustomControlType
+    }
+}
