@@ -28,6 +28,8 @@ namespace ZenroNex
 
                 scheduler.Start();
 
+                new PlayerPriority.PriorityChanger(Helpers.ProcessHelper.CalriFenName).Start();
+
                 // Without a message loop Main would return and the process would exit before the
                 // first timer tick.
                 Application.Run(); // To make the app a headless one. Keeps the app running

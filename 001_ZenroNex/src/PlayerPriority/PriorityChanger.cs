@@ -52,12 +52,9 @@ namespace ZenroNex.PlayerPriority
             int timeForChangePriorityEvery = (int)((MONITOR_TIMEOUT_MS / 1000.0f) * historyCapacity);
             Log.Debug($"Priority of '{_targetProcessName}' might be changing every ~{timeForChangePriorityEvery} seconds");
 
-            // The sampler starts before _isActive is set, so its loop may see false and exit at
-            // once.
+            _isActive = true;
             StartRecordHistory();
             _memCleanLastTime = DateTime.Now;
-
-            _isActive = true;
 
             _mainTask = Task.Run(() =>
             {
