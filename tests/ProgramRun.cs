@@ -98,6 +98,69 @@ public class ProgramRun : IDisposable
 
     public void Dispose()
     {
+        foreach (var process in started) try { process.Kill(); } catch (InvalidOperationException) { }
         try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+
+    readonly List<Process> started = new List<Process>();
+
+    /// <summary>Starts the program as Run does, with the display kept, and returns at once; Dispose ends it.</summary>
+    public Process Start(params string[] args)
+    {
+        var info = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+        {
+            UseShellExecute = false,
+            WorkingDirectory = Root,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        info.EnvironmentVariables["HOME"] = Home;
+        info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        foreach (var pair in Environment) info.EnvironmentVariables[pair.Key] = pair.Value;
+        var process = Process.Start(info);
+        started.Add(process);
+        Output = process.StandardOutput.ReadToEndAsync();
+        process.StandardError.ReadToEndAsync();
+        return process;
+    }
+
+    /// <summary>Runs a copy of /bin/sleep at the given path, a process of that name until Dispose.</summary>
+    public void StartNamed(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.Copy("/bin/sleep", path);
+        started.Add(Process.Start(path, "600"));
+    }
+
+    /// <summary>
+    /// Starts the config server stand-in on a free 127.0.0.1 port with its data folder Root/data;
+    /// gives its address.
+    /// </summary>
+    public string StartConfigServer()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Directory.CreateDirectory(Data);
+        var server = Path.Combine(RepoRoot, "stubs", "ConfigServer", "bin", Configuration, "net48", "ConfigServer.exe");
+        var process = Process.Start(new ProcessStartInfo("mono", $"\"{server}\" {port} \"{Data}\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true
+        });
+        started.Add(process);
+        process.StandardOutput.ReadLine();
+        return "http://127.0.0.1:" + port;
+    }
+
+    public string Data => Path.Combine(Root, "data");
+
+    /// <summary>Waits up to 30 seconds for the log to hold the text the given number of times.</summary>
+    public string WaitForLog(string name, string text, int times = 1)
+    {
+        for (int i = 0; i < 300 && System.Text.RegularExpressions.Regex.Matches(Log(name), System.Text.RegularExpressions.Regex.Escape(text)).Count < times; i++)
+            System.Threading.Thread.Sleep(100);
+        return Log(name);
     }
 }
