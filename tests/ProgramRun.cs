@@ -98,7 +98,7 @@ public class ProgramRun : IDisposable
 
     public void Dispose()
     {
-        foreach (var process in started) try { process.Kill(); } catch (InvalidOperationException) { }
+        foreach (var process in started) try { process.Kill(); process.WaitForExit(); } catch (InvalidOperationException) { }
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
