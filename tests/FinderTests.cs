@@ -17,6 +17,15 @@ using Xunit;
 /// engages the window (accessibility on, shadow cache filled) and hands requests to
 /// FinderBridge.Execute.
 /// </summary>
+public static class RequestExtensions
+{
+    public static Request With(this Request request, Action<Request> change)
+    {
+        change(request);
+        return request;
+    }
+}
+
 public class FinderTests
 {
     public FinderTests()
@@ -135,5 +144,140 @@ public class FinderTests
         Assert.Equal(new[] { "OK" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["1"])));
         Assert.Equal(new[] { "Text Editor" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["2"])));
         Assert.Equal(new[] { "Edit" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["3"])));
+    }
+
+    private static Request AppRequest(string process, int hwnd, string json) =>
+        Request("desktop_get_element_by_type", "\"step\":" + (20 + hwnd % 7) + "," + json)
+            .With(r => { r.processName = process; r.wnd_handle = hwnd.ToString(); });
+
+    [Fact]
+    public void ApplicationStrategiesArePickedByProcessName()
+    {
+        const string chartSave = "\"traversal_path\":\"{\\\"ControlType\\\":50032,\\\"Name\\\":\\\"Patient Chart\\\",\\\"ChildElement\\\":{\\\"ControlType\\\":50000,\\\"Name\\\":\\\"Save\\\"}}\"";
+        var excel = Execute(AppRequest("EXCEL", 2001, "\"control_type_id\":50029,\"name\":\"other\",\"value_pattern\":\"42\""));
+        var alnevan = Execute(AppRequest("alnevan.windows", 1001, "\"control_type_id\":50011,\"name\":\"other\",\"find_first_traversal_path\":" +
+            "\"{\\\"Name\\\":\\\"Application\\\",\\\"AutomationId\\\":\\\"MenuBar\\\",\\\"ControlType\\\":50010,\\\"ChildElement\\\":{\\\"ControlType\\\":50011,\\\"Index\\\":1}}\""));
+        var axium = Execute(AppRequest("axium", 6001, "\"control_type_id\":50000,\"name\":\"Save\",\"automation_id\":\"save\"," + chartSave));
+        var cornerstone = Execute(AppRequest("cstone", 6001, "\"control_type_id\":50000,\"name\":\"Save\",\"automation_id\":\"save\"," + chartSave));
+
+        Assert.Equal(new[] { "B2" }, Names(excel.response));
+        Assert.Equal(new[] { "Edit" }, Names(alnevan.response));
+        Assert.Equal(new[] { 13 }, axium.response.marksHierarchy.Select(m => m.rect_left));
+        Assert.Equal(2, cornerstone.response.marksHierarchy.Count);
+    }
+
+    [Fact]
+    public void EnablingAccessibilityEngagesTheWindow()
+    {
+        int pid = Process.GetCurrentProcess().Id;
+        AccesibilityUtil.EnableAccessibility("uiautomation", (IntPtr)6001, false, pid);
+        var engaged = AutomationUtil.GetActiveWindowHandle();
+        new AccessibilityUtil2().EnableAccessibility((IntPtr)7001, pid);
+        while (ShadowUIManager.IsPopulateInProgress()) Thread.Sleep(20);
+
+        Assert.Equal((IntPtr)6001, engaged);
+        Assert.Equal(4, ShadowUIManager.GetFor((IntPtr)6001).ElementsCount);
+        Assert.Equal((IntPtr)6001, AutomationUtil.GetActiveWindowHandle());
+    }
+
+    [Fact]
+    public void StructureChangesKeepTheShadowCache()
+    {
+        Engage(1001);
+        var automation = (UIAutomationClient.CUIAutomation)AutomationUtil.GetAutomation();
+        var ok = UIAutomationTests.Find((IntPtr)1001, "btnOk");
+        var pane = AutomationUtil.GetWalker().GetParentElement(ok);
+        Func<int, FinderResponse> findOk = step => FinderBridge.Execute(Request("desktop_get_element_by_type", "\"step\":" + step +
+            ",\"is_display_selector_flow\":true,\"cssRequest\":{\"control_type_id\":50000,\"attributes\":[{\"attribute\":\"name\",\"value\":\"OK\",\"type\":\"=\"}]}"), new CancellationTokenSource());
+
+        automation.RaiseStructureChangedEvent(pane, UIAutomationClient.StructureChangeType.StructureChangeType_ChildRemoved, ok.GetRuntimeId());
+        var afterRemoval = findOk(30);
+        automation.RaiseStructureChangedEvent(ok, UIAutomationClient.StructureChangeType.StructureChangeType_ChildAdded, ok.GetRuntimeId());
+        var afterAddition = findOk(31);
+
+        Assert.Equal(404, afterRemoval.response.status);
+        Assert.Equal(new[] { "OK" }, Names(afterAddition.response));
+    }
+
+    [Fact]
+    public void TargetApplicationDetailsGiveTheLocale()
+    {
+        var bridge = new FinderBridgeV2(new FinderFactoryV2(new AccessibilityUtil2()));
+
+        var details = bridge.GetTargetAppDetails(Request("", "\"step\":40").With(r => { r.accessibilityType = null; r.processId = Process.GetCurrentProcess().Id; }));
+
+        Assert.Equal("en-US", details.locale);
+    }
+
+    [Fact]
+    public void CachedElementsOfAnEarlierFindAreDescribedAgain()
+    {
+        Engage(1001);
+        var earlier = new List<MultiFindRequest> { new MultiFindRequest { transaction_id = "r", request = Request("", "\"step\":50,\"native_finder_version\":\"v1\",\"control_type_id\":50000,\"name\":\"OK\",\"automation_id\":\"btnOk\"") } };
+        MultiFinderRouter.Instance.GetElementsforMultiFind(earlier, false, (IntPtr)1001, (IntPtr)1001, CancellationToken.None);
+
+        var again = Execute(Request("desktop_get_elements_for_multifind", "\"step\":5,\"multi_find_request\":[" +
+            "{\"processName\":\"notepad\",\"control_type_id\":50000,\"name\":\"renamed\",\"step\":50,\"flow_id\":\"f\",\"is_element_stable\":true}]"));
+
+        Assert.Equal(new[] { "OK" }, Names(again.multi_find_response.Single()));
+    }
+
+    [Fact]
+    public void FirstGenerationFinderCalls()
+    {
+        Engage(1001);
+        IFinder finder = new FinderV2();
+        var ok = UIAutomationTests.Find((IntPtr)1001, "btnOk");
+
+        var byType = JsonConvert.DeserializeObject<ResponseV1>(finder.GetElements((IntPtr)1001, (IntPtr)1001, Request("", "\"step\":60,\"control_type_id\":50000,\"name\":\"OK\",\"automation_id\":\"btnOk\""), CancellationToken.None));
+
+        Assert.Equal(new[] { "OK" }, Names(byType));
+        Assert.Equal("OK", finder.GetItemByAID((IntPtr)1001, "btnOk", 50000).GetCurrentName());
+        Assert.Equal("Edit", finder.GetItemByName((IntPtr)1001, "Edit", 50011, null).GetCurrentName());
+        Assert.Equal("OK", finder.GetItemByRunTimeId((IntPtr)1001, ok.GetRuntimeId()).GetCurrentName());
+        Assert.Equal("OK", finder.GetItemByBoundingRect((IntPtr)1001, ok.CurrentBoundingRectangle).GetCurrentName());
+        Assert.Equal("OK", finder.ProcessFoundElement((IntPtr)1001, "", Request("", "\"control_type_id\":50000,\"runtime_id\":[" + string.Join(",", (int[])ok.GetRuntimeId()) + "]"), CancellationToken.None).GetCurrentName());
+        Assert.Null(finder.GetItemByAID((IntPtr)1001, "nothing", 50000));
+    }
+
+    [Fact]
+    public void ByTypeFallsBackToTheLiveNameSearchAndTheTraversalPath()
+    {
+        var path = ElementTraversalPathExtractor.GetPath(UIAutomationTests.Find((IntPtr)1001, "btnOk")).Replace("\"", "\\\"");
+        CommonUtil.IsNamePropertyReliable = true;
+        var byName = Execute(Request("desktop_get_element_by_type", "\"step\":70,\"control_type_id\":50000,\"name\":\"Help\"").With(r => r.wnd_handle = "2001"));
+        CommonUtil.IsNamePropertyReliable = false;
+        var byPath = Execute(Request("desktop_get_element_by_type", "\"step\":71,\"control_type_id\":50000,\"name\":\"Nothing\",\"traversal_path\":\"" + path + "\""));
+
+        Assert.Equal(new[] { "Help" }, Names(byName.response));
+        Assert.Equal(new[] { "OK" }, Names(byPath.response));
+    }
+
+    [Fact]
+    public void CacheMatchingIsFuzzyAboveTheThreshold()
+    {
+        Engage(1001);
+        var cache = ShadowUIManager.GetFor((IntPtr)1001);
+        var near = new FinderQueryData { ControlType = 50004, Name = "Text Edxxxx", AutomationId = "15" };
+
+        cache.MinPercentageMatchNeeded = 50;
+        var loose = cache.Find(near);
+        cache.MinPercentageMatchNeeded = 80;
+        var strict = cache.Find(near);
+        var far = cache.Find(new FinderQueryData { ControlType = 50004, Name = "Zext", AutomationId = "99" });
+
+        Assert.Equal("Text Editor", loose.Single().CurrentName);
+        Assert.Empty(strict);
+        Assert.Empty(far);
+    }
+
+    [Fact]
+    public void FailuresAnswerWithInternalErrors()
+    {
+        var single = FinderBridge.Execute(Request("desktop_get_element_by_type", "\"step\":80").With(r => r.wnd_handle = "4242"), new CancellationTokenSource());
+        var multi = FinderBridge.Execute(Request("desktop_get_elements_for_multifind", "\"step\":81,\"multi_find_request\":[{\"step\":82},{\"step\":83}]").With(r => r.wnd_handle = "4242"), new CancellationTokenSource());
+
+        Assert.Equal(500, single.response.status);
+        Assert.Equal(new[] { 500, 500 }, multi.multi_find_response.Select(r => r.status));
     }
 }

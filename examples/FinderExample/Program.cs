@@ -5,14 +5,16 @@ using Newtonsoft.Json;
 using CalbeFen;
 using CalbeFen.Contract;
 using CalbeFen.Helper;
+using ZalsaNor;
 using ZalsaNor.Finder;
+using ZalsaNor.Finder.Shadowui;
 
 namespace FinderExample
 {
     /// <summary>
     /// Finds elements the way the finder's caller does: it points the stand-in desktop at a file,
-    /// sets up the library, hands one request to FinderBridge.Execute and prints the response.
-    /// Usage: FinderExample.exe desktop.txt request.json
+    /// sets up the library, engages the target window, hands one request to FinderBridge.Execute
+    /// and prints the response. Usage: FinderExample.exe desktop.txt request.json
     /// </summary>
     class Program
     {
@@ -23,7 +25,15 @@ namespace FinderExample
             Logger.Initialize(log4net.LogManager.GetLogger(typeof(Program)));
 
             var request = JsonConvert.DeserializeObject<Request>(File.ReadAllText(args[1]));
-            ProcessUtil.TrackProcess(ProcessUtil.GetProcessIdFromHandle(new IntPtr(Convert.ToInt32(request.wnd_handle))));
+            var window = new IntPtr(Convert.ToInt32(request.wnd_handle));
+            int processId = ProcessUtil.GetProcessIdFromHandle(window);
+
+            // The caller tracks the target application and engages its window before the first
+            // find, so the shadow cache holds the window's elements.
+            ProcessUtil.TrackProcess(processId);
+            AccesibilityUtil.EnableAccessibility(window, false, processId);
+            while (ShadowUIManager.IsPopulateInProgress())
+                Thread.Sleep(20);
 
             FinderResponse response = FinderBridge.Execute(request, new CancellationTokenSource());
             Console.WriteLine(JsonConvert.SerializeObject(response, Formatting.Indented));

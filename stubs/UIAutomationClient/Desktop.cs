@@ -28,7 +28,8 @@ namespace UIAutomationClient
         public Node Parent;
         public int[] RuntimeId;
 
-        public object Get(int id) => Properties.TryGetValue(id, out var value) ? value : Desktop.Default(id);
+        public object Get(int id) =>
+            id == UIA_PropertyIds.UIA_RuntimeIdPropertyId ? RuntimeId.Clone() : Properties.TryGetValue(id, out var value) ? value : Desktop.Default(id);
 
         public int Hwnd => Convert.ToInt32(Get(UIA_PropertyIds.UIA_NativeWindowHandlePropertyId));
 
@@ -177,10 +178,11 @@ namespace UIAutomationClient
 
         /// <summary>
         /// Values compare as UI Automation compares variants: numbers, handles and booleans by value,
-        /// arrays item by item, strings exactly.
+        /// arrays item by item (a rectangle as left, top, width, height), strings exactly.
         /// </summary>
         public static bool Same(object a, object b)
         {
+            if (b is tagRECT r) b = new double[] { r.left, r.top, r.right - r.left, r.bottom - r.top };
             if (a == null || b == null) return a == b;
             if (a is Array x && b is Array y) return x.Cast<object>().SequenceEqual(y.Cast<object>(), new Comparer());
             if (a is string || b is string) return Equals(a.ToString(), b.ToString());
@@ -264,8 +266,7 @@ namespace UIAutomationClient
 
         public Array GetRuntimeId() => (int[])Node.RuntimeId.Clone();
 
-        public object GetCurrentPropertyValue(int propertyId) =>
-            propertyId == UIA_PropertyIds.UIA_RuntimeIdPropertyId ? GetRuntimeId() : Node.Get(propertyId);
+        public object GetCurrentPropertyValue(int propertyId) => Node.Get(propertyId);
 
         public object GetCachedPropertyValue(int propertyId) => Cached(() => GetCurrentPropertyValue(propertyId));
 
@@ -415,18 +416,18 @@ namespace UIAutomationClient
 
         private static bool InScope(Node registered, TreeScope scope, Node sender) =>
             sender == registered ? (scope & TreeScope.TreeScope_Element) != 0
-            : sender.Parent == registered ? (scope & TreeScope.TreeScope_Children) != 0
+            : sender.Parent == registered ? (scope & (TreeScope.TreeScope_Children | TreeScope.TreeScope_Descendants)) != 0
             : registered.Descendants().Contains(sender) && (scope & TreeScope.TreeScope_Descendants) != 0;
 
         /// <summary>
-        /// Raised only by a test's own call: hands the change to the structure-changed handlers
-        /// registered over the sender.
+        /// Raised only by a test's own call: hands the change (with the runtime id of the child
+        /// added or removed) to the structure-changed handlers registered over the sender.
         /// </summary>
-        public void RaiseStructureChangedEvent(IUIAutomationElement sender, StructureChangeType changeType)
+        public void RaiseStructureChangedEvent(IUIAutomationElement sender, StructureChangeType changeType, Array runtimeId)
         {
             var node = ((Element)sender).Node;
             foreach (var handler in _structureHandlers.Where(h => InScope(h.Item1, h.Item2, node)).ToList())
-                handler.Item3.HandleStructureChangedEvent(new Element(node, true), changeType, node.RuntimeId);
+                handler.Item3.HandleStructureChangedEvent(new Element(node, true), changeType, runtimeId);
         }
 
         /// <summary>

@@ -62,6 +62,19 @@ int GetWindowPlacement(long hwnd, WINDOWPLACEMENT *placement)
     return 1;
 }
 
+/* Moves and placements are accepted for windows the desktop has; the desktop file stays as it is. */
+int MoveWindow(long hwnd, int x, int y, int width, int height, int repaint)
+{
+    window_t w;
+    return find_window(hwnd, &w);
+}
+
+int SetWindowPlacement(long hwnd, const WINDOWPLACEMENT *placement)
+{
+    window_t w;
+    return find_window(hwnd, &w);
+}
+
 int GetWindowTextW(long hwnd, uint16_t *buffer, int size)
 {
     window_t w;

@@ -467,7 +467,7 @@ namespace ZalsaNor.Finder
                                     continue;
                                 }
 
-                                if (property.Equals(TaldabexConstants.PROPERTIES.CURRENT_CULTURE.ToString()))
+                                if (property.Equals(TaldabexConstants.PROPERTIES.UIA_CulturePropertyId.ToString()))
                                 {
                                     var culture = element.CurrentCulture;
                                     if (culture != 0)
