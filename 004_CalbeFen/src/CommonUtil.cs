@@ -401,8 +401,8 @@ namespace CalbeFen
             try
             {
                 // The regex is tested against the file name only, meaning the text after the last
-                // backslash.
-                var TargetFileFolders = Directory.EnumerateFiles(directoryPath, "*.*", SearchOption.AllDirectories).Where(path => regex.IsMatch(path.Substring(path.LastIndexOf(@"\") + 1)));
+                // backslash or separator of this OS.
+                var TargetFileFolders = Directory.EnumerateFiles(directoryPath, "*.*", SearchOption.AllDirectories).Where(path => regex.IsMatch(path.Substring(path.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar }) + 1)));
                 foreach (var TargetFilePath in TargetFileFolders)
                 {
                     if (!IsCertificateValidForFile(TargetFilePath))
