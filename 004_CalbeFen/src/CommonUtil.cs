@@ -612,7 +612,7 @@ namespace CalbeFen
         /// </summary>
         public static String GetTaldabexPropertiesFilePath()
         {
-            var sharedFile = GetTaldabexFolderPathTxt();
+            var sharedFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) == "" ? "" : GetTaldabexFolderPathTxt();
             if (!File.Exists(sharedFile))
             {
                 string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
