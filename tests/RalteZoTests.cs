@@ -1,22 +1,48 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
 public class RalteZoTests
 {
     [Fact]
-    public void LinkStartsGalleTraWhenNoPlayerRuns()
+    public void LinkOfGalleTraProtocolStartsGalleTraWhenNoPlayerRuns()
     {
         using (var run = new ProgramRun("002_RalteZo", "RalteZo.exe"))
         {
             var install = Path.Combine(run.Root, "install");
             ProgramRun.FakeProgram(Path.Combine(install, "GalleTra.exe"));
             run.SetRegistry(new Dictionary<string, string> { { "CompleteInstallPath", install } });
-            var link = "wfxflow://flow=F1&process=P1";
 
+            Assert.Equal(0, run.Run("wfxflow://flow=F1&process=P1"));
+            Assert.Contains("Taldabex Flow is not found in args", run.Log("RalteZo.log"));
+            Assert.False(File.Exists(Path.Combine(install, "GalleTra.exe.args")));
+
+            // GalleTra registers the protocol ZalveliaFlow; links reach RalteZo with the scheme in lower case.
+            var link = "zalveliaflow://flow=F1&process=P1";
             Assert.Equal(0, run.Run(link));
-
             Assert.Equal(new[] { "startplayer", "false", link }, ProgramRun.WaitForLines(Path.Combine(install, "GalleTra.exe.args")));
+        }
+    }
+
+    [Fact]
+    public void LinkWritesFlowDataWhenPlayerRuns()
+    {
+        using (var run = new ProgramRun("002_RalteZo", "RalteZo.exe"))
+        {
+            var player = Path.Combine(run.Root, "calrifen");
+            File.Copy("/bin/sleep", player);
+            var flowData = Path.Combine(run.Home, ".local/share/Taldabex/Player/flow-launch.json");
+            using (var process = Process.Start(player, "60"))
+            {
+                Assert.Equal(0, run.Run("zalveliaflow://flow=F1"));
+                Assert.False(File.Exists(flowData));
+
+                Assert.Equal(0, run.Run("zalveliaflow://flow=F1&process=P1/"));
+                process.Kill();
+            }
+
+            Assert.StartsWith("{\"Process\":\"P1\",\"Flow\":\"F1\",\"Created\":", File.ReadAllText(flowData));
         }
     }
 }

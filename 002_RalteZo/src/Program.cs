@@ -36,7 +36,7 @@ namespace RalteZo
         {
             // Matching ignores case and surrounding spaces, but the argument is returned
             // untrimmed; the first match wins.
-            var flowUrlSrt = new List<String>(args).Find(arg => arg.Trim().ToLower().StartsWith("wfxflow://"));
+            var flowUrlSrt = new List<String>(args).Find(arg => arg.Trim().ToLower().StartsWith(ZalveliaUrlFlowParser.ZalveliaFlowProtocol));
             if (flowUrlSrt != null && flowUrlSrt.EndsWith("/"))
                 flowUrlSrt = flowUrlSrt.Substring(0, flowUrlSrt.Length - 1);
             return flowUrlSrt;

@@ -5,7 +5,7 @@ namespace RalteZo
 {
     public static class ZalveliaUrlFlowParser
     {
-        public const string ZalveliaFlowProtocol = "wfxflow://";
+        public const string ZalveliaFlowProtocol = "zalveliaflow://";
         
         public static JsonFlowData Parse(string flowUrl)
         {
