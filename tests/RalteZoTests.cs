@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
+// RalteZo looks for a player process named calrifen anywhere on the machine, so tests that start
+// one run in this collection, one after another.
+[Collection("Player processes")]
 public class RalteZoTests
 {
     [Fact]
