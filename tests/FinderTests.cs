@@ -181,6 +181,21 @@ public class FinderTests
     }
 
     [Fact]
+    public void EnablingSapGuiTurnsOnItsScriptingForTheUser()
+    {
+        const string security = @"SOFTWARE\SAP\SAPGUI Front\SAP Frontend Server\Security";
+        using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(security))
+        {
+            key.SetValue("UserScripting", 0);
+            AccesibilityUtil.EnableAccessibility("sapgui", (IntPtr)1001, false, Process.GetCurrentProcess().Id);
+
+            Assert.Equal(1, key.GetValue("UserScripting"));
+            Assert.Equal(0, key.GetValue("WarnOnAttach"));
+        }
+        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\SAP");
+    }
+
+    [Fact]
     public void StructureChangesKeepTheShadowCache()
     {
         Engage(1001);
@@ -202,6 +217,7 @@ public class FinderTests
     [Fact]
     public void TargetApplicationDetailsGiveTheLocale()
     {
+        Engage(1001);
         var bridge = new FinderBridgeV2(new FinderFactoryV2(new AccessibilityUtil2()));
 
         var details = bridge.GetTargetAppDetails(Request("", "\"step\":40").With(r => { r.accessibilityType = null; r.processId = Process.GetCurrentProcess().Id; }));
@@ -243,6 +259,7 @@ public class FinderTests
     [Fact]
     public void ByTypeFallsBackToTheLiveNameSearchAndTheTraversalPath()
     {
+        CommonUtil.PickedElementWindowHandle = (IntPtr)1001;
         var path = ElementTraversalPathExtractor.GetPath(UIAutomationTests.Find((IntPtr)1001, "btnOk")).Replace("\"", "\\\"");
         CommonUtil.IsNamePropertyReliable = true;
         var byName = Execute(Request("desktop_get_element_by_type", "\"step\":70,\"control_type_id\":50000,\"name\":\"Help\"").With(r => r.wnd_handle = "2001"));
