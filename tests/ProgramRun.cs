@@ -66,26 +66,12 @@ public class ProgramRun : IDisposable
         return File.ReadAllLines(path);
     }
 
+    /// <summary>Runs the program without a display and waits up to a minute for its exit code.</summary>
     public int Run(params string[] args)
     {
-        var info = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-        {
-            UseShellExecute = false,
-            WorkingDirectory = Root,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
-        info.EnvironmentVariables["HOME"] = Home;
-        info.EnvironmentVariables["MONO_IOMAP"] = "all";
-        info.EnvironmentVariables.Remove("DISPLAY");
-        foreach (var pair in Environment) info.EnvironmentVariables[pair.Key] = pair.Value;
-        using (var process = Process.Start(info))
-        {
-            Output = process.StandardOutput.ReadToEndAsync();
-            process.StandardError.ReadToEndAsync();
-            if (!process.WaitForExit(60000)) { process.Kill(); return -1; }
-            return process.ExitCode;
-        }
+        var process = Start(false, args);
+        if (!process.WaitForExit(60000)) return -1;
+        return process.ExitCode;
     }
 
     public System.Threading.Tasks.Task<string> Output { get; private set; }
@@ -104,8 +90,10 @@ public class ProgramRun : IDisposable
 
     readonly List<Process> started = new List<Process>();
 
-    /// <summary>Starts the program as Run does, with the display kept, and returns at once; Dispose ends it.</summary>
-    public Process Start(params string[] args)
+    /// <summary>Starts the program, with the display kept, and returns at once; Dispose ends it.</summary>
+    public Process Start(params string[] args) => Start(true, args);
+
+    Process Start(bool display, string[] args)
     {
         var info = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
         {
@@ -116,6 +104,7 @@ public class ProgramRun : IDisposable
         };
         info.EnvironmentVariables["HOME"] = Home;
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        if (!display) info.EnvironmentVariables.Remove("DISPLAY");
         foreach (var pair in Environment) info.EnvironmentVariables[pair.Key] = pair.Value;
         var process = Process.Start(info);
         started.Add(process);
