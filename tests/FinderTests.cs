@@ -215,6 +215,21 @@ public class FinderTests
     }
 
     [Fact]
+    public void OneShotCacheIsRebuiltAfterTheUiSettles()
+    {
+        CommonUtil.ShadowUiType = "OneShot";
+        Engage(8001);
+        var snapshot = ((ShadowUI)ShadowUIManager.GetFor((IntPtr)8001)).controlTypeRuntimeIdDictionary;
+        var apply = UIAutomationTests.Find((IntPtr)8001, "apply");
+
+        ((UIAutomationClient.CUIAutomation)AutomationUtil.GetAutomation()).RaiseStructureChangedEvent(apply, UIAutomationClient.StructureChangeType.StructureChangeType_ChildAdded, apply.GetRuntimeId());
+        Thread.Sleep(2500);
+        CommonUtil.ShadowUiType = null;
+
+        Assert.NotSame(snapshot, ((ShadowUI)ShadowUIManager.GetFor((IntPtr)8001)).controlTypeRuntimeIdDictionary);
+    }
+
+    [Fact]
     public void TargetApplicationDetailsGiveTheLocale()
     {
         Engage(1001);
