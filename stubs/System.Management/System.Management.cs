@@ -2,8 +2,10 @@
 // answers the WQL queries this repository makes on Win32_Process (all processes, or those whose
 // Name, ProcessId or another property equals a value) from /proc: Handle, ProcessId, Name (the
 // file name of the executable image), CommandLine, ExecutablePath and the GetOwner method, which
-// gives the user and, as Windows does for a local account, the computer name as domain. Other
-// classes throw NotImplementedException as Mono's does.
+// gives the user and, as Windows does for a local account, the computer name as domain. The
+// classes WindowsSystemInfo reads come from /proc too: Win32_Processor (one instance per physical
+// processor in /proc/cpuinfo) and Win32_ComputerSystem (TotalPhysicalMemory from /proc/meminfo).
+// Other classes throw NotImplementedException as Mono's does.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -44,21 +46,18 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             var match = Wql.Match(Query.QueryString);
-            if (!match.Success || !match.Groups["class"].Value.Equals("Win32_Process", StringComparison.OrdinalIgnoreCase))
+            var className = match.Groups["class"].Value;
+            if (!match.Success || !Classes.ContainsKey(className))
                 throw new NotImplementedException("WQL query not answered by the stand-in: " + Query.QueryString);
 
             var selected = match.Groups["select"].Value.Split(',').Select(p => p.Trim()).ToList();
             var key = match.Groups["key"].Success ? match.Groups["key"].Value : null;
             var value = Regex.Replace(match.Groups["value"].Value, @"\\(.)", "$1");
             var found = new List<ManagementObject>();
-            foreach (var dir in Directory.GetDirectories("/proc"))
+            foreach (var instance in Classes[className]())
             {
-                int pid;
-                if (!int.TryParse(Path.GetFileName(dir), out pid))
-                    continue;
-                var process = Win32Process.Read(pid);
-                if (process == null)
-                    continue;
+                int pid = instance.Key;
+                var process = instance.Value;
                 object actual;
                 if (key != null && !(process.TryGetValue(key, out actual) && string.Equals(Convert.ToString(actual), value, StringComparison.OrdinalIgnoreCase)))
                     continue;
@@ -68,6 +67,16 @@ namespace System.Management
             }
             return new ManagementObjectCollection(found);
         }
+
+        /// <summary>The instances of each class answered, by process id (0 for other classes).</summary>
+        internal static readonly Dictionary<string, Func<IEnumerable<KeyValuePair<int, Dictionary<string, object>>>>> Classes =
+            new Dictionary<string, Func<IEnumerable<KeyValuePair<int, Dictionary<string, object>>>>>(StringComparer.OrdinalIgnoreCase)
+            {
+                { "Win32_Process", Win32Process.All },
+                { "Win32_Processor", Win32Processor.All },
+                { "Win32_ComputerSystem", () => new[] { new KeyValuePair<int, Dictionary<string, object>>(0, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+                    { { "TotalPhysicalMemory", ulong.Parse(Regex.Match(File.ReadAllText("/proc/meminfo"), @"MemTotal:\s*(\d+) kB").Groups[1].Value) * 1024 } }) } }
+            };
     }
 
     public class ManagementObjectCollection : IEnumerable
@@ -116,7 +125,8 @@ namespace System.Management
     {
         private readonly string path;
 
-        public ManagementClass(string path) : base(0, new Dictionary<string, object>())
+        /// <summary>The class's properties are those of its instances, with no values.</summary>
+        public ManagementClass(string path) : base(0, ManagementObjectSearcher.Classes[path]().Take(1).SelectMany(i => i.Value.Keys).ToDictionary(k => k, k => (object)null))
         {
             this.path = path;
         }
@@ -156,6 +166,19 @@ namespace System.Management
     {
         [DllImport("libc", SetLastError = true)]
         private static extern int readlink(string path, byte[] buffer, int size);
+
+        internal static IEnumerable<KeyValuePair<int, Dictionary<string, object>>> All()
+        {
+            foreach (var dir in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (!int.TryParse(Path.GetFileName(dir), out pid))
+                    continue;
+                var process = Read(pid);
+                if (process != null)
+                    yield return new KeyValuePair<int, Dictionary<string, object>>(pid, process);
+            }
+        }
 
         internal static Dictionary<string, object> Read(int pid)
         {
@@ -202,6 +225,37 @@ namespace System.Management
             var buffer = new byte[4096];
             var length = readlink(path, buffer, buffer.Length);
             return length < 0 ? null : Encoding.UTF8.GetString(buffer, 0, length);
+        }
+    }
+
+    /// <summary>Win32_Processor instances, one per physical processor listed in /proc/cpuinfo.</summary>
+    internal static class Win32Processor
+    {
+        internal static IEnumerable<KeyValuePair<int, Dictionary<string, object>>> All()
+        {
+            var processors = File.ReadAllText("/proc/cpuinfo").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(block => block.Split('\n').Where(l => l.Contains(":")).GroupBy(l => l.Substring(0, l.IndexOf(':')).Trim())
+                    .ToDictionary(g => g.Key, g => g.First().Substring(g.First().IndexOf(':') + 1).Trim()))
+                .GroupBy(p => Field(p, "physical id") ?? "0");
+            foreach (var socket in processors)
+            {
+                var cpu = socket.First();
+                yield return new KeyValuePair<int, Dictionary<string, object>>(0, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+                {
+                    { "DeviceID", "CPU" + socket.Key },
+                    { "Name", Field(cpu, "model name") },
+                    { "Manufacturer", Field(cpu, "vendor_id") },
+                    { "NumberOfCores", Field(cpu, "cpu cores") == null ? (uint)socket.Count() : uint.Parse(Field(cpu, "cpu cores")) },
+                    { "NumberOfLogicalProcessors", (uint)socket.Count() },
+                    { "CurrentClockSpeed", Field(cpu, "cpu MHz") == null ? null : (object)(uint)Math.Round(double.Parse(Field(cpu, "cpu MHz"), Globalization.CultureInfo.InvariantCulture)) }
+                });
+            }
+        }
+
+        private static string Field(Dictionary<string, string> processor, string name)
+        {
+            string value;
+            return processor.TryGetValue(name, out value) ? value : null;
         }
     }
 }
