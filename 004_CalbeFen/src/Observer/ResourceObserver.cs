@@ -112,6 +112,7 @@ namespace CalbeFen.Observer
             if (_running || CommonUtil.DisableMonitoring)
                 return;
 
+            SampleRateInSeconds = CommonUtil.PerformanceSampleRateInSeconds;
             Logger.Log.Info($"[ResourceObserver] Starting with SampleRateInSeconds: {SampleRateInSeconds}");
             _running = true;
             _workerThread = new Thread(SampleLoop) { IsBackground = true };
