@@ -24,6 +24,7 @@ public static class Behind
 
     public static void Main(string[] args)
     {
+        if (args[0] == "-caller") { Caller.Run(args); return; }
         var galleTra = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GalleTra.exe"));
         const BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         var program = galleTra.GetType("GalleTra.Program");

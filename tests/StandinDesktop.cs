@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 /// <summary>
 /// Points the UI Automation and Win32 stand-ins of this test process at tests/data/desktop.txt and
@@ -35,5 +36,23 @@ public static class StandinDesktop
             System.Console.SetOut(original);
         }
         return writer.ToString().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+    }
+
+    /// <summary>Runs the action with the library's log events captured and returns their messages.</summary>
+    public static string[] Log(Action action)
+    {
+        var logger = (log4net.Repository.Hierarchy.Logger)CalbeFen.Logger.Log.Logger;
+        var memory = new log4net.Appender.MemoryAppender();
+        logger.Repository.Configured = true;
+        logger.AddAppender(memory);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            logger.RemoveAppender(memory);
+        }
+        return memory.GetEvents().Select(e => e.RenderedMessage).ToArray();
     }
 }
