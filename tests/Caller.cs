@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using CalbeFen.LoggerUtil;
 using Newtonsoft.Json.Linq;
 
@@ -9,7 +10,7 @@ using Newtonsoft.Json.Linq;
 /// The library's caller (the player's native agent) in a child Mono process that ProgramRun starts
 /// with its own HOME and registry: `Tests.exe -caller Class.Method value...` sets up CalbeFen's
 /// logger as the caller does, from the log4net configuration in data/caller.config, then runs that
-/// public static method of this assembly with the values.
+/// static method of this assembly with the values.
 /// </summary>
 public static class Caller
 {
@@ -54,6 +55,6 @@ public static class Caller
     {
         LoggerInitializer.InitializeStudioLogger(typeof(Caller), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log"));
         var name = args[1].Split('.');
-        typeof(Caller).Assembly.GetType(name[0]).GetMethod(name[1]).Invoke(null, args.Skip(2).ToArray<object>());
+        typeof(Caller).Assembly.GetType(name[0]).GetMethod(name[1], BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args.Skip(2).ToArray<object>());
     }
 }

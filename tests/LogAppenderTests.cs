@@ -10,7 +10,7 @@ using Xunit;
 /// <summary>The log4net add-ons, wired by the caller's log4net configuration (data/caller.config).</summary>
 public class LogAppenderTests
 {
-    public static void LogEvents()
+    static void LogEvents()
     {
         SoftwaresVersionInfo.ExtractVersions();
         Logger.Log.Info("[Impact][ResourceLimitExceeded] Process: nw, Metric: Memory, CurrentValue: 812 MB, Threshold: 800 MB");
@@ -49,7 +49,7 @@ public class LogAppenderTests
         }
     }
 
-    public static void LogFromThreads()
+    static void LogFromThreads()
     {
         Logger.Log.Info("Waiting");
         foreach (var name in new[] { "A", "B" })

@@ -17,7 +17,7 @@ public class ObserverTests
     static void TenMinutesLater(object observer) =>
         observer.GetType().GetField("_lastDebugLogTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(observer, DateTime.UtcNow.AddMinutes(-10));
 
-    public static void Observe()
+    static void Observe()
     {
         ConfigHelper.GetMonitoringData();
         EventDataObserver.Increment(SystemEventType.Keyboard);
@@ -68,7 +68,7 @@ public class ObserverTests
         }
     }
 
-    public static void Switch(string orgConfig, string first, string second, string third)
+    static void Switch(string orgConfig, string first, string second, string third)
     {
         foreach (var config in new[] { first, second, third })
         {

@@ -14,13 +14,13 @@ public class SystemInfoTests
 {
     const string CurrentVersion = "../LocalMachine/software/microsoft/windows nt/currentversion";
 
-    public static void Describe()
+    static void Describe()
     {
         Console.WriteLine(string.Join("|", WindowsSystemInfo.GetCpuInformation(), WindowsSystemInfo.GetRamInfo(), WindowsSystemInfo.GetCurrentSystemLanguage(),
             WindowsSystemInfo.GetCurrentTimeZone(), WindowsSystemInfo.GetOsVersion(), CommonUtil.GetWindowsVersion()));
     }
 
-    public static void WindowsVersion()
+    static void WindowsVersion()
     {
         Console.WriteLine(CommonUtil.GetWindowsVersion());
     }
