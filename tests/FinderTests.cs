@@ -34,8 +34,13 @@ public class FinderTests
         ProcessUtil.TrackProcess(Process.GetCurrentProcess().Id);
     }
 
+    /// <summary>
+    /// One shadow cache fills at a time, so the caller lets a running fill end before it engages
+    /// another window, and waits for that window's fill.
+    /// </summary>
     public static void Engage(int hwnd)
     {
+        while (ShadowUIManager.IsPopulateInProgress()) Thread.Sleep(20);
         AccesibilityUtil.EnableAccessibility((IntPtr)hwnd, false, Process.GetCurrentProcess().Id);
         while (ShadowUIManager.IsPopulateInProgress()) Thread.Sleep(20);
     }
@@ -170,6 +175,7 @@ public class FinderTests
     public void EnablingAccessibilityEngagesTheWindow()
     {
         int pid = Process.GetCurrentProcess().Id;
+        while (ShadowUIManager.IsPopulateInProgress()) Thread.Sleep(20);
         AccesibilityUtil.EnableAccessibility("uiautomation", (IntPtr)6001, false, pid);
         var engaged = AutomationUtil.GetActiveWindowHandle();
         new AccessibilityUtil2().EnableAccessibility((IntPtr)7001, pid);
