@@ -160,13 +160,18 @@ public class FinderTests
     {
         const string chartSave = "\"traversal_path\":\"{\\\"ControlType\\\":50032,\\\"Name\\\":\\\"Patient Chart\\\",\\\"ChildElement\\\":{\\\"ControlType\\\":50000,\\\"Name\\\":\\\"Save\\\"}}\"";
         var excel = Execute(AppRequest("EXCEL", 2001, "\"control_type_id\":50029,\"name\":\"other\",\"value_pattern\":\"42\""));
-        var alnevan = Execute(AppRequest("alnevan.windows", 1001, "\"control_type_id\":50011,\"name\":\"other\",\"find_first_traversal_path\":" +
-            "\"{\\\"Name\\\":\\\"Application\\\",\\\"AutomationId\\\":\\\"MenuBar\\\",\\\"ControlType\\\":50010,\\\"ChildElement\\\":{\\\"ControlType\\\":50011,\\\"Index\\\":1}}\""));
+        const string editPath = "\"control_type_id\":50011,\"name\":\"other\",\"find_first_traversal_path\":" +
+            "\"{\\\"Name\\\":\\\"Application\\\",\\\"AutomationId\\\":\\\"MenuBar\\\",\\\"ControlType\\\":50010,\\\"ChildElement\\\":{\\\"ControlType\\\":50011,\\\"Index\\\":1}}\"";
+        var alnevan = Execute(AppRequest("alnevan.windows", 1001, editPath));
+        var teams = Execute(AppRequest("ms-teams", 1001, editPath));
+        var brarilia = Execute(AppRequest("Brarilia.UI.Shell", 1001, editPath));
         var axium = Execute(AppRequest("axium", 6001, "\"control_type_id\":50000,\"name\":\"Save\",\"automation_id\":\"save\"," + chartSave));
         var cornerstone = Execute(AppRequest("cstone", 6001, "\"control_type_id\":50000,\"name\":\"Save\",\"automation_id\":\"save\"," + chartSave));
 
         Assert.Equal(new[] { "B2" }, Names(excel.response));
         Assert.Equal(new[] { "Edit" }, Names(alnevan.response));
+        Assert.Equal(new[] { "Edit" }, Names(teams.response));
+        Assert.Equal(new[] { "Edit" }, Names(brarilia.response));
         Assert.Equal(new[] { 13 }, axium.response.marksHierarchy.Select(m => m.rect_left));
         Assert.Equal(2, cornerstone.response.marksHierarchy.Count);
     }
