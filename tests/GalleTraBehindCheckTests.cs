@@ -63,22 +63,15 @@ public class GalleTraBehindCheckTests
             var name = "nw" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe";
             var player = Path.Combine(run.Root, "GalleTra", name);
             var other = Path.Combine(run.Root, "other", name);
-            foreach (var path in new[] { player, other })
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.Copy("/bin/sleep", path);
-            }
-            using (var playerProcess = Process.Start(player, "60"))
-            using (var otherProcess = Process.Start(other, "60"))
-            {
-                // GetOwner gives user and computer name for a local account; GalleTra compares
-                // them as "COMPUTER-user".
-                Assert.Equal(0, run.Run("TaldabexHelper.KillProcessByProcessNameandOwner", name, Environment.MachineName + "-" + Environment.UserName, "StopPlayer"));
+            var playerProcess = run.StartNamed(player);
+            var otherProcess = run.StartNamed(other);
 
-                Assert.True(playerProcess.WaitForExit(5000));
-                Assert.False(otherProcess.HasExited);
-                otherProcess.Kill();
-            }
+            // GetOwner gives user and computer name for a local account; GalleTra compares them as
+            // "COMPUTER-user".
+            Assert.Equal(0, run.Run("TaldabexHelper.KillProcessByProcessNameandOwner", name, Environment.MachineName + "-" + Environment.UserName, "StopPlayer"));
+
+            Assert.True(playerProcess.WaitForExit(5000));
+            Assert.False(otherProcess.HasExited);
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -84,14 +83,9 @@ public class GalleTraTests
             var install = Path.Combine(run.Root, "install");
             Directory.CreateDirectory(Path.Combine(install, "Taldabex Player"));
             run.SetRegistry(new Dictionary<string, string> { { "InstallPath", install } });
-            var nw = Path.Combine(install, "GalleTra", "nwjs-sdk-v0.86.0-win-x64", "nw.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(nw));
-            File.Copy("/bin/sleep", nw);
-            using (var player = Process.Start(nw, "60"))
-            {
-                Assert.Equal(0, run.Run("stopplayer", "false"));
-                player.Kill();
-            }
+            run.StartNamed(Path.Combine(install, "GalleTra", "nwjs-sdk-v0.86.0-win-x64", "nw.exe"));
+
+            Assert.Equal(0, run.Run("stopplayer", "false"));
 
             var log = run.Log("GalleTra.log");
             Assert.True(int.Parse(Regex.Match(log, @"\[StopPlayer\] Total process count for 'nw.exe': (\d+)").Groups[1].Value) >= 1);

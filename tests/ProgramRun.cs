@@ -114,11 +114,13 @@ public class ProgramRun : IDisposable
     }
 
     /// <summary>Runs a copy of /bin/sleep at the given path, a process of that name until Dispose.</summary>
-    public void StartNamed(string path)
+    public Process StartNamed(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.Copy("/bin/sleep", path);
-        started.Add(Process.Start(path, "600"));
+        var process = Process.Start(path, "600");
+        started.Add(process);
+        return process;
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -33,17 +32,12 @@ public class RalteZoTests
     {
         using (var run = new ProgramRun("002_RalteZo", "RalteZo.exe"))
         {
-            var player = Path.Combine(run.Root, "calrifen");
-            File.Copy("/bin/sleep", player);
+            run.StartNamed(Path.Combine(run.Root, "calrifen"));
             var flowData = Path.Combine(run.Home, ".local/share/Taldabex/Player/flow-launch.json");
-            using (var process = Process.Start(player, "60"))
-            {
-                Assert.Equal(0, run.Run("zalveliaflow://flow=F1"));
-                Assert.False(File.Exists(flowData));
 
-                Assert.Equal(0, run.Run("zalveliaflow://flow=F1&process=P1/"));
-                process.Kill();
-            }
+            Assert.Equal(0, run.Run("zalveliaflow://flow=F1"));
+            Assert.False(File.Exists(flowData));
+            Assert.Equal(0, run.Run("zalveliaflow://flow=F1&process=P1/"));
 
             Assert.StartsWith("{\"Process\":\"P1\",\"Flow\":\"F1\",\"Created\":", File.ReadAllText(flowData));
         }
