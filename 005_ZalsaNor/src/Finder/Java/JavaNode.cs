@@ -16,21 +16,20 @@ namespace ZalsaNor.Finder.Java
         private JavaNode _next;
         public JavaNode Parent
         {
-            // For a node built from an AccessibleNode, _window is null, so Parent, Previous and
-            // Next always read as null.
-            get => _window == null ? null : _parent;
+            // The window root has no properties to report, so a node under it reads no parent.
+            get => _parent?._window != null ? null : _parent;
             set => _parent = value;
         }
 
         public JavaNode Previous
         {
-            get => _window == null ? null : _previous;
+            get => _previous;
             set => _previous = value;
         }
 
         public JavaNode Next
         {
-            get => _window == null ? null : _next;
+            get => _next;
             set => _next = value;
         }
 
