@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using Newtonsoft.Json;
+using WindowsAccessBridgeInterop;
 using CalbeFen;
 using CalbeFen.Contract;
 using CalbeFen.Helper;
@@ -14,7 +15,9 @@ namespace FinderExample
     /// <summary>
     /// Finds elements the way the finder's caller does: it points the stand-in desktop at a file,
     /// sets up the library, engages the target window, hands one request to FinderBridge.Execute
-    /// and prints the response. Usage: FinderExample.exe desktop.txt request.json
+    /// and prints the response. Usage: FinderExample.exe desktop.txt request.json [--java java.txt];
+    /// with --java the caller hands in a Java Access Bridge over the stand-in Java application in
+    /// that file (format: stubs/WindowsAccessBridgeInterop).
     /// </summary>
     class Program
     {
@@ -23,6 +26,11 @@ namespace FinderExample
             Environment.SetEnvironmentVariable("STANDIN_DESKTOP", Path.GetFullPath(args[0]));
             log4net.Config.XmlConfigurator.Configure();
             Logger.Initialize(log4net.LogManager.GetLogger(typeof(Program)));
+            if (args.Length > 3 && args[2] == "--java")
+            {
+                Environment.SetEnvironmentVariable("STANDIN_JAVA", Path.GetFullPath(args[3]));
+                FinderBridge.JavaAccessBridge = new AccessBridge();
+            }
 
             var request = JsonConvert.DeserializeObject<Request>(File.ReadAllText(args[1]));
             var window = new IntPtr(Convert.ToInt32(request.wnd_handle));
