@@ -113,7 +113,7 @@ namespace WindowsAccessBridgeInterop
 
         public bool GetAccessibleContextFromHWND(IntPtr window, out int vmid, out JavaObjectHandle context)
         {
-            var found = _bridge.Nodes.OfType<AccessibleWindow>().FirstOrDefault(w => w.Hwnd == window);
+            var found = _bridge.CreateAccessibleWindow(window);
             vmid = found?.Vmid ?? 0;
             context = Handle(found);
             return found != null;
