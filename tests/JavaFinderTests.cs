@@ -5,7 +5,6 @@ using System.Threading;
 using CalbeFen;
 using CalbeFen.Contract;
 using CalbeFen.Observer;
-using Newtonsoft.Json;
 using WindowsAccessBridgeInterop;
 using ZalsaNor.Finder;
 using Xunit;
@@ -39,8 +38,7 @@ public class JavaFinderTests : IDisposable
     {
         var source = new CancellationTokenSource();
         if (cancelled) source.Cancel();
-        return FinderBridge.Execute(JsonConvert.DeserializeObject<Request>("{\"nativeMethod\":\"" + method +
-            "\",\"wnd_handle\":\"9001\",\"accessibilityType\":\"java\",\"step\":1,\"flow_id\":\"f\",\"finder_request_id\":\"j\"," + json + "}"), source);
+        return FinderBridge.Execute(FinderTests.Request(method, "\"step\":1," + json).With(r => { r.wnd_handle = "9001"; r.accessibilityType = "java"; }), source);
     }
 
     private static ResponseV1 Find(string json, bool cancelled = false) => Execute(json, cancelled: cancelled).response;
