@@ -147,6 +147,7 @@ public class FinderTests
 
         Assert.Equal("true", reply["multi_find_response"]);
         Assert.Equal(new[] { "OK" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["1"])));
+        Assert.Equal(466, JsonConvert.DeserializeObject<ResponseV1>(reply["1"]).marksHierarchy.Single().rect_left);
         Assert.Equal(new[] { "Text Editor" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["2"])));
         Assert.Equal(new[] { "Edit" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["3"])));
     }
@@ -274,6 +275,7 @@ public class FinderTests
         var byType = JsonConvert.DeserializeObject<ResponseV1>(finder.GetElements((IntPtr)1001, (IntPtr)1001, Request("", "\"step\":60,\"control_type_id\":50000,\"name\":\"OK\",\"automation_id\":\"btnOk\""), CancellationToken.None));
 
         Assert.Equal(new[] { "OK" }, Names(byType));
+        Assert.Equal(new[] { 466, 376, 520, 393 }, byType.marksHierarchy.Select(m => new[] { m.rect_left, m.rect_top, m.rect_right, m.rect_bottom }).Single());
         Assert.Equal("OK", finder.GetItemByAID((IntPtr)1001, "btnOk", 50000).GetCurrentName());
         Assert.Equal("Edit", finder.GetItemByName((IntPtr)1001, "Edit", 50011, null).GetCurrentName());
         Assert.Equal("OK", finder.GetItemByRunTimeId((IntPtr)1001, ok.GetRuntimeId()).GetCurrentName());

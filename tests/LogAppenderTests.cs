@@ -17,6 +17,7 @@ public class LogAppenderTests
         for (int i = 0; i < 3; i++)
             Logger.Log.Info("Retrying");
         Logger.Log.Info("Done");
+        Logger.Log.Warn("Slow");
         Thread.Sleep(200);
     }
 
@@ -43,6 +44,7 @@ public class LogAppenderTests
             Assert.Equal(new[] { Environment.Version.ToString(), "7.4", "1.2.3", "0.86.0", "2.1" },
                 new[] { "dotNetVersion", "autoUpdateVersion", "playerVersion", "mainNWJSVersion", "embedVersion" }.Select(v => (string)versions[v]));
             Assert.Equal(3, sent.Count(e => ((string)e["message"]).Contains(" - Retrying {")));
+            Assert.Equal("WARN", (string)sent.Single(e => ((string)e["message"]).Contains(" - Slow {"))["level"]);
 
             var file = run.Log("Caller.log").Split('\n');
             Assert.Equal(new[] { "[1] INFO (3) Retrying", "[1] INFO Done" }, file.Where(l => l.Contains("Retrying") || l.Contains("Done")));

@@ -78,6 +78,29 @@ public class ObserverTests
         }
     }
 
+    static void FetchUntilRefused(string orgConfig)
+    {
+        foreach (var refused in new[] { false, true })
+        {
+            if (refused)
+                File.Delete(orgConfig);
+            ConfigHelper.GetMonitoringData();
+            Console.WriteLine(ConfigHelper.IsTaldabexSuspended() + " " + CommonUtil.DisableMonitoring + " " + CommonUtil.PerformanceSampleRateInSeconds);
+        }
+    }
+
+    [Fact]
+    public void ARefusedFetchIsLoggedAndTheFlagsKeepTheirValues()
+    {
+        using (var run = Caller.Start("{\"stop_taldabex\":true,\"config\":[{\"native_app_id\":[{\"Disable_Monitoring\":false,\"Performance_Sample_Rate\":3}]}]}"))
+        {
+            Assert.Equal(0, run.Run("-caller", "ObserverTests.FetchUntilRefused", Caller.OrgConfig(run)));
+
+            Assert.Equal(new[] { "True False 3", "True False 3" }, Caller.Printed(run));
+            Assert.Contains("ERROR Error while fetching org app config.\n", run.Log("Caller.log"));
+        }
+    }
+
     [Fact]
     public void AnyDisablingAppTurnsMonitoringOffNoFlagLeavesItOffAndTheFirstObserverFlagOffEndsTheRead()
     {

@@ -44,7 +44,7 @@ namespace CalbeFen
         public static bool EnableTaldabexOnDesktopWindow { get; set; }
         public static bool IsPreview { get; set; } = false;
         public static bool IsJavaAccessbilityEnabled { get; set; }
-        public static string[] LevelsToLog = { "error", "warning", "info", "debug" };
+        public static string[] LevelsToLog = { "error", "warn", "info", "debug" };
         public static bool DisableScaleFactor { get; set; }
         public static bool UseTraversalPath { get; set; } = false;
         public static bool DisableAccessibilityAdjustment { get; set; }

@@ -876,6 +876,7 @@ namespace ZalsaNor
         private IUIAutomationElement GetAutomationRootElementFromHandle(IntPtr hWnd, IntPtr mainWindowHandle,
             out bool isWindowAccessibilityEnabled)
         {
+            windowScaleFactor = CommonUtil.DisableScaleFactor ? 1 : CommonUtil.GetMonitorScaleFactor(mainWindowHandle);
             int pid = GetWindowProcessID(hWnd);
             // The pid starts at 1 in GetWindowProcessID. If it is still 1, the window's process
             // was not resolved, and accessibility is reported as off.

@@ -26,6 +26,7 @@ namespace FinderExample
             Environment.SetEnvironmentVariable("STANDIN_DESKTOP", Path.GetFullPath(args[0]));
             log4net.Config.XmlConfigurator.Configure();
             Logger.Initialize(log4net.LogManager.GetLogger(typeof(Program)));
+            DisplayScalingObserver.Instance.Initialize();
             if (args.Length > 3 && args[2] == "--java")
             {
                 Environment.SetEnvironmentVariable("STANDIN_JAVA", Path.GetFullPath(args[3]));

@@ -71,7 +71,8 @@ public static class ConfigHelper
             catch (Exception ex)
             {
                 Logger.Log.Error($"ConfigHelper : OpenReadWithAttempts OpenRead attempt {attempt} failed. Exception: {ex.Message}");
-                lastException = ex;
+                // Wait and Result wrap the OpenRead error, so the WebException itself is kept.
+                lastException = (ex as AggregateException)?.InnerException ?? ex;
                 // Continue retrying if attempts remain
             }
         }

@@ -79,13 +79,13 @@ public class ElementTraversalPathExtractor
                     break;
                 }
 
-                depth--;
-
                 traversedElement = children.GetElement(rootElement.Index);
                 if (!traversedElement.CurrentControlType.Equals(rootElement.ControlType))
                 {
                     break;
                 }
+
+                depth--;
 
                 currentElement = traversedElement;
 
