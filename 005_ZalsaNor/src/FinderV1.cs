@@ -876,6 +876,7 @@ namespace ZalsaNor
         private IUIAutomationElement GetAutomationRootElementFromHandle(IntPtr hWnd, IntPtr mainWindowHandle,
             out bool isWindowAccessibilityEnabled)
         {
+            // Every first-generation entry point comes through here, so marks are scaled as in FinderV3.
             windowScaleFactor = CommonUtil.DisableScaleFactor ? 1 : CommonUtil.GetMonitorScaleFactor(mainWindowHandle);
             int pid = GetWindowProcessID(hWnd);
             // The pid starts at 1 in GetWindowProcessID. If it is still 1, the window's process
