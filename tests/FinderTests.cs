@@ -146,8 +146,9 @@ public class FinderTests
             MultiFinderRouter.Instance.GetElementsforMultiFind(requests, false, (IntPtr)1001, (IntPtr)1001, CancellationToken.None));
 
         Assert.Equal("true", reply["multi_find_response"]);
-        Assert.Equal(new[] { "OK" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["1"])));
-        Assert.Equal(466, JsonConvert.DeserializeObject<ResponseV1>(reply["1"]).marksHierarchy.Single().rect_left);
+        var byType = JsonConvert.DeserializeObject<ResponseV1>(reply["1"]);
+        Assert.Equal(new[] { "OK" }, Names(byType));
+        Assert.Equal(466, byType.marksHierarchy.Single().rect_left);
         Assert.Equal(new[] { "Text Editor" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["2"])));
         Assert.Equal(new[] { "Edit" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["3"])));
     }
