@@ -40,6 +40,10 @@ namespace CallerExample
             Thread.Sleep(2500);
             MouseEventsTracker.Instance.UnRegisterHook();
             KeyboardEventTracker.Instance.UnRegisterHook();
+
+            // The example ends the two queues it started, so the process ends with Main.
+            EventProducerAsync.Instance.Dispose();
+            EventProducerConsumer<MouseHookEvent>.Instance.Dispose();
         }
     }
 }
