@@ -15,7 +15,8 @@ namespace CallerExample
     /// Does what the library's caller does first: initialises the logger (App.config wires
     /// TaldabexLogAppender, so each log event is printed as a JSON line), reads the org config,
     /// turns on the resource observer for the process of a window and tracks the user actions on
-    /// that window, whose events are printed as JSON lines too.
+    /// that window, whose events are printed as JSON lines too. A refused or unreachable org config
+    /// is logged and the rest goes on; either way it ends after tracking, with the queues it started.
     /// Usage: CallerExample.exe desktop.txt input.txt window
     /// </summary>
     class Program
