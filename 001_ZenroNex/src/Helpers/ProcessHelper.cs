@@ -59,12 +59,19 @@ namespace ZenroNex.Helpers
 
             bool isEditorRunning = nwProcesses.Any(id => 
             {
-                Process process = Process.GetProcessById(id);
-                // Reading MainModule can throw for an elevated process or one that has exited, and
-                // that exception reaches the caller.
-                if (process.MainModule == null) return false;
-                // Substring path match, so an empty editor path matches every nw process.
-                return process.MainModule.FileName.ToLower().Contains(editorInstallPathLower);
+                try
+                {
+                    Process process = Process.GetProcessById(id);
+                    if (process.MainModule == null) return false;
+                    // Substring path match, so an empty editor path matches every nw process.
+                    return process.MainModule.FileName.ToLower().Contains(editorInstallPathLower);
+                }
+                catch (Exception)
+                {
+                    // An nw process that has exited since the listing, or whose module cannot be
+                    // read (elevated, other bitness), is not the editor.
+                    return false;
+                }
             });
 
             if (isEditorRunning)

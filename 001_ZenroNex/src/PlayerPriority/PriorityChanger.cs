@@ -146,7 +146,15 @@ namespace ZenroNex.PlayerPriority
 
             if (procList.Count == 0) return null;
             // When several processes match, only the first one found is used.
-            return Process.GetProcessById(procList[0]);
+            try
+            {
+                return Process.GetProcessById(procList[0]);
+            }
+            catch (ArgumentException)
+            {
+                // It has exited since the listing; the search goes on.
+                return null;
+            }
         }
 
         void CollectSmallObjectHeap()
@@ -163,12 +171,18 @@ namespace ZenroNex.PlayerPriority
             float medianLevel = _levelsHistory.Median;
             ProcessPriorityClass priority = GetPriorityClass((int)medianLevel);
 
-            // Setting PriorityClass can throw if the process exits or access is denied; nothing
-            // here catches that.
-            if (_targetProcess.PriorityClass != priority)
+            try
             {
-                _targetProcess.PriorityClass = priority;
-                Log.Debug($"Priority of {_targetProcess.ProcessName} is changed to {priority}, median level: {(int)medianLevel}%");
+                if (_targetProcess.PriorityClass != priority)
+                {
+                    _targetProcess.PriorityClass = priority;
+                    Log.Debug($"Priority of {_targetProcess.ProcessName} is changed to {priority}, median level: {(int)medianLevel}%");
+                }
+            }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception)
+            {
+                // The process has exited or denies access; the next pass looks for it again.
+                Log.Debug($"Priority of '{_targetProcessName}' is not changed: {ex.Message}");
             }
         }
 
