@@ -33,6 +33,26 @@ public class GalleTraBehindCheckTests
     }
 
     [Fact]
+    public void NwArgumentsNeedNoPortAndAreNeverGivenInPart()
+    {
+        using (var run = Behind.Start())
+        {
+            var install = GalleTraTests.MakeInstall(run);
+            var config = Path.Combine(run.App, "Tests.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("<add key=\"NWJSPort\" value=\"9222\" />", ""));
+
+            Assert.Equal(0, run.Run("Program.GetNWArguments", "False", "False"));
+            Assert.StartsWith("--disable-gpu-compositing  --force-cpu-draw  --enable-logging --orgId=" + GalleTraTests.OrgId + " ", run.Output.Result);
+            Assert.Contains("\"--PlayerVersion=1.2.3\"", run.Output.Result);
+
+            // Without an OrgID the arguments cannot be built, and none are handed back.
+            run.SetRegistry(new Dictionary<string, string> { { "InstallPath", install } });
+            Assert.NotEqual(0, run.Run("Program.GetNWArguments", "False", "False"));
+            Assert.Equal("", run.Output.Result);
+        }
+    }
+
+    [Fact]
     public void PreviewArgumentsComeFromEntDetailsAndEditorFolder()
     {
         using (var run = Behind.Start())

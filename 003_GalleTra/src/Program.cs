@@ -456,7 +456,7 @@ namespace GalleTra
 
             try
             {
-                string nwPort = ConfigurationManager.AppSettings["NWJSPort"].ToString();
+                string nwPort = Convert.ToString(ConfigurationManager.AppSettings["NWJSPort"]);
                 if (!string.IsNullOrWhiteSpace(nwPort))
                 {
                     nwArgs += " --remote-debugging-port=" + nwPort + " ";
@@ -604,6 +604,8 @@ namespace GalleTra
             catch (Exception ex)
             {
                 Log.ErrorFormat("Error in fetching NW Arguments. Error: {0} ", ex);
+                // The caller does not start the player with part of its arguments.
+                throw;
             }
 
             return nwArgs;
