@@ -43,6 +43,12 @@ public class JavaFinderTests : IDisposable
 
     private static ResponseV1 Find(string json, bool cancelled = false) => Execute(json, cancelled: cancelled).response;
 
+    private static Request JavaRequest(string json) =>
+        FinderTests.Request("desktop_get_element_by_type", "\"step\":1," + json).With(r => { r.wnd_handle = "9001"; r.accessibilityType = "java"; });
+
+    /// <summary>The older Java finder, which the library's caller can build itself.</summary>
+    private static ResponseV1 FindV1(string json) => new JavaFinderV1().FindAllElementsByType(JavaRequest(json));
+
     [Fact]
     public void ByTypeByConditionAndFirstByTypeFollowTheChainToTheJavaElement()
     {
@@ -110,6 +116,49 @@ public class JavaFinderTests : IDisposable
         {
             CommonUtil.IsJavaCustomScalingRequired = false;
         }
+    }
+
+    [Fact]
+    public void TheOlderFinderFollowsTheChainAndFallsBackToTheTreeSearch()
+    {
+        var saved = FindV1(InForm(Step("pushbutton", 3, "Save order"))).marksHierarchy.Single();
+        var form = FindV1(Step("rootpane", 1, next: Step("panel", 1))).marksHierarchy.Single();
+        var cancel = FindV1(InForm(Step("pushbutton", 3, "Cancel"))).marksHierarchy.Single();
+        var moved = FindV1(InForm(Step("pushbutton", 9, "Save order"))).marksHierarchy.Single();
+
+        Assert.Equal(new[] { "Save order", "Customer name", "Cancel" }, new[] { saved.name, saved.ps_name, saved.ns_name });
+        Assert.Equal(new[] { "Order form", null, "Help" }, new[] { form.name, form.ps_name, form.ns_name });
+        Assert.Equal(new[] { "Cancel", "Save order" }, new[] { cancel.name, cancel.ps_name });
+        Assert.Equal(new[] { "Save order", "Order form" }, new[] { moved.name, moved.p_name });
+    }
+
+    [Fact]
+    public void TheOlderFinderSearchesChildrenAfterAHiddenOne()
+    {
+        var app = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllLines(app, new[] { "J|9001|7", "N|1|root pane|||enabled,visible|100,100,600,400",
+                "N|2|panel|||enabled|0,0,0,0", "N|2|push button|Help||enabled,visible|600,460,80,30" });
+            Environment.SetEnvironmentVariable("STANDIN_JAVA", app);
+            FinderBridge.JavaAccessBridge = new AccessBridge();
+
+            Assert.Equal("Help", FindV1(Step("pushbutton", 1, "Help")).marksHierarchy.Single().name);
+        }
+        finally
+        {
+            File.Delete(app);
+        }
+    }
+
+    [Fact]
+    public void TheOlderFinderScalesSegmentationMarksByTheWindowsMonitor()
+    {
+        var response = new JavaFinderV1().FindAllElementsByConditionForSegmentation(
+            new[] { new MultiFindRequest { request = JavaRequest(Step("pushbutton", 0, "Save order")), wnd_handle = "9001" } }.ToList(), (IntPtr)9001, CancellationToken.None).Single();
+
+        var mark = response.marksHierarchy.Single();
+        Assert.Equal(new[] { 80, 266, 146, 286 }, new[] { mark.rect_left, mark.rect_top, mark.rect_right, mark.rect_bottom });
     }
 
     [Fact]

@@ -88,26 +88,26 @@ namespace ZalsaNor.Finder
                     parentElemHandle = parentHandle;
                     parentElemContext = contextInfo;
                     handles.Add(jh);
-                    Log.Info($"({jh.IsNull}) Element Name:{contextInfo.name},Role:{contextInfo.role}," +
-                        $"ChildrenCount:{contextInfo.childrenCount}, Index:{contextInfo.indexInParent + 1}");
+                    Log.Info($"({jh.IsNull}) Element Name:{contextInfo?.name},Role:{contextInfo?.role}," +
+                        $"ChildrenCount:{contextInfo?.childrenCount}, Index:{contextInfo?.indexInParent + 1}");
 
-                    // From the second link onward, a leaf that exists is returned at once without
-                    // checking name or role. The rest of the chain is ignored.
-                    if (!jh.IsNull && count > 1 && contextInfo.childrenCount == 0)
+                    // From the second link onward, a leaf that exists and matches is returned at
+                    // once. The rest of the chain is ignored.
+                    if (!jh.IsNull && count > 1 && contextInfo.childrenCount == 0 && IsMatchingElement(requestToFind, contextInfo, isCSSSelectorFlow))
                     {
                         watch.Stop();
                         Log.Debug($"JavaFinderV1({count}): Step {request.step}, Time taken to find element with no children is {watch.ElapsedMilliseconds} ms");
-                        responseToReturn = GetResponse(new IntPtr(handle), new List<ElementLocalityContext>() { GetElementLocalityContext(vmid, jh, functions, requestToFind.child_index, contextInfo) }, request, token);
+                        responseToReturn = GetResponse(new IntPtr(handle), new List<ElementLocalityContext>() { GetElementLocalityContext(vmid, jh, functions, contextInfo.indexInParent, contextInfo) }, request, token);
                         break;
                     }
 
-                    if (IsMatchingElement(requestToFind, contextInfo, isCSSSelectorFlow))
+                    if (contextInfo != null && IsMatchingElement(requestToFind, contextInfo, isCSSSelectorFlow))
                     {
                         if (requestToFind.next_desktop_selector == null)
                         {
                             watch.Stop();
                             Log.Debug($"JavaFinderV1({count}): Step {request.step}, Time taken to find matching element is {watch.ElapsedMilliseconds} ms");
-                            responseToReturn = GetResponse(new IntPtr(handle), new List<ElementLocalityContext>() { GetElementLocalityContext(vmid, jh, functions, requestToFind.child_index, contextInfo) }, request, token);
+                            responseToReturn = GetResponse(new IntPtr(handle), new List<ElementLocalityContext>() { GetElementLocalityContext(vmid, jh, functions, contextInfo.indexInParent, contextInfo) }, request, token);
                             break;
                         }
                         else if (requestToFind.next_desktop_selector != null)
@@ -346,9 +346,8 @@ namespace ZalsaNor.Finder
                 contexts.Add(GetElementLocalityContext(vmid, handle, jabFunctions, contextInfo.indexInParent, contextInfo));
             }
 
-            // Only visible children are counted, but children are fetched by raw index, so hidden
-            // children can shift the positions that are read.
-            int childrenCount = jabFunctions.GetVisibleChildrenCount(vmid, handle);
+            // Children are fetched by raw index, so every child is counted, hidden ones included.
+            int childrenCount = contextInfo.childrenCount;
             for (int i = 0; i < childrenCount; i++)
             {
                 token.ThrowIfCancellationRequested();
@@ -501,9 +500,7 @@ namespace ZalsaNor.Finder
             return context;
         }
         /// <summary>
-        /// The index given here is treated as 0-based for sibling lookup. The chain path passes the
-        /// 1-based child_index, so there "next" and "previous" are offset by one from the
-        /// tree-search path, which passes indexInParent.
+        /// The index given here is the element's 0-based indexInParent, used for sibling lookup.
         /// </summary>
         private ElementLocalityContext GetElementLocalityContext(int vmid, WindowsAccessBridgeInterop.JavaObjectHandle elementHandle, WindowsAccessBridgeInterop.AccessBridgeFunctions functions, int index, WindowsAccessBridgeInterop.AccessibleContextInfo elementCtxInfo)
         {
@@ -553,8 +550,7 @@ namespace ZalsaNor.Finder
 
         /// <summary>
         /// Only the first request is served, by a full tree search from the window root with no
-        /// selector chain. No scale factor is set here, so the value left by the previous find is
-        /// used.
+        /// selector chain. The scale factor is set here from the target window, as in a find.
         /// </summary>
         public ResponseV1[] FindAllElementsByConditionForSegmentation(List<MultiFindRequest> multiFindRequest, IntPtr mainWindowHandle, System.Threading.CancellationToken token)
         {
@@ -572,6 +568,7 @@ namespace ZalsaNor.Finder
             int.TryParse(multiFindSegmentRequest.wnd_handle, out int handle); //handle for HwNd
             try
             {
+                windowScaleFactor = DisableScaleFactor ? 1 : GetMonitorScaleFactor(new IntPtr(handle));
                 functions.GetAccessibleContextFromHWND(new IntPtr(handle),
                 out int vmid, out WindowsAccessBridgeInterop.JavaObjectHandle elementHandle);
 

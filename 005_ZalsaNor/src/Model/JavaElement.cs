@@ -45,10 +45,7 @@ namespace ZalsaNor.Model
 
         public int GetBottom()
         {
-            // Unlike the other edges, the bottom edge is re-read from the bridge on every call, so
-            // it reflects the current layout. It needs the first constructor.
-            _jabFunctions.GetAccessibleContextInfo(_vmid, _javaObjectHandle, out var jabCtx);
-            return jabCtx.y + jabCtx.height;
+            return _elementCtx.y + _elementCtx.height;
         }
 
         public tagRECT GetBoundingRectangle()
@@ -175,6 +172,7 @@ namespace ZalsaNor.Model
                 {
                     invoke(siblingCtx);
                 }
+                sibling.Dispose();
             }
         }
 
