@@ -36,23 +36,30 @@ public class OcrTests
         Ocr.Instance.performOcrEvaluation(page);
     }
 
-    private static List<JObject> Replies(int hwnd, string settings)
+    static void EvaluateAfter(string hwnd, string failing, string settings)
+    {
+        Evaluate(hwnd, failing);
+        Evaluate(hwnd, settings);
+    }
+
+    private static List<JObject> Replies(int hwnd, string settings, string failing = null)
     {
         using (var run = Caller.Start())
         {
             foreach (var dir in new[] { "x64", "tessdata" })
                 Process.Start("ln", $"-s \"{Path.Combine(StandinDesktop.Data, "..", dir)}\" \"{run.App}\"").WaitForExit();
-            run.Start("-caller", "OcrTests.Evaluate", hwnd.ToString(), settings).WaitForExit(60000);
+            run.Start(failing == null ? new[] { "-caller", "OcrTests.Evaluate", hwnd.ToString(), settings }
+                : new[] { "-caller", "OcrTests.EvaluateAfter", hwnd.ToString(), failing, settings }).WaitForExit(60000);
             return Caller.Json(run).Where(reply => reply["foundText"] != null).ToList();
         }
     }
 
     [Fact]
-    public void ReadsEachWordOfThePageOnce()
+    public void ReadsEveryWordOfThePage()
     {
         var reply = Replies(1001, "{'language':'eng'}").Single();
 
-        Assert.Equal("ALPHA BRAVO CHARLIE DELTA", (string)reply["foundText"]);
+        Assert.Equal("ALPHA BRAVO CHARLIE DELTA ALPHA", (string)reply["foundText"]);
         Assert.Equal(new[] { 24, 1001 }, new[] { (int)reply["notificationType"], (int)reply["wnd_handle"] });
     }
 
@@ -62,6 +69,15 @@ public class OcrTests
         var reply = Replies(1001, "{'language':'eng','areas':[{'left':0,'top':0,'width':50,'height':20},{'left':0,'top':60,'width':50,'height':30}]}").Single();
 
         Assert.Equal("ALPHA DELTA", (string)reply["foundText"]);
+    }
+
+    [Fact]
+    public void APassThatFailedDoesNotStopTheNextFrames()
+    {
+        var reply = Replies(1001, "{'language':'eng','areas':[{'left':0,'top':0,'width':50,'height':20}]}",
+            "{'language':'eng','areas':[{'left':0,'top':0,'width':0,'height':20}]}").Single();
+
+        Assert.Equal("ALPHA", (string)reply["foundText"]);
     }
 
     [Fact]
