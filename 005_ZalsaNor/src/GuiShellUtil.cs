@@ -98,8 +98,7 @@ namespace ZalsaNor
             }
             else
             {
-                // Only the first child of one of these area types is searched; the break skips any
-                // later siblings.
+                // Every child of one of these area types is searched.
                 string[] elements = new string[] { "GuiUserArea", "GuiDockShell", "GuiContainerShell" };
                 foreach (sapfewse.GuiComponent child in children)
                 {
@@ -107,7 +106,6 @@ namespace ZalsaNor
                     if (elements.Contains(child.Type))
                     {
                         GetAllShellByBaseId(child, idList);
-                        break;
                     }
                 }
             }

@@ -172,8 +172,8 @@ namespace ZalsaNor
         public IList<Marks> GetMarks(IUIAutomationTreeWalker walker, string[] cssSelector, IntPtr winHandle)
         {
             Log.Debug("Creating Marks for SAP element");
-            // ToString on a string array gives its type name, not the selectors it holds.
-            string selector = cssSelector != null ? cssSelector.ToString() : string.Empty;
+            // The selectors are joined with commas.
+            string selector = cssSelector != null ? string.Join(",", cssSelector) : string.Empty;
             string windowTitle = CommonUtil.GetWindowTitle(winHandle);
             IList<Marks> marks = new List<Marks>() {
                                 HelperMethods.Add("index", element.id),

@@ -71,7 +71,7 @@ namespace ZalsaNor
                             && (cursorCoordinates.y >= parentOuterY && cursorCoordinates.y <= (parentOuterY + childHeight)))
                         {
                             //if current child contains the point, there could be more suitable children, hence we need to recursively search
-                            return getLastElement(childCom, cursorCoordinates, parentOuterX, parentOuterY);
+                            return getLastElement(childCom, cursorCoordinates, parentX, parentY);
                         }
                     }
                 }
@@ -168,8 +168,8 @@ namespace ZalsaNor
                 // innermost container child under the point.
                 string firstElementId = childCollection.ElementAt(0);
                 object par = PlayerUtil.InvokeMethod(session, "findById", new object[] { firstElementId });
-                // Offsets start at 0,0 because the children's ScreenLeft and ScreenTop values are
-                // already absolute.
+                // Offsets stay 0,0 at every level because the children's ScreenLeft and ScreenTop
+                // values are already absolute.
                 var lastElement = getLastElement(par, point, 0, 0);
                 lastChiledElement = (GuiComponent)lastElement;
                 Logger.Log.Debug("Element found " + lastChiledElement.TypeAsNumber.ToString() + " Name " + lastChiledElement.Name);
@@ -289,7 +289,8 @@ namespace ZalsaNor
                                     Logger.Log.Debug("window handle for session : " + opensession.ActiveWindow.Handle);
                                     // Each scanned session is written to the cache under this
                                     // handle before the handle check. When no session matches, the
-                                    // handle therefore ends up mapped to the last scanned session.
+                                    // last scanned session stays mapped only for the sapguiserver
+                                    // fallback below.
                                     _windowHandleVsGuiSessionMap[hWnd] = opensession;
                                     WaitForSessionAvailability(opensession);
                                     // Only a session whose active window has exactly this handle
@@ -322,6 +323,7 @@ namespace ZalsaNor
                     return _windowHandleVsGuiSessionMap[hWnd];
                 }
             }
+            _windowHandleVsGuiSessionMap.Remove(hWnd);
             return null;
         }
 

@@ -35,9 +35,8 @@ namespace ZalsaNor
             }
             stopWatch.Restart();
             
-            // Read before the null check below, so a null ActiveWindow throws here rather than
-            // returning.
-            pageTitle = activeSession.ActiveWindow.Text;
+            // Read before the null check below, so a null ActiveWindow leaves a null title.
+            pageTitle = activeSession.ActiveWindow?.Text;
             GuiFrameWindow activeWindow = activeSession.ActiveWindow;
             if(activeWindow == null)
             {

@@ -376,9 +376,8 @@ namespace ZalsaNor
             {
                 return null;
             }
-            // This throws on a null automation_id. An empty string falls through to a name search,
-            // then to coordinates.
-            if (request.automation_id.Length > 0)
+            // A null or empty automation_id falls through to a name search, then to coordinates.
+            if (!string.IsNullOrEmpty(request.automation_id))
             {
                 return SAPElementProcessor.Instance.GetElementById(request.automation_id, request.control_type_id, currentSession);
             }
@@ -1201,8 +1200,7 @@ namespace ZalsaNor
         {
             List<IUIElement> foundElementsInPreviousStep = FindBasedOnTreeScope(null, mfr, mainWindowHandle);
             // The first link is searched from the active window, because FindBasedOnTreeScope
-            // receives a null parent. With children scope that null parent is dereferenced, so the
-            // first link only resolves through the descendants path.
+            // receives a null parent, which takes the descendants path whatever the scope.
             mfr.request = mfr.request.next_desktop_selector;
             List<IUIElement> foundElementsInCurrentStep = null;
             // As in the non-segmentation path, mfr.request advances through the chain in place. On
@@ -1232,7 +1230,7 @@ namespace ZalsaNor
         {
             TreeScope treeScope = (TreeScope)mfr.request.lookup_scope;
             List<IUIElement> foundUIElements = new List<IUIElement>();
-            if (treeScope == TreeScope.TreeScope_Children)
+            if (treeScope == TreeScope.TreeScope_Children && parentElement != null)
             {
                 bool isContainer = parentElement.ContainerType;
                 if (!isContainer)

@@ -42,14 +42,20 @@ namespace ZalsaNor.Finder
         /// </summary>
         public void InvalidateCachedElements(string property)
         {
-            _elementsByAutomationId.Remove(property);
-            _elementsByName.Remove(property);
+            lock (_lock)
+            {
+                _elementsByAutomationId.Remove(property);
+                _elementsByName.Remove(property);
+            }
         }
 
         public void InvalidateCache()
         {
-            _elementsByAutomationId.Clear();
-            _elementsByName.Clear();
+            lock (_lock)
+            {
+                _elementsByAutomationId.Clear();
+                _elementsByName.Clear();
+            }
         }
 
         public void AddById(string id, List<CalbeFen.IUIElement> elements)
