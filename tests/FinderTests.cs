@@ -153,6 +153,25 @@ public class FinderTests
         Assert.Equal(new[] { "Edit" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["3"])));
     }
 
+    [Fact]
+    public void FirstGenerationRouterAnswersAWildcardOnAPropertyNoElementHasAndEndsAStoppedWalk()
+    {
+        Engage(1001);
+        var requests = new[]
+        {
+            "\"step\":14,\"native_finder_version\":\"v1\",\"is_display_selector_flow\":true,\"control_type_id\":50000,\"attributes\":[{\"attribute\":\"help_text\",\"value\":\"Save\",\"type\":\"startsWith\"}]",
+            "\"step\":15,\"native_finder_version\":\"v1\",\"is_display_selector_flow\":true,\"control_type_id\":50004,\"attributes\":[{\"attribute\":\"name\",\"value\":\"Editor\",\"type\":\"endsWith\"}]"
+        }.Select(r => new MultiFindRequest { transaction_id = "r", request = Request("", r) }).ToList();
+
+        var reply = JsonConvert.DeserializeObject<Dictionary<string, string>>(
+            MultiFinderRouter.Instance.GetElementsforMultiFind(requests, false, (IntPtr)1001, (IntPtr)1001, CancellationToken.None));
+        MultiFinderRouter.Instance.GetElementsforMultiFind(requests, false, (IntPtr)1001, (IntPtr)1001, new CancellationToken(true));
+
+        Assert.Equal(404, JsonConvert.DeserializeObject<ResponseV1>(reply["1"]).status);
+        Assert.Equal(new[] { "Text Editor" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["2"])));
+        Assert.False(ElementTreeCache.GetElementTreeCache().isCacheWalkActive);
+    }
+
     private static Request AppRequest(string process, int hwnd, string json) =>
         Request("desktop_get_element_by_type", "\"step\":" + (20 + hwnd % 7) + "," + json)
             .With(r => { r.processName = process; r.wnd_handle = hwnd.ToString(); });
@@ -176,6 +195,14 @@ public class FinderTests
         Assert.Equal(new[] { "Edit" }, Names(brarilia.response));
         Assert.Equal(new[] { 13 }, axium.response.marksHierarchy.Select(m => m.rect_left));
         Assert.Equal(2, cornerstone.response.marksHierarchy.Count);
+    }
+
+    [Fact]
+    public void ExcelHyperlinkNamedWithFollowedAtTheEndIsSearchedToTheEnd()
+    {
+        var followed = Execute(AppRequest("EXCEL", 2001, "\"control_type_id\":50005,\"name\":\"Sales followed\""));
+
+        Assert.Equal(404, followed.response.status);
     }
 
     [Fact]
@@ -228,6 +255,35 @@ public class FinderTests
     }
 
     [Fact]
+    public void StructureHandlersOfAWindowWithoutACacheAreAddedOnceAndReleased()
+    {
+        Engage(1001);
+        for (int i = 0; i < 2; i++)
+        {
+            ShadowUIManager.CreateStructureChangeEventForTheCurrentApplication((IntPtr)7001, (IntPtr)7001);
+            while (ShadowUIManager.IsPopulateInProgress()) Thread.Sleep(20);
+        }
+        ShadowUIManager.Cleanup((IntPtr)7001);
+        var ok = UIAutomationTests.Find((IntPtr)1001, "btnOk");
+
+        ((UIAutomationClient.CUIAutomation)AutomationUtil.GetAutomation()).RaiseStructureChangedEvent(ok, UIAutomationClient.StructureChangeType.StructureChangeType_ChildrenReordered, ok.GetRuntimeId());
+
+        Assert.False(ShadowUIManager.ShadowUIExists((IntPtr)7001));
+    }
+
+    [Fact]
+    public void TreeWalkPopulateGoesOnPastALeadingScrollBar()
+    {
+        CommonUtil.ShadowCachePopulateAlgo = "tree-walk";
+        Engage(5001);
+        CommonUtil.ShadowCachePopulateAlgo = null;
+
+        var next = ShadowUIManager.GetFor((IntPtr)5001).Find(new FinderQueryData { ControlType = 50000, Name = "Next", AutomationId = "next" });
+
+        Assert.Equal(new[] { "Next" }, next.Select(e => e.CurrentName));
+    }
+
+    [Fact]
     public void OneShotCacheIsRebuiltAfterTheUiSettles()
     {
         CommonUtil.ShadowUiType = "OneShot";
@@ -240,6 +296,24 @@ public class FinderTests
         CommonUtil.ShadowUiType = null;
 
         Assert.NotSame(snapshot, ((ShadowUI)ShadowUIManager.GetFor((IntPtr)8001)).controlTypeRuntimeIdDictionary);
+    }
+
+    [Fact]
+    public void OneShotEventQueueGoesOnAfterAFailingEvent()
+    {
+        var resolved = new List<int>();
+        var queue = new ZalsaNor.Finder.Shadowui.OneShotCache.HoneybeeEventQueue<int>(e =>
+        {
+            if (e == 1) throw new InvalidOperationException("first event fails");
+            lock (resolved) resolved.Add(e);
+        });
+        queue.Start();
+        queue.Put(1);
+        queue.Put(2);
+        for (int i = 0; i < 100 && resolved.Count == 0; i++) Thread.Sleep(20);
+        queue.Shutdown();
+
+        Assert.Equal(new[] { 2 }, resolved);
     }
 
     [Fact]
@@ -264,6 +338,21 @@ public class FinderTests
             "{\"processName\":\"notepad\",\"control_type_id\":50000,\"name\":\"renamed\",\"step\":50,\"flow_id\":\"f\",\"is_element_stable\":true}]"));
 
         Assert.Equal(new[] { "OK" }, Names(again.multi_find_response.Single()));
+    }
+
+    [Fact]
+    public void AMissOfAnotherFlowDropsTheCachedElementsOfTheEarlierFlow()
+    {
+        Engage(1001);
+        var earlier = new List<MultiFindRequest> { new MultiFindRequest { transaction_id = "r", request = Request("", "\"step\":51,\"native_finder_version\":\"v1\",\"control_type_id\":50000,\"name\":\"OK\",\"automation_id\":\"btnOk\"") } };
+        MultiFinderRouter.Instance.GetElementsforMultiFind(earlier, false, (IntPtr)1001, (IntPtr)1001, CancellationToken.None);
+
+        Execute(Request("desktop_get_elements_for_multifind", "\"step\":5,\"multi_find_request\":[" +
+            "{\"processName\":\"notepad\",\"control_type_id\":50000,\"name\":\"OK\",\"step\":52,\"flow_id\":\"g\",\"is_element_stable\":true}]"));
+        var again = Execute(Request("desktop_get_elements_for_multifind", "\"step\":5,\"multi_find_request\":[" +
+            "{\"processName\":\"notepad\",\"control_type_id\":50000,\"name\":\"renamed\",\"step\":51,\"flow_id\":\"f\",\"is_element_stable\":true}]"));
+
+        Assert.Equal(404, again.multi_find_response.Single().status);
     }
 
     [Fact]

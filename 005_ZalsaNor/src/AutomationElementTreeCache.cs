@@ -33,121 +33,130 @@ namespace ZalsaNor
 
         /// <summary>
         /// Rebuilds both indexes from scratch on every call, walking breadth-first from the
-        /// window's root element. Any element a lookup returns comes from the most recent finished
-        /// walk. While the walk runs, the maps are partly filled, and isCacheWalkActive is true so
-        /// callers can tell.
+        /// window's root element. Any element a lookup returns comes from the most recent walk.
+        /// While the walk runs, the maps are partly filled, and isCacheWalkActive is true so
+        /// callers can tell; a walk that is cancelled or fails clears the flag and leaves the maps
+        /// partly filled.
         /// </summary>
         public override void WalkElementTree(IntPtr windowHandle, int multiFindTreewalk, CancellationToken token)
         {
             isCacheWalkActive = true;
-            propertyToElementTreeCacheMap.Clear();
-            elementToTreeCache.Clear();
-            stopWatch.Restart();
-            IUIAutomation automation = AutomationUtil.GetAutomation();
-            IUIAutomationElement root = AutomationUtil.GetAutomation().ElementFromHandle(windowHandle);
-            pageTitle = CommonUtil.GetWindowDetails(windowHandle).title;
-            IUIAutomationTreeWalker walker = automation.ControlViewWalker;
-            List<IUIAutomationCondition> condList = new List<IUIAutomationCondition>
+            try
             {
-                automation.CreatePropertyCondition(UIA_PropertyIds.UIA_IsOffscreenPropertyId, false),
-                automation.CreatePropertyCondition(UIA_PropertyIds.UIA_IsEnabledPropertyId, true),
-                automation.CreatePropertyCondition(UIA_PropertyIds.UIA_IsControlElementPropertyId, true),
-            };
+                propertyToElementTreeCacheMap.Clear();
+                elementToTreeCache.Clear();
+                stopWatch.Restart();
+                IUIAutomation automation = AutomationUtil.GetAutomation();
+                IUIAutomationElement root = AutomationUtil.GetAutomation().ElementFromHandle(windowHandle);
+                pageTitle = CommonUtil.GetWindowDetails(windowHandle).title;
+                IUIAutomationTreeWalker walker = automation.ControlViewWalker;
+                List<IUIAutomationCondition> condList = new List<IUIAutomationCondition>
+                {
+                    automation.CreatePropertyCondition(UIA_PropertyIds.UIA_IsOffscreenPropertyId, false),
+                    automation.CreatePropertyCondition(UIA_PropertyIds.UIA_IsEnabledPropertyId, true),
+                    automation.CreatePropertyCondition(UIA_PropertyIds.UIA_IsControlElementPropertyId, true),
+                };
             
-            // The default control-view walker is replaced by one that only visits on-screen,
-            // enabled control elements. Children that fail any of the three conditions are
-            // skipped. The root comes from the window handle and is not filtered.
-            walker = automation.CreateTreeWalker(automation.CreateAndConditionFromArray(condList.ToArray()));
+                // The default control-view walker is replaced by one that only visits on-screen,
+                // enabled control elements. Children that fail any of the three conditions are
+                // skipped. The root comes from the window handle and is not filtered.
+                walker = automation.CreateTreeWalker(automation.CreateAndConditionFromArray(condList.ToArray()));
 
-            Queue<IUIAutomationElement> queue = new Queue<IUIAutomationElement>();
-            IUIAutomationElement child = null;
-            IUIAutomationElement previousSibling = null;
-            queue.Enqueue(root);
-            while (queue.Count > 0)
-            {
-                token.ThrowIfCancellationRequested();
-                var node = queue.Dequeue();
-                AutomationElementTree parentElementTree = null;
-                // The root is the only node that is not already in the map when it is dequeued.
-                // Every other node was added as a child while its parent was expanded, so it keeps
-                // that parent link.
-                if (!elementToTreeCache.ContainsKey(node))
+                Queue<IUIAutomationElement> queue = new Queue<IUIAutomationElement>();
+                IUIAutomationElement child = null;
+                IUIAutomationElement previousSibling = null;
+                queue.Enqueue(root);
+                while (queue.Count > 0)
                 {
-                    parentElementTree = new AutomationElementTree(node, null);
-                    elementToTreeCache.TryAdd(node, parentElementTree);
-                }
-
-                parentElementTree = elementToTreeCache[node];
-                // The delta check runs only after at least one earlier walk has filled
-                // lookupElementsForDelta. The flag is static and is only ever set here, never
-                // cleared, so it stays true until some other code resets it.
-                if (lookupElementsForDelta.Count > 0)
-                {
-                    // The comparison uses List.Contains, so it depends on how
-                    // AutomationElementTree defines equality against trees from the previous walk.
-                    // Each check is also a linear scan over every entry from that walk.
-                    hasElementTreeChanged = hasElementTreeChanged || !lookupElementsForDelta.Contains(parentElementTree);
-                }
-
-                List<AutomationElementTree> nodeChildrens = new List<AutomationElementTree>();
-                if (elementToTreeCache.ContainsKey(node))
-                {
-                    // Children are linked to their siblings in walker order. previousSibling is
-                    // reset for each parent so the first child gets no previous link. The last
-                    // child's next link is null because GetNextSiblingElement returns null at the
-                    // end.
-                    child = walker.GetFirstChildElement(node);
-                    previousSibling = default;
-                    while (child != null)
+                    token.ThrowIfCancellationRequested();
+                    var node = queue.Dequeue();
+                    AutomationElementTree parentElementTree = null;
+                    // The root is the only node that is not already in the map when it is dequeued.
+                    // Every other node was added as a child while its parent was expanded, so it keeps
+                    // that parent link.
+                    if (!elementToTreeCache.ContainsKey(node))
                     {
-                        AutomationElementTree childElement = new AutomationElementTree(child, parentElementTree);
-                        nodeChildrens.Add(childElement);
-                        // TryAdd keeps the first tree if the same element is reached again. The
-                        // new childElement is still queued and still attached to this parent's
-                        // child list.
-                        elementToTreeCache.TryAdd(child, childElement);
-                        queue.Enqueue(child);
-                        childElement.setPrevSibling(previousSibling);
-                        previousSibling = child;
-                        child = walker.GetNextSiblingElement(child);
-                        childElement.setNextsibling(child);
+                        parentElementTree = new AutomationElementTree(node, null);
+                        elementToTreeCache.TryAdd(node, parentElementTree);
                     }
-                }
+
+                    parentElementTree = elementToTreeCache[node];
+                    // The delta check runs only after at least one earlier walk has filled
+                    // lookupElementsForDelta. The flag is static and is only ever set here, never
+                    // cleared, so it stays true until some other code resets it.
+                    if (lookupElementsForDelta.Count > 0)
+                    {
+                        // The comparison uses List.Contains, so it depends on how
+                        // AutomationElementTree defines equality against trees from the previous walk.
+                        // Each check is also a linear scan over every entry from that walk.
+                        hasElementTreeChanged = hasElementTreeChanged || !lookupElementsForDelta.Contains(parentElementTree);
+                    }
+
+                    List<AutomationElementTree> nodeChildrens = new List<AutomationElementTree>();
+                    if (elementToTreeCache.ContainsKey(node))
+                    {
+                        // Children are linked to their siblings in walker order. previousSibling is
+                        // reset for each parent so the first child gets no previous link. The last
+                        // child's next link is null because GetNextSiblingElement returns null at the
+                        // end.
+                        child = walker.GetFirstChildElement(node);
+                        previousSibling = default;
+                        while (child != null)
+                        {
+                            AutomationElementTree childElement = new AutomationElementTree(child, parentElementTree);
+                            nodeChildrens.Add(childElement);
+                            // TryAdd keeps the first tree if the same element is reached again. The
+                            // new childElement is still queued and still attached to this parent's
+                            // child list.
+                            elementToTreeCache.TryAdd(child, childElement);
+                            queue.Enqueue(child);
+                            childElement.setPrevSibling(previousSibling);
+                            previousSibling = child;
+                            child = walker.GetNextSiblingElement(child);
+                            childElement.setNextsibling(child);
+                        }
+                    }
                 
-                parentElementTree.setChildren(nodeChildrens);
-                // node is always in the map at this point, so this is the same tree as
-                // parentElementTree. Each node is indexed once, under every non-empty property
-                // value it has.
-                var childrenList = elementToTreeCache.ContainsKey(node) ? elementToTreeCache[node] : default;
-                populateDictionary(automationIdProperty,childrenList.automation_id , parentElementTree);
-                populateDictionary(nameProperty, childrenList.name, parentElementTree);
-                populateDictionary(controlTypeProperty,childrenList.type ,parentElementTree);
-                populateDictionary(classNameProperty,childrenList.class_name ,parentElementTree);
-                populateDictionary(helpTextProperty, childrenList.help_text, parentElementTree);
-                // The enabled and offscreen values are lower-cased before indexing. Lookups on
-                // these two properties therefore need lower-case values such as "true".
-                populateDictionary(isEnabledProperty, childrenList.is_enabled.ToLower() , parentElementTree);
-                populateDictionary(isOffScreenProperty, childrenList.is_offscreen.ToLower() , parentElementTree);
-                populateDictionary(valuePatternProperty ,childrenList.value_pattern ,parentElementTree);
-            }
+                    parentElementTree.setChildren(nodeChildrens);
+                    // node is always in the map at this point, so this is the same tree as
+                    // parentElementTree. Each node is indexed once, under every non-empty property
+                    // value it has.
+                    var childrenList = elementToTreeCache.ContainsKey(node) ? elementToTreeCache[node] : default;
+                    populateDictionary(automationIdProperty,childrenList.automation_id , parentElementTree);
+                    populateDictionary(nameProperty, childrenList.name, parentElementTree);
+                    populateDictionary(controlTypeProperty,childrenList.type ,parentElementTree);
+                    populateDictionary(classNameProperty,childrenList.class_name ,parentElementTree);
+                    populateDictionary(helpTextProperty, childrenList.help_text, parentElementTree);
+                    // The enabled and offscreen values are lower-cased before indexing. Lookups on
+                    // these two properties therefore need lower-case values such as "true".
+                    populateDictionary(isEnabledProperty, childrenList.is_enabled.ToLower() , parentElementTree);
+                    populateDictionary(isOffScreenProperty, childrenList.is_offscreen.ToLower() , parentElementTree);
+                    populateDictionary(valuePatternProperty ,childrenList.value_pattern ,parentElementTree);
+                }
 
-            // This snapshot is taken from the index maps, not from elementToTreeCache. A tree with
-            // no indexed property never enters it, and a tree indexed under several properties
-            // appears once per property.
-            lookupElementsForDelta.Clear();
+                // This snapshot is taken from the index maps, not from elementToTreeCache. A tree with
+                // no indexed property never enters it, and a tree indexed under several properties
+                // appears once per property.
+                lookupElementsForDelta.Clear();
 
-            var allDictionaryElements = propertyToElementTreeCacheMap.Values;
-            foreach (var element in allDictionaryElements)
-            {
-                foreach (var list in element.Values)
+                var allDictionaryElements = propertyToElementTreeCacheMap.Values;
+                foreach (var element in allDictionaryElements)
                 {
-                    foreach(var treeElement in list)
+                    foreach (var list in element.Values)
                     {
-                        lookupElementsForDelta.Add(treeElement);
+                        foreach(var treeElement in list)
+                        {
+                            lookupElementsForDelta.Add(treeElement);
+                        }
                     }
                 }
             }
-            isCacheWalkActive = false;
+            finally
+            {
+                // A cancelled or failed walk ends here too, so the cache is not left marked as
+                // mid-walk; the maps keep what it had indexed until the next walk.
+                isCacheWalkActive = false;
+            }
         }
 
         /// <summary>
@@ -197,8 +206,9 @@ namespace ZalsaNor
         {
             List<List<AutomationElementTree>> matchedValueList = new List<List<AutomationElementTree>>();
             List<AutomationElementTree> uniqueSimilarAutomationElementTree = new List<AutomationElementTree>();
-            // Indexing with [] throws KeyNotFoundException when no element had a non-empty value
-            // for the requested property during the last walk.
+            // A property that no element had a non-empty value for during the last walk has no
+            // index, so nothing matches it.
+            if (!propertyToElementTreeCacheMap.ContainsKey(additionalProperty.attribute ?? string.Empty)) return uniqueSimilarAutomationElementTree;
             if (additionalProperty.type == "startsWith")
             {
                 if (additionalProperty.attribute == automationIdProperty)

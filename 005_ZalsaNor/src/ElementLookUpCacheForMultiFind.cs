@@ -53,23 +53,22 @@ namespace ZalsaNor
         public List<Object> GetAvailableCachedElement(MultiFindRequest mfr)
         {
             Tuple<string, string, string, int> tupleKey = new Tuple<string, string, string, int>(mfr.transaction_id, mfr.request.content_type, mfr.request.flow_id, mfr.request.step);
-            // Separate contains and index calls are not atomic; a concurrent removal between them
-            // throws KeyNotFoundException.
-            if (_cacheForMultiFind.ContainsKey(tupleKey) && _cacheForMultiFind[tupleKey] != null)
+            // One atomic read, so an entry removed by a concurrent miss of another flow reads as
+            // not cached.
+            if (_cacheForMultiFind.TryGetValue(tupleKey, out List<Object> elements) && elements != null)
             {
-                return _cacheForMultiFind[tupleKey];
+                return elements;
             }
             return null;
         }
 
         public void RemoveElementsFromCache(MultiFindRequest mfr)
         {
-            Tuple<string, string, string, int> tupleKey = new Tuple<string, string, string, int>(mfr.transaction_id, mfr.request.content_type, mfr.request.flow_id, mfr.request.step);
-            if (_cacheForMultiFind.ContainsKey(tupleKey))
+            foreach (Tuple<string, string, string, int> tupleKey in _cacheForMultiFind.Keys)
             {
-                List<Object> xx = _cacheForMultiFind[tupleKey];
-                // The key is built from mfr itself, so its flow id always equals mfr's and this
-                // condition is never true; no entry is removed here.
+                List<Object> xx;
+                // Entries of the same transaction and content type cached for another flow are
+                // dropped, so a stale match of an earlier flow is not offered again.
                 if(tupleKey.Item1 == mfr.transaction_id && tupleKey.Item2 == mfr.request.content_type && tupleKey.Item3 != mfr.request.flow_id)
                 {
                     _cacheForMultiFind.TryRemove(tupleKey, out xx);

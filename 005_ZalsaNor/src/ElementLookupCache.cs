@@ -1,5 +1,6 @@
 using CalbeFen;
 using static CalbeFen.Logger;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System;
 
@@ -21,14 +22,14 @@ namespace ZalsaNor
     /// </summary>
     public static class ElementLookUpCache
     {
-        private static Dictionary<int, IUIElement> _cache = new Dictionary<int, IUIElement>();
+        private static ConcurrentDictionary<int, IUIElement> _cache = new ConcurrentDictionary<int, IUIElement>();
 
         private static int nLookUpId = 0;
         private static object _lock = new object();
         public static void clearCache()
         {
-            // The dictionary itself is not locked, only the id counter is, so concurrent add and
-            // clear can race.
+            // The dictionary is a concurrent one and the id counter is locked, so a concurrent add
+            // and clear cannot corrupt either.
             _cache.Clear();
             resetId();
 

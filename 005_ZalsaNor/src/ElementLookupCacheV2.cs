@@ -76,9 +76,9 @@ namespace ZalsaNor
             {
                 List<IUIElement> lstElements = (List<IUIElement>)_cache.Get(transactionId);
                 lstElements.Add(element);
-                // Reassigning through the indexer replaces the entry with a new item with no
-                // policy given.
-                _cache[transactionId] = lstElements;
+                // The entry is stored again with the same five-minute sliding window, so a
+                // transaction with several elements still expires when idle.
+                _cache.Set(transactionId, lstElements, new CacheItemPolicy { SlidingExpiration = new TimeSpan(0, 5, 0) });
                 return lstElements.Count;
             }
         }

@@ -35,12 +35,14 @@ namespace ZalsaNor
         private const uint OBJID_WINDOW = 0x00000000;
 
         /// <summary>
-        /// Static out-targets for the IAccessible probe. They are shared across calls and are
-        /// overwritten on each attempt, so their state after a call is only the last probe's
-        /// result.
+        /// Static out-targets for the IAccessible probe, one pair per thread, so probes of two
+        /// windows at once do not overwrite each other's. They are overwritten on each attempt, so
+        /// their state after a call is only the last probe's result.
         /// </summary>
-        private static object s_accessible1 = new object();
-        private static object m_spAccessible2 = new object();
+        [ThreadStatic]
+        private static object s_accessible1;
+        [ThreadStatic]
+        private static object m_spAccessible2;
 
         /// <summary>
         /// Holds true for a window only once its root element is set and the structure change step

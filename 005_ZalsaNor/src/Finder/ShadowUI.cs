@@ -21,8 +21,8 @@ namespace ZalsaNor.Finder
     public class ShadowUI : IShadowUI
     {
         /// <summary>
-        /// Control type to (runtime id string to element). AddMany replaces this instance
-        /// wholesale, so holding a reference to it across a rebuild yields stale data.
+        /// Control type to (runtime id string to element). AddMany and ClearShadowUICache replace
+        /// this instance wholesale, so holding a reference to it across a rebuild yields stale data.
         /// </summary>
         public Dictionary<int, Dictionary<string, IUIAutomationElement>> controlTypeRuntimeIdDictionary = new Dictionary<int, Dictionary<string, IUIAutomationElement>>();
 
@@ -57,7 +57,8 @@ namespace ZalsaNor.Finder
         /// <summary>
         /// Every 30 minutes all caches are dropped so dead elements and the memo cannot grow
         /// without bound. System.Timers raises Elapsed on a thread-pool thread, concurrently with
-        /// any running Find or Add on these plain dictionaries.
+        /// any running Find or Add, so the plain dictionaries are swapped for empty ones rather
+        /// than cleared under a reader.
         /// </summary>
         private void SetupCacheClearanceTimer()
         {
@@ -71,14 +72,14 @@ namespace ZalsaNor.Finder
         private void CacheClearanceCallback(object source, ElapsedEventArgs e)
         {
             ClearShadowUICache();
-            LongestSubstringCache.Clear();
+            LongestSubstringCache = new Dictionary<string, int>();
         }
 
         public void ClearShadowUICache()
         {
-            controlTypeRuntimeIdDictionary.Clear();
-            RuntimeIdControlTypeDictionary.Clear();
-            cacheKeyToElementMap.Clear();
+            controlTypeRuntimeIdDictionary = new Dictionary<int, Dictionary<string, IUIAutomationElement>>();
+            RuntimeIdControlTypeDictionary = new Dictionary<string, int>();
+            cacheKeyToElementMap = new Dictionary<string, List<IUIAutomationElement>>();
             Helper.PageChangeHelper.Clear();
         }
 
@@ -375,6 +376,8 @@ namespace ZalsaNor.Finder
             catch (Exception ex)
             {
                 Log.ErrorFormat("Exception in Shadow UI Find using CSS. Exception {0}", ex);
+                // The attributes not yet evaluated may not match, so no partial result is returned.
+                filteredDictionary.Clear();
             }
 
             return filteredDictionary.Values.ToList();

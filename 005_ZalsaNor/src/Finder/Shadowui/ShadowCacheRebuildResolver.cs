@@ -11,11 +11,13 @@ namespace ZalsaNor.Finder.Shadowui
 
 
         /// <summary>
-        /// Each handle's CacheData event is re-raised from this class with the window handle.
+        /// Each handle's CacheData event is re-raised from this class with the window handle. A
+        /// second Setup for a handle releases the handlers of the first.
         /// </summary>
         public void Setup(IntPtr windowHandle)
         {
             CalbeFen.Logger.Log.DebugFormat("Setup handlers of Ui changes detection for window handle {0}", windowHandle);
+            Cleanup(windowHandle);
             var cacheData = new CacheData(windowHandle);
             cacheData.OnUiChanged += CacheDataOnOnUiChanged;
             _data[windowHandle] = cacheData;

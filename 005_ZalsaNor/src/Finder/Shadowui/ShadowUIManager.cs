@@ -1,5 +1,6 @@
 using log4net;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -17,11 +18,12 @@ namespace ZalsaNor.Finder.Shadowui
 {
     public class ShadowUIManager
     {
-        private static Dictionary<IntPtr, IShadowUI> ShadowUIMap = new Dictionary<IntPtr, IShadowUI>();
+        private static ConcurrentDictionary<IntPtr, IShadowUI> ShadowUIMap = new ConcurrentDictionary<IntPtr, IShadowUI>();
         private static Dictionary<IntPtr, UIStructureChangeEvent> StructureChangeMap = new Dictionary<IntPtr, UIStructureChangeEvent>();
-        private static Dictionary<IntPtr, IntPtr> originalHandleVsAccessibleHandleMap = new Dictionary<IntPtr, IntPtr>();
+        private static ConcurrentDictionary<IntPtr, IntPtr> originalHandleVsAccessibleHandleMap = new ConcurrentDictionary<IntPtr, IntPtr>();
         private static readonly ShadowCacheRebuildResolver CacheBuildResolver = new ShadowCacheRebuildResolver();
         private static long _populateShadowUIThreadFlag = 0;
+        private static readonly object PopulateStartLock = new object();
         private static Task populateShadowUI = null;
         private const int POPULATE_WAIT_COUNTER = 50;
         private const int THREAD_SLEEP_TIME = 100;
@@ -58,7 +60,7 @@ namespace ZalsaNor.Finder.Shadowui
             return ShadowUIMap.ContainsKey(windowHandle);
         }
 
-        public static Dictionary<IntPtr, IShadowUI> GetShadowUIMap()
+        public static ConcurrentDictionary<IntPtr, IShadowUI> GetShadowUIMap()
         {
             return ShadowUIMap;
         }
@@ -86,9 +88,11 @@ namespace ZalsaNor.Finder.Shadowui
         public static void Cleanup(IntPtr windowHandle)
         {
             windowHandle = GetAccessibleWindowHandle(windowHandle);
-            if (ShadowUIMap.ContainsKey(windowHandle))
+            // A window whose populate made no cache still has its change handlers, so they are
+            // released too.
+            if (ShadowUIMap.ContainsKey(windowHandle) || StructureChangeMap.ContainsKey(windowHandle) || CommonUtil.IsShadowUiOneShot())
             {
-                ShadowUIMap.Remove(windowHandle);
+                ShadowUIMap.TryRemove(windowHandle, out _);
                 if (CommonUtil.IsShadowUiOneShot())
                 {
                     CacheBuildResolver.Cleanup(windowHandle);
@@ -125,7 +129,7 @@ namespace ZalsaNor.Finder.Shadowui
             // Creates an empty cache on first request, so reading a cache also creates one.
             if (!ShadowUIExists(windowHandle))
             {
-                ShadowUIMap.Add(windowHandle, new ShadowUI());
+                ShadowUIMap.TryAdd(windowHandle, new ShadowUI());
             }
             return ShadowUIMap[windowHandle];
         }
@@ -190,33 +194,37 @@ namespace ZalsaNor.Finder.Shadowui
                 mainWindowHandle = GetAccessibleWindowHandle(mainWindowHandle);
                 
                 // Only one populate task runs at a time across all windows; a request made while
-                // the flag is nonzero starts nothing and returns false.
-                if (Interlocked.Read(ref _populateShadowUIThreadFlag) == 0)
+                // the flag is nonzero starts nothing and returns false. The flag is read and raised
+                // under a lock, so two requests at once cannot both read zero.
+                lock (PopulateStartLock)
                 {
-                    // The flag was just read as zero, so this branch runs only if another thread
-                    // raced in between the two reads.
-                    if (Interlocked.Read(ref _populateShadowUIThreadFlag) > 0)
+                    if (Interlocked.Read(ref _populateShadowUIThreadFlag) == 0)
                     {
-                        double durationSeconds = (DateTime.UtcNow - _lastPopulateStartTime).TotalSeconds;
+                        // The flag was just read as zero, so this branch runs only if another thread
+                        // raced in between the two reads.
+                        if (Interlocked.Read(ref _populateShadowUIThreadFlag) > 0)
+                        {
+                            double durationSeconds = (DateTime.UtcNow - _lastPopulateStartTime).TotalSeconds;
 
-                        Log.Error($"[Impact][CachePopulateObserver] " +
-                                  $"MultipleCachePopulate: true, " +
-                                  $"WindowHandle: {_lastPopulateWindowHandle}, " +
-                                  $"Duration: {durationSeconds:F2} seconds");
+                            Log.Error($"[Impact][CachePopulateObserver] " +
+                                      $"MultipleCachePopulate: true, " +
+                                      $"WindowHandle: {_lastPopulateWindowHandle}, " +
+                                      $"Duration: {durationSeconds:F2} seconds");
+                        }
+
+                        _lastPopulateStartTime = DateTime.UtcNow;
+                        _lastPopulateWindowHandle = mainWindowHandle;
+                        _isPopulateInProgress = true;
+                        // The flag is raised only after the start time and handle are recorded, so a
+                        // racing reader that sees it nonzero also sees this run's details.
+                        Interlocked.Increment(ref _populateShadowUIThreadFlag);
+                        ThreadCreationObserver.Instance.Increment(ThreadType.PopulateShadowUi);
+                        // The token is captured by the task; cancelling it stops the walk at its next
+                        // ThrowIfCancellationRequested check.
+                        populateShadowUI = new Task(() => CallPopulateShadowUi(mainWindowHandle, token));
+                        populateShadowUI.Start();
+                        result = true;
                     }
-
-                    _lastPopulateStartTime = DateTime.UtcNow;
-                    _lastPopulateWindowHandle = mainWindowHandle;
-                    _isPopulateInProgress = true;
-                    // The flag is raised only after the start time and handle are recorded, so a
-                    // racing reader that sees it nonzero also sees this run's details.
-                    Interlocked.Increment(ref _populateShadowUIThreadFlag);
-                    ThreadCreationObserver.Instance.Increment(ThreadType.PopulateShadowUi);
-                    // The token is captured by the task; cancelling it stops the walk at its next
-                    // ThrowIfCancellationRequested check.
-                    populateShadowUI = new Task(() => CallPopulateShadowUi(mainWindowHandle, token));
-                    populateShadowUI.Start();
-                    result = true;
                 }
                 // If no task was ever started, populateShadowUI is null here and the wait loop
                 // throws into the catch below, which clears the flag.
@@ -383,7 +391,12 @@ namespace ZalsaNor.Finder.Shadowui
                              "Total time taken {3} ms, Max Depth {4} ",
                              structureChangeData.elementCount, hwnd, CommonUtil.GetWindowDetails(hwnd).title, sw.ElapsedMilliseconds, maxDepth);
             }
-            catch (Exception){}
+            catch (Exception)
+            {
+                // A cancelled or failed walk is not returned as a complete list; the caller logs it
+                // and keeps the cache the window has.
+                throw;
+            }
             return structureChangeData.elements;
         }
 
@@ -397,9 +410,14 @@ namespace ZalsaNor.Finder.Shadowui
             }
 
             IUIAutomationElement child = structureChangeData.walker.GetFirstChildElementBuildCache(parent, structureChangeData.cacheRequest);
-            // If a parent's first child is a scroll bar, none of that parent's children are
-            // walked. A scroll bar found later among the siblings is still added.
-            if (child == null || IsScrollBarElement(child))
+            // Scroll bars at the head of a parent's children are left out with their parts, and
+            // the walk goes on with the siblings after them. A scroll bar found later among the
+            // siblings is still added.
+            while (IsScrollBarElement(child))
+            {
+                child = structureChangeData.walker.GetNextSiblingElementBuildCache(child, structureChangeData.cacheRequest);
+            }
+            if (child == null)
             {
                 return depth;
             }
@@ -444,8 +462,9 @@ namespace ZalsaNor.Finder.Shadowui
         public static bool CreateStructureChangeEventForTheCurrentApplication(IntPtr handleToEnableAccessibility, IntPtr originalHandle)
         {
             bool result = false;
-            // Event hooks are set up only the first time a window gets a cache, so repeated calls
-            // for the same handle do not register duplicate handlers.
+            // Event hooks are set up only while a window has no cache, and a structure change
+            // handler only once, so repeated calls for the same handle do not register duplicate
+            // handlers.
             bool existsInCacheMap = ShadowUIExists(handleToEnableAccessibility);
             Log.DebugFormat("Accessibility Enablement completed successfully for handle {0} and now Structure change event to be created? {1}", handleToEnableAccessibility, !existsInCacheMap);
             if (!existsInCacheMap)
@@ -454,7 +473,7 @@ namespace ZalsaNor.Finder.Shadowui
                 {
                     CacheBuildResolver.Setup(handleToEnableAccessibility);
                 }
-                else 
+                else if (!StructureChangeMap.ContainsKey(handleToEnableAccessibility))
                 {
                     UIStructureChangeEvent structureChangeEventHandler = new UIStructureChangeEvent(handleToEnableAccessibility);
                     StructureChangeMap[handleToEnableAccessibility] = structureChangeEventHandler;
@@ -473,7 +492,7 @@ namespace ZalsaNor.Finder.Shadowui
                 result = RunPopulateShadowUIThread(handleToEnableAccessibility, new CancellationToken());
                 if (!result)
                 {
-                    originalHandleVsAccessibleHandleMap.Remove(originalHandle);
+                    originalHandleVsAccessibleHandleMap.TryRemove(originalHandle, out _);
                 }
                 
             }

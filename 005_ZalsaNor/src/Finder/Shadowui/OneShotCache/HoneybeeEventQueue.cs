@@ -25,9 +25,9 @@ namespace ZalsaNor.Finder.Shadowui.OneShotCache
         protected virtual void Run()
         {
             CalbeFen.Logger.Log.Debug($"EventQueue [{typeof(T).Name}] is started");
-            try
+            while (!Events.IsCompleted)
             {
-                while (!Events.IsCompleted)
+                try
                 {
                     // GetConsumingEnumerable blocks until an event arrives and ends only after
                     // Shutdown and once the queue is drained.
@@ -36,12 +36,13 @@ namespace ZalsaNor.Finder.Shadowui.OneShotCache
                         Resolve(@event);
                     }
                 }
-                CalbeFen.Logger.Log.Debug($"EventQueue [{typeof(T).Name}] is completed");
+                catch (Exception ex)
+                {
+                    // The failed event is dropped and the loop goes on with the next one.
+                    CalbeFen.Logger.Log.Error($"Can't process events queue: ", ex);
+                }
             }
-            catch (Exception ex)
-            {
-                CalbeFen.Logger.Log.Error($"Can't process events queue: ", ex);
-            }
+            CalbeFen.Logger.Log.Debug($"EventQueue [{typeof(T).Name}] is completed");
         }
 
         protected virtual void Resolve(T @event)

@@ -108,13 +108,14 @@ namespace ZalsaNor.Finder.Strategy.FindFirstParent
         }
 
         /// <summary>
-        /// Example: "Followed Sales" becomes "Sales". The +1 skips one character after the word,
-        /// assumed to be a space. "Sales" becomes "Followed Sales". A null name throws here.
+        /// Example: "Followed Sales" becomes "Sales". The +1 skips the space after the word.
+        /// "Sales" and "Sales followed" get the prefix, e.g. "Followed Sales". A null name throws
+        /// here.
         /// </summary>
         private string GetAlternateHyperlinkName(string name)
         {
             var alternateHyperlinkName = String.Empty;
-            if (name.ToLower().Contains("followed"))
+            if (name.ToLower().Contains("followed "))
             {
                 //removing "Followed"
                 alternateHyperlinkName = name.Substring(name.ToLower().IndexOf("followed") + 1 + "followed".Length);
