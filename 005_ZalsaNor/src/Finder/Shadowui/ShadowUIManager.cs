@@ -200,8 +200,8 @@ namespace ZalsaNor.Finder.Shadowui
                 {
                     if (Interlocked.Read(ref _populateShadowUIThreadFlag) == 0)
                     {
-                        // The flag was just read as zero, so this branch runs only if another thread
-                        // raced in between the two reads.
+                        // The flag was just read as zero and is raised only under this lock, so this
+                        // branch would run only if a populate were started some other way.
                         if (Interlocked.Read(ref _populateShadowUIThreadFlag) > 0)
                         {
                             double durationSeconds = (DateTime.UtcNow - _lastPopulateStartTime).TotalSeconds;
