@@ -64,7 +64,7 @@ namespace ZalsaNor
                     return false;
                 }
                 
-                currentPageTitle = guiSession.ActiveWindow.Text;
+                currentPageTitle = guiSession.ActiveWindow?.Text ?? string.Empty;
             }
             else
             {

@@ -284,8 +284,8 @@ namespace ZalsaNor
                 {
                     Log.DebugFormat("Looking up cache for the element for flow id {0} : step {1}", mfReq.request.flow_id, mfReq.request.step);
                     var elements = ElementLookUpCacheForMultiFind.Instance.GetAvailableCachedElement(mfReq);
-                    // A cache miss evicts this request's entries, so a stale match is not offered
-                    // again on the next call.
+                    // A cache miss evicts the entries of this transaction and content type cached
+                    // for other flows, so a stale match is not offered again on the next call.
                     if (elements != null)
                     {
                         try
