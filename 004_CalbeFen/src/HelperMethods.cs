@@ -83,9 +83,10 @@ namespace CalbeFen
             {
                 // A missing key returns empty. A missing InstallPath value converts to an empty
                 // string.
-                if (localKey.OpenSubKey("SOFTWARE\\Taldabex") != null)
+                using RegistryKey key = localKey.OpenSubKey("SOFTWARE\\Taldabex");
+                if (key != null)
                 {
-                    return Convert.ToString(localKey.OpenSubKey("SOFTWARE\\Taldabex").GetValue("InstallPath"));
+                    return Convert.ToString(key.GetValue("InstallPath"));
                 }
             }
             catch (Exception ex)

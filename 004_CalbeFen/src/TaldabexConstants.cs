@@ -125,15 +125,11 @@ namespace CalbeFen
         public static class WndTrigger
         {
             public const int SW_SHOWNORMAL = 1;
-            /// <summary>
-            /// SW_SHOWMINIMIZED and SW_MINIMIZE both hold 2, so the two names cannot be told apart
-            /// by value.
-            /// </summary>
             public const int SW_SHOWMINIMIZED = 2;
             public const int SW_SHOW = 5;
             public const int SW_PARENTOPENING = 3;
             public const int SW_RESTORE = 9;
-            public const int SW_MINIMIZE = 2;
+            public const int SW_MINIMIZE = 6;
             /// <summary>
             /// The SWP_ values are bit flags meant to be OR-ed together, e.g. SWP_NOSIZE |
             /// SWP_NOMOVE | SWP_NOZORDER gives 0x0007.

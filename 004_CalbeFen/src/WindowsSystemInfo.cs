@@ -114,7 +114,7 @@ namespace CalbeFen
             {
                 // Reads the CurrentVersion key in whatever registry view this process uses. A
                 // missing key or value throws inside the try and produces an empty result.
-                RegistryKey currentVerRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+                using RegistryKey currentVerRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
                 string version = currentVerRegKey.GetValue("displayVersion").ToString();
                 string updateBuildRevVal = currentVerRegKey.GetValue("UBR").ToString();
                 string osBuild = currentVerRegKey.GetValue("currentBuild").ToString();

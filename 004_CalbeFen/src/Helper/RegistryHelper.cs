@@ -23,7 +23,7 @@ public static class RegistryHelper
     {
         string hostedPath, orgId;
         using var localKey = GetLocalKey();
-        RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
+        using RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
         if (key != null)
         {
             hostedPath = Convert.ToString(key.GetValue("HostedPath"));
@@ -45,7 +45,7 @@ public static class RegistryHelper
     {
         string installPath;
         using var localKey = GetLocalKey();
-        RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
+        using RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
         if (key != null)
         {
             installPath = Convert.ToString(key.GetValue("InstallPath"));
@@ -64,7 +64,7 @@ public static class RegistryHelper
     {
         string hostedPath, orgId;
         using var localKey = GetLocalKey();
-        RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
+        using RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
         if (key != null)
         {
             hostedPath = Convert.ToString(key.GetValue("HostedPath"));
@@ -96,7 +96,7 @@ public static class RegistryHelper
     {
         string orgId;
         using var localKey = GetLocalKey();
-        RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
+        using RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
         if (key != null)
         {
             orgId = key.GetValue("OrgID").ToString();
@@ -115,7 +115,7 @@ public static class RegistryHelper
     {
         string devDomian;
         using var localKey = GetLocalKey();
-        RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
+        using RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
         if (key != null)
         {
             devDomian = Convert.ToString(key.GetValue("DevelopmentDomain"));

@@ -175,21 +175,29 @@ namespace CalbeFen.Observer
         }
 
         /// <summary>
-        /// An increment that lands between building the string and the reset is lost from this set;
-        /// it is neither logged nor kept.
+        /// The string is built and the counts reset under one hold of the lock, so an increment
+        /// lands either in this line or in the next; the line is written after the lock is left.
         /// </summary>
         private void LogInfo(DateTime now)
         {
-            string logString = GetLogString("[Impact][EventDataObserver]", true);
+            string logString;
+            lock (_lock)
+            {
+                logString = GetLogString("[Impact][EventDataObserver]", true);
+                ResetInfoCounts();
+            }
             Logger.Log.Info(logString);
-            ResetInfoCounts();
         }
 
         private void LogDebug(DateTime now)
         {
-            string logString = GetLogString("[Impact][EventDataObserver]", false);
+            string logString;
+            lock (_lock)
+            {
+                logString = GetLogString("[Impact][EventDataObserver]", false);
+                ResetDebugCounts();
+            }
             Logger.Log.Debug(logString);
-            ResetDebugCounts();
         }
 
         /// <summary>
