@@ -26,6 +26,12 @@ public class LogAppenderTests
     {
         using (var run = Caller.Start())
         {
+            // An older compiler, which writes its version to the error stream.
+            var javac = Path.Combine(run.Root, "jdk", "javac");
+            ProgramRun.FakeProgram(javac);
+            File.WriteAllText(javac, "#!/bin/sh\necho 'javac 1.8.0_202' >&2\n");
+            run.Environment["PATH"] = Path.GetDirectoryName(javac) + ":" + Environment.GetEnvironmentVariable("PATH");
+
             Assert.Equal(0, run.Run("-caller", "LogAppenderTests.LogEvents"));
 
             var sent = Caller.Json(run);
@@ -39,10 +45,10 @@ public class LogAppenderTests
             Assert.Equal("{\"Process\":\"nw\",\"Metric\":\"Memory\",\"CurrentValue\":\"812\",\"Threshold\":\"800\",\"MessageType\":\"ResourceLimitExceeded\"}", limit["metadata"].ToString(Newtonsoft.Json.Formatting.None));
             var message = (string)limit["message"];
             Assert.Contains(" INFO [1] LogAppenderTests.LogEvents (0) - [Impact][ResourceLimitExceeded] Process: nw, Metric: Memory, CurrentValue: 812 MB, Threshold: 800 MB {", message);
-            // The versions follow the message; javac's depends on the machine.
+            // The versions follow the message.
             var versions = JObject.Parse(message.Substring(message.IndexOf(" {") + 1));
-            Assert.Equal(new[] { Environment.Version.ToString(), "7.4", "1.2.3", "0.86.0", "2.1" },
-                new[] { "dotNetVersion", "autoUpdateVersion", "playerVersion", "mainNWJSVersion", "embedVersion" }.Select(v => (string)versions[v]));
+            Assert.Equal(new[] { "javac 1.8.0_202", Environment.Version.ToString(), "7.4", "1.2.3", "0.86.0", "2.1" },
+                new[] { "javaVersion", "dotNetVersion", "autoUpdateVersion", "playerVersion", "mainNWJSVersion", "embedVersion" }.Select(v => (string)versions[v]));
             Assert.Equal(3, sent.Count(e => ((string)e["message"]).Contains(" - Retrying {")));
             Assert.Equal("WARN", (string)sent.Single(e => ((string)e["message"]).Contains(" - Slow {"))["level"]);
 
@@ -61,16 +67,19 @@ public class LogAppenderTests
             thread.Join();
         }
         Thread.Sleep(200);
+        // The logger is shut down as a program ending does, before the 50 ms pass.
+        Logger.Log.Info("Ending");
+        log4net.LogManager.Shutdown();
     }
 
     [Fact]
-    public void RepeatsFromOtherThreadsAreWrittenOnceAfterAQuietSpellUnderTheirThreadNames()
+    public void RepeatsFromOtherThreadsAreWrittenOnceAfterAQuietSpellUnderTheirThreadNamesAndTheLastOneOnClose()
     {
         using (var run = Caller.Start())
         {
             Assert.Equal(0, run.Run("-caller", "LogAppenderTests.LogFromThreads"));
 
-            Assert.Equal("[A,B] INFO (3) Waiting", run.Log("Caller.log").TrimEnd('\n'));
+            Assert.Equal("[A,B] INFO (3) Waiting\n[1] INFO Ending", run.Log("Caller.log").TrimEnd('\n'));
         }
     }
 }

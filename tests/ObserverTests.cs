@@ -68,6 +68,35 @@ public class ObserverTests
         }
     }
 
+    static void EndOneOfTwo(string path, string first)
+    {
+        ConfigHelper.GetMonitoringData();
+        using (var second = System.Diagnostics.Process.Start(path, "600"))
+        {
+            ResourceObserver.Instance.Init(new Dictionary<string, ProcessTimeouts> { { "observed", new ProcessTimeouts { InfoTimeoutMs = 600000 } } });
+            ResourceObserver.Instance.Start();
+            Thread.Sleep(1500);
+            second.Kill();
+            second.WaitForExit();
+            Thread.Sleep(2500);
+            Console.WriteLine((ResourceObserver.Instance.GetStats(int.Parse(first)) != null) + " " + (ResourceObserver.Instance.GetStats(second.Id) != null));
+        }
+    }
+
+    [Fact]
+    public void AnExitedProcessLeavesTheStatsOfItsName()
+    {
+        using (var run = Caller.Start("{\"config\":[{\"native_app_id\":[{\"Disable_Monitoring\":false,\"Performance_Sample_Rate\":1}]}]}"))
+        {
+            var path = Path.Combine(run.Root, "observed", "observed");
+            var first = run.StartNamed(path);
+
+            Assert.Equal(0, run.Run("-caller", "ObserverTests.EndOneOfTwo", path, first.Id.ToString()));
+
+            Assert.Equal(new[] { "True False" }, Caller.Printed(run));
+        }
+    }
+
     static void Switch(string orgConfig, string first, string second, string third)
     {
         foreach (var config in new[] { first, second, third })
@@ -80,29 +109,32 @@ public class ObserverTests
 
     static void FetchUntilRefused(string orgConfig)
     {
-        foreach (var refused in new[] { false, true })
+        // The config as served, an empty body, a body without the config array, then none.
+        foreach (var body in new[] { File.ReadAllText(orgConfig), "", "{\"stop_taldabex\":false}", null })
         {
-            if (refused)
+            if (body == null)
                 File.Delete(orgConfig);
+            else
+                File.WriteAllText(orgConfig, body);
             ConfigHelper.GetMonitoringData();
-            Console.WriteLine(ConfigHelper.IsTaldabexSuspended() + " " + CommonUtil.DisableMonitoring + " " + CommonUtil.PerformanceSampleRateInSeconds);
+            Console.WriteLine(ConfigHelper.IsTaldabexSuspended() + " " + CommonUtil.DisableMonitoring + " " + CommonUtil.PerformanceSampleRateInSeconds + " '" + ConfigHelper.GetFirstEntIdFromConfig() + "'");
         }
     }
 
     [Fact]
-    public void ARefusedFetchIsLoggedAndTheFlagsKeepTheirValues()
+    public void ARefusedOrUnreadableFetchIsLoggedAndTheFlagsKeepTheirValues()
     {
-        using (var run = Caller.Start("{\"stop_taldabex\":true,\"config\":[{\"native_app_id\":[{\"Disable_Monitoring\":false,\"Performance_Sample_Rate\":3}]}]}"))
+        using (var run = Caller.Start("{\"stop_taldabex\":true,\"config\":[{\"ent_id\":\"e1\",\"native_app_id\":[{\"Disable_Monitoring\":false,\"Performance_Sample_Rate\":3}]}]}"))
         {
             Assert.Equal(0, run.Run("-caller", "ObserverTests.FetchUntilRefused", Caller.OrgConfig(run)));
 
-            Assert.Equal(new[] { "True False 3", "True False 3" }, Caller.Printed(run));
+            Assert.Equal(new[] { "True False 3 'e1'", "True False 3 ''", "True False 3 ''", "True False 3 ''" }, Caller.Printed(run));
             Assert.Contains("ERROR Error while fetching org app config.\n", run.Log("Caller.log"));
         }
     }
 
     [Fact]
-    public void AnyDisablingAppTurnsMonitoringOffNoFlagLeavesItOffAndTheFirstObserverFlagOffEndsTheRead()
+    public void AnyDisablingAppTurnsMonitoringOffNoFlagLeavesItOffAndAnObserverFlagOffDoesNotEndTheRead()
     {
         using (var run = Caller.Start("{}"))
         {
@@ -120,7 +152,7 @@ public class ObserverTests
 
             Assert.Equal(0, run.Run(new[] { "-caller", "ObserverTests.Switch", Caller.OrgConfig(run) }.Concat(configs).ToArray()));
 
-            Assert.Equal(new[] { "True 10", "True -1", "False 2" }, Caller.Printed(run));
+            Assert.Equal(new[] { "True 10", "True -1", "True 9" }, Caller.Printed(run));
         }
     }
 }

@@ -111,8 +111,8 @@ namespace CalbeFen
 
             // 30045 is passed as the pattern id when reading the element's value.
             string value_pattern = CommonUtil.GetPatternValue(element, 30045);
-            // ToString on a string array gives the type name, not the selector contents.
-            string css_selector = cssSelector == null ? string.Empty : cssSelector.ToString();
+            // The selectors are kept as a JSON array of strings, e.g. ["#a","b > c"].
+            string css_selector = cssSelector == null ? string.Empty : Newtonsoft.Json.JsonConvert.SerializeObject(cssSelector);
             string window_title_prop = CommonUtil.GetWindowTitle(winHandle);
 
             foreach (string runId in runtime_id_list)

@@ -108,7 +108,8 @@ public static class ConfigHelper
 /// 
 /// Exception Handling:
 /// - TimeoutException: Logs timeout error when every API request attempt exceeds its 10-second timeout
-/// - WebException: Logs general web-related errors during config fetch
+/// - Any other exception (a web error, an empty or malformed body, a missing array): logged as a
+///   fetch error, and the fields keep the values of the last fetch
 /// 
 /// Global Variables Updated:
 /// - _stopTaldabex: Controls whether Taldabex should be suspended
@@ -133,17 +134,20 @@ public static class ConfigHelper
                 throw new ArgumentException("Invalid org configuration");
             }
             JObject data = JObject.Parse(json);
-            _stopTaldabex = (bool?)data[StopTaldabexKey] ?? false;
-            _stopHealthChecker = (bool?)data[StopHealthCheckerKey] ?? false;
+            // The values are read into locals and stored only once the whole body has been read,
+            // so a body that fails to parse leaves every field as the last fetch set it.
+            bool stopTaldabex = (bool?)data[StopTaldabexKey] ?? false;
+            bool stopHealthChecker = (bool?)data[StopHealthCheckerKey] ?? false;
             // Reset on each fetch so a value from an earlier fetch cannot stay in force. With no
             // Disable_Monitoring flag anywhere, monitoring ends up disabled.
-            _disableMonitoring = true; // Default value
+            bool disableMonitoring = true; // Default value
+            bool enableNativeObserver = _enableNativeObserver;
+            int performanceSampleRateInSeconds = _performanceSampleRateInSeconds;
             bool DisableMonitoringValue = false;
             bool EnableMonitoringValue = false;
             bool hasEnableFlag = false;
             // A missing "config" or "native_app_id" array makes the loop throw
-            // NullReferenceException. Only TimeoutException and WebException are caught, so that
-            // exception reaches the caller.
+            // NullReferenceException, which the last catch below logs.
             JArray configArray = (JArray)data["config"];
             {
                 bool hasPerformanceFlag = false;
@@ -168,7 +172,7 @@ public static class ConfigHelper
 
                         if (app[EnableNativeObserverKey] != null && !hasEnableFlag)
                         {
-                            _enableNativeObserver = (bool)app[EnableNativeObserverKey];
+                            enableNativeObserver = (bool)app[EnableNativeObserverKey];
                             hasEnableFlag = true;
                         }
 
@@ -180,29 +184,28 @@ public static class ConfigHelper
                             int sampleRate = (int)app[PerformanceSampleRateKey];
                             if (!hasPerformanceFlag)
                             {
-                                _performanceSampleRateInSeconds = sampleRate;
+                                performanceSampleRateInSeconds = sampleRate;
                                 hasPerformanceFlag = true;
                             }
                             else
                             {
-                                if (_performanceSampleRateInSeconds > 0)
+                                if (performanceSampleRateInSeconds > 0)
                                 {
                                     if (sampleRate < 0)
                                     {
-                                        _performanceSampleRateInSeconds = sampleRate;
+                                        performanceSampleRateInSeconds = sampleRate;
                                     }
                                     else
                                     {
-                                        _performanceSampleRateInSeconds = _performanceSampleRateInSeconds < sampleRate ? sampleRate : _performanceSampleRateInSeconds;
+                                        performanceSampleRateInSeconds = performanceSampleRateInSeconds < sampleRate ? sampleRate : performanceSampleRateInSeconds;
                                     }
                                 }
                             }
                         }
                     }
                     // Checked after each config entry, not after each app. Later entries are
-                    // skipped once any app disables monitoring or the first observer flag read is
-                    // false, so their sample rates are ignored.
-                    if (DisableMonitoringValue || !_enableNativeObserver)
+                    // skipped once any app disables monitoring, so their sample rates are ignored.
+                    if (DisableMonitoringValue)
                     {
                         // No need to proceed further
                         break;
@@ -212,16 +215,21 @@ public static class ConfigHelper
             // A single true in any app beats every false. If neither flag appears, the default of
             // true set above stays.
             if (DisableMonitoringValue)
-                _disableMonitoring = true;
+                disableMonitoring = true;
             else if (EnableMonitoringValue)
-                _disableMonitoring = false;
+                disableMonitoring = false;
             // Default value
             if (!hasEnableFlag)
             {
                 // With no observer flag in the fetch, this resets to true and does not keep the
                 // value from a previous fetch.
-                _enableNativeObserver = true;
+                enableNativeObserver = true;
             }
+            _stopTaldabex = stopTaldabex;
+            _stopHealthChecker = stopHealthChecker;
+            _disableMonitoring = disableMonitoring;
+            _enableNativeObserver = enableNativeObserver;
+            _performanceSampleRateInSeconds = performanceSampleRateInSeconds;
             Logger.Log.Info("Taldabex suspended - " + _stopTaldabex.ToString());
             Logger.Log.Info("Enable Native Observer - " + _enableNativeObserver.ToString());
             Logger.Log.Info("Disable Monitoring - " + _disableMonitoring.ToString());
@@ -230,7 +238,7 @@ public static class ConfigHelper
         {
             Logger.Log.Error("Timeout while fetching org app config.", to);
         }
-        catch (WebException e)
+        catch (Exception e)
         {
             Logger.Log.Error("Error while fetching org app config.", e);
         }
@@ -294,12 +302,12 @@ public static class ConfigHelper
             }
             JObject data = JObject.Parse(json);
             JArray configArray = (JArray)data["config"];
-            // An empty "config" array throws ArgumentOutOfRangeException, which is not caught
-            // here.
+            // An empty or missing "config" array throws, and the catch below gives the empty
+            // string.
             JObject firstConfig = (JObject)configArray[0];
             return (string)firstConfig["ent_id"];
         }
-        catch (WebException e)
+        catch (Exception e)
         {
             Logger.Log.Error("Error while fetching ent id from config.", e);
             return string.Empty;

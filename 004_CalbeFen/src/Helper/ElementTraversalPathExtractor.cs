@@ -229,6 +229,13 @@ public class ElementTraversalPathExtractor
             Logger.Log.DebugFormat($"Traversed depth is not equal to captured depth for find first traversal path, Expected: {depth}, Actual: {actualDepth}");
             return null;
         }
+        // The loop checks the control type only of nodes that have a child, so the last node's is
+        // checked here.
+        if (currentElement != null && currentElement.CurrentControlType != rootElement.ControlType)
+        {
+            Logger.Log.DebugFormat($"Control type didn't match while traversing the find first traversal path, Expected: {rootElement.ControlType}, Found: {currentElement.CurrentControlType}");
+            return null;
+        }
         return currentElement;
     }
 

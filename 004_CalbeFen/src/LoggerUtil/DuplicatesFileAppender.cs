@@ -76,15 +76,30 @@ namespace CalbeFen.LoggerUtil
 
 	/// <summary>
 	/// Runs on a timer thread after 50 ms of quiet, then clears the held state so the next message
-	/// starts a new run.
+	/// starts a new run. It takes the lock that log4net holds around Append, and a timer that fires
+	/// once the held event has already been written finds nothing to write.
 	/// </summary>
 	private void FlushLastEvent(object sender, ElapsedEventArgs args)
 	{
-		base.Append(FormatLastEvent());
-		_lastMessage = null;
-		_lastEvent = null;
-		_lastThreads.Clear();
-		DuplicateEventUtils.Counter = 1;
+		lock (this)
+		{
+			if (_lastEvent == null) return;
+			base.Append(FormatLastEvent());
+			_lastMessage = null;
+			_lastEvent = null;
+			_lastThreads.Clear();
+			DuplicateEventUtils.Counter = 1;
+		}
+	}
+
+	/// <summary>
+	/// Stops the timer and writes the held event before the file is closed.
+	/// </summary>
+	protected override void OnClose()
+	{
+		_writeLastMessageTimeout.Dispose();
+		FlushLastEvent(this, null);
+		base.OnClose();
 	}
 
 	private LoggingEventData CreateLoggingData(LoggingEvent source)

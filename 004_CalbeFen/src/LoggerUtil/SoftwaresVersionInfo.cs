@@ -43,6 +43,7 @@ namespace CalbeFen.LoggerUtil
                     process.StartInfo.UseShellExecute = false;
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.RedirectStandardOutput = true;
+                    process.StartInfo.RedirectStandardError = true;
                     process.StartInfo.RedirectStandardInput = true;
                     
                     process.Start();
@@ -68,6 +69,10 @@ namespace CalbeFen.LoggerUtil
                         }
                         
                     }
+                    // What is left once the process has ended is read too. Older compilers write
+                    // the version to the error stream, which is read when the output is empty.
+                    strBuilder.Append(process.StandardOutput.ReadToEnd());
+                    if (strBuilder.Length == 0) strBuilder.Append(process.StandardError.ReadToEnd());
                     stopwatch.Stop();
                     // Line breaks are removed so the version sits on one line in the JSON.
                     string javaVersion = strBuilder.ToString().Trim().Replace("\n","").Replace("\r", "");

@@ -151,21 +151,23 @@ namespace CalbeFen.Observer
         }
 
         /// <summary>
-        /// Join runs while _lock is held; the thread blocks on that lock in LogIfDue, so this waits
-        /// until the thread's sleep and loop end.
+        /// Join runs after _lock is released, so the worker can finish its pass and Process callers
+        /// are not held; this waits until the thread's sleep and loop end.
         /// </summary>
         public void Dispose()
         {
+            Thread workerThread = null;
             lock (_lock)
             {
                 if (!_disposed)
                 {
                     _running = false;
-                    if (_workerThread != null && _workerThread.IsAlive)
-                        _workerThread.Join();
+                    workerThread = _workerThread;
                     _disposed = true;
                 }
             }
+            if (workerThread != null && workerThread.IsAlive)
+                workerThread.Join();
         }
     }
 }

@@ -166,8 +166,9 @@ namespace CalbeFen.Observer
 
         private void SampleAllPids()
         {
-            // A failure on one PID is logged and the loop moves on to the rest.
-            foreach (var kvp in _pidToName)
+            // A failure on one PID is logged and the loop moves on to the rest. A copy is walked so
+            // that an exited PID can be dropped on the way.
+            foreach (var kvp in _pidToName.ToList())
             {
                 int pid = kvp.Key;
                 try
@@ -175,6 +176,11 @@ namespace CalbeFen.Observer
                     var proc = GetOrCreateProcessInstance(pid);
                     if (proc == null)
                     {
+                        // The process has exited: its PID and stats leave the per-name figures.
+                        _processNameToPids[kvp.Value].Remove(pid);
+                        _pidToName.Remove(pid);
+                        _infoStats.Remove(pid);
+                        _debugStats.Remove(pid);
                         continue;
                     }
 

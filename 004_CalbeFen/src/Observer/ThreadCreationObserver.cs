@@ -131,20 +131,23 @@ namespace CalbeFen.Observer
         }
 
         /// <summary>
-        /// Join under _lock makes the caller wait through the worker's current five-minute sleep.
+        /// Join runs after _lock is released, so only the caller waits through the worker's
+        /// current five-minute sleep; Increment callers are not held.
         /// </summary>
         public void Dispose()
         {
+            Thread workerThread = null;
             lock (_lock)
             {
                 if (!_disposed)
                 {
                     _running = false;
-                    if (_workerThread != null && _workerThread.IsAlive)
-                        _workerThread.Join();
+                    workerThread = _workerThread;
                     _disposed = true;
                 }
             }
+            if (workerThread != null && workerThread.IsAlive)
+                workerThread.Join();
         }
     }
 

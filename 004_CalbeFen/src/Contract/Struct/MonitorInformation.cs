@@ -1,7 +1,7 @@
 namespace CalbeFen.Contract.Struct
 {
     /// <summary>
-    /// Per-monitor scale factor, resolution and horizontal offset.
+    /// Per-monitor scale factor, resolution and horizontal and vertical offset.
     /// </summary>
     public class MonitorInformation
     {
@@ -9,5 +9,6 @@ namespace CalbeFen.Contract.Struct
         public int resolutionX { get; set; }
         public int resolutionY { get; set; }
         public int offsetX { get; set; }
+        public int offsetY { get; set; }
     }
 }
