@@ -90,6 +90,35 @@ public class FinderTests
 
         Assert.Equal(new[] { "File" }, Names(byCondition.response));
         Assert.Equal(new[] { "Edit" }, Names(first.response));
+
+        var firstOfType = Execute(Request("desktop_get_first_element_by_type", "\"step\":14,\"control_type_id\":50011,\"lookup_scope\":4"));
+        var byLocalizedType = Execute(Request("desktop_get_first_element_by_type", "\"step\":15,\"control_type_id\":50011,\"name\":\"Edit\",\"lookup_scope\":4," +
+            "\"attributes\":[{\"attribute\":\"LocalizedControlType\",\"value\":\"menu item\",\"type\":\"=\"}]"));
+        var menuBar = Execute(Request("desktop_get_element_by_condition", "\"step\":16,\"control_type_id\":50010,\"automation_id\":\"MenuBar\",\"lookup_scope\":4")).response.marksHierarchy.Single();
+        var firstUnderMenuBar = Execute(Request("desktop_get_element_by_condition", "\"step\":17,\"control_type_id\":50011,\"lookup_scope\":2,\"lookup_first_element\":true,\"lookup_id\":" + menuBar.lookup_id));
+
+        Assert.Equal(new[] { "File" }, Names(firstOfType.response));
+        Assert.Equal(new[] { "Edit" }, Names(byLocalizedType.response));
+        Assert.Equal(new[] { "File" }, Names(firstUnderMenuBar.response));
+    }
+
+    [Fact]
+    public void AutomaticCssSelectorsAnswerSingleAndMultiFinds()
+    {
+        var automatic = Execute(Request("desktop_get_element_by_type", "\"step\":18,\"control_type_id\":50000,\"name\":\"Nope\",\"isAutomaticCssSelectorRequest\":true," +
+            "\"automated_css_selectors\":{\"control_type_id\":50000,\"step\":18,\"attributes\":[{\"attribute\":\"name\",\"value\":\"OK\",\"type\":\"=\"}]}"));
+        var normal = Execute(Request("desktop_get_element_by_type", "\"step\":19,\"control_type_id\":50000,\"name\":\"OK\",\"automation_id\":\"btnOk\",\"isAutomaticCssSelectorRequest\":true," +
+            "\"automated_css_selectors\":{\"control_type_id\":50000,\"step\":19,\"attributes\":[{\"attribute\":\"name\",\"value\":\"Nope\",\"type\":\"=\"}]}"));
+
+        var multi = Execute(Request("desktop_get_elements_for_multifind", "\"step\":27,\"multi_find_request\":[" +
+            "{\"processName\":\"notepad\",\"control_type_id\":50000,\"name\":\"Nope\",\"step\":271,\"flow_id\":\"f\",\"automated_css_selectors\":" +
+            "{\"control_type_id\":50000,\"step\":271,\"flow_id\":\"f\",\"attributes\":[{\"attribute\":\"name\",\"value\":\"OK\",\"type\":\"=\"}]}}," +
+            "{\"processName\":\"notepad\",\"control_type_id\":50000,\"name\":\"Cancel\",\"step\":272,\"flow_id\":\"f\"}]"));
+
+        Assert.Equal(new[] { "OK" }, Names(automatic.response));
+        Assert.Equal(new[] { "OK" }, Names(normal.response));
+        Assert.Equal(new[] { "OK" }, Names(multi.multi_find_response[0]));
+        Assert.Equal(new[] { "Cancel" }, Names(multi.multi_find_response[1]));
     }
 
     [Fact]
@@ -104,6 +133,18 @@ public class FinderTests
     }
 
     [Fact]
+    public void EditorMultiFindMatchesEachRequestOnItsOwnProperty()
+    {
+        var response = Execute(Request("desktop_get_elements_for_multifind", "\"step\":63,\"isEditor\":true,\"multi_find_request\":[" +
+            "{\"processName\":\"notepad\",\"control_type_id\":50004,\"class_name\":\"Edit\",\"step\":631,\"flow_id\":\"f\"}," +
+            "{\"processName\":\"notepad\",\"control_type_id\":50000,\"automation_id\":\"btnOk\",\"step\":632,\"flow_id\":\"f\"}," +
+            "{\"processName\":\"notepad\",\"control_type_id\":50000,\"name\":\"Nope\",\"step\":633,\"flow_id\":\"f\"}]"));
+
+        Assert.Equal(new[] { "Text Editor" }, Names(response.multi_find_response[0]));
+        Assert.Equal(new[] { "OK" }, Names(response.multi_find_response[1]));
+    }
+
+    [Fact]
     public void SegmentationMultiFindMatchesCssAttributes()
     {
         var response = Execute(Request("desktop_get_elements_for_multifind_segmentation", "\"step\":7,\"multi_find_request\":[" +
@@ -112,6 +153,39 @@ public class FinderTests
 
         Assert.Equal(new[] { 200, 404 }, response.multi_find_response.Select(r => r.status));
         Assert.Equal(new[] { "OK" }, Names(response.multi_find_response[0]));
+    }
+
+    [Fact]
+    public void SegmentationOverTheLiveTreeTakesSelectorsWithoutAttributes()
+    {
+        Engage(1001);
+        var requests = new List<MultiFindRequest> { new MultiFindRequest { transaction_id = "r", wnd_handle = "1001", request = Request("", "\"step\":73,\"control_type_id\":50000,\"is_display_selector_flow\":true") } };
+
+        var response = new FinderV3().FindAllElementsByConditionForSegmentation(requests, (IntPtr)1001, CancellationToken.None).Single();
+
+        Assert.Equal(200, response.status);
+        Assert.Equal(new[] { "OK", "Cancel" }, Names(response));
+    }
+
+    [Fact]
+    public void CustomChildrenAnswerOnlyTheirOwnRequest()
+    {
+        Engage(5002);
+        Func<string, MultiFindRequest> request = json => new MultiFindRequest { transaction_id = "r", wnd_handle = "5002", process_id = Process.GetCurrentProcess().Id, request = Request("", json).With(r => r.wnd_handle = "5002") };
+        var children = new[] { "\"step\":74,\"control_type_id\":50025,\"lookup_scope\":2", "\"step\":75,\"control_type_id\":50025,\"lookup_scope\":2,\"lookup_first_element\":true", "\"step\":76,\"control_type_id\":50000,\"name\":\"Nope\"" };
+        var batch = children.Select(request).ToList();
+        var firstGeneration = children.Select(c => request(c + ",\"native_finder_version\":\"v1\",\"is_display_selector_flow\":true")).ToList();
+
+        new FinderV3().FindAllElementsByConditionForMultiFind(batch, (IntPtr)5002, new Dictionary<object, MarksV1>(), false, CancellationToken.None);
+        var reply = JsonConvert.DeserializeObject<Dictionary<string, string>>(
+            MultiFinderRouter.Instance.GetElementsforMultiFind(firstGeneration, false, (IntPtr)5002, (IntPtr)5002, CancellationToken.None));
+
+        Assert.Equal(new[] { "Tile A", "Tile B" }, Names(JsonConvert.DeserializeObject<ResponseV1>(batch[0].response)));
+        Assert.Equal(new[] { "Tile A" }, Names(JsonConvert.DeserializeObject<ResponseV1>(batch[1].response)));
+        Assert.Null(batch[2].response);
+        Assert.Equal(new[] { "Tile A", "Tile B" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["1"])));
+        Assert.Equal(new[] { "Tile A" }, Names(JsonConvert.DeserializeObject<ResponseV1>(reply["2"])));
+        Assert.Equal(404, JsonConvert.DeserializeObject<ResponseV1>(reply["3"]).status);
     }
 
     [Fact]
@@ -323,8 +397,10 @@ public class FinderTests
         var bridge = new FinderBridgeV2(new FinderFactoryV2(new AccessibilityUtil2()));
 
         var details = bridge.GetTargetAppDetails(Request("", "\"step\":40").With(r => { r.accessibilityType = null; r.processId = Process.GetCurrentProcess().Id; }));
+        var byDefaultFactory = new FinderBridgeV2(new FinderFactoryV2()).GetTargetAppDetails(Request("", "\"step\":41").With(r => { r.accessibilityType = null; r.processId = Process.GetCurrentProcess().Id; }));
 
         Assert.Equal("en-US", details.locale);
+        Assert.Equal("en-US", byDefaultFactory?.locale);
     }
 
     [Fact]
@@ -372,6 +448,10 @@ public class FinderTests
         Assert.Equal("OK", finder.GetItemByBoundingRect((IntPtr)1001, ok.CurrentBoundingRectangle).GetCurrentName());
         Assert.Equal("OK", finder.ProcessFoundElement((IntPtr)1001, "", Request("", "\"control_type_id\":50000,\"runtime_id\":[" + string.Join(",", (int[])ok.GetRuntimeId()) + "]"), CancellationToken.None).GetCurrentName());
         Assert.Null(finder.GetItemByAID((IntPtr)1001, "nothing", 50000));
+
+        var menuBar = JsonConvert.DeserializeObject<ResponseV1>(finder.GetElements((IntPtr)1001, (IntPtr)1001, Request("", "\"step\":66,\"control_type_id\":50010,\"automation_id\":\"MenuBar\""), CancellationToken.None)).marksHierarchy.Single();
+        var firstUnderMenuBar = finder.GetElementsByCondition((IntPtr)1001, (IntPtr)1001, "", Request("", "\"step\":67,\"control_type_id\":50011,\"lookup_scope\":2,\"lookup_first_element\":true,\"lookup_id\":" + menuBar.lookup_id));
+        Assert.Equal(new[] { "File" }, Names(JsonConvert.DeserializeObject<ResponseV1>(firstUnderMenuBar)));
     }
 
     [Fact]

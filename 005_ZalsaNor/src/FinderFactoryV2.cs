@@ -21,6 +21,7 @@ namespace ZalsaNor
 
         public FinderFactoryV2()
         {
+            accesibilityUtil2 = new AccessibilityUtil2();
         }
 
         public FinderFactoryV2(IAccessibilityUtil accesibilityUtil2)
@@ -39,8 +40,7 @@ namespace ZalsaNor
             if (string.IsNullOrWhiteSpace(request.accessibilityType))
             {
                 CommonUtil._accessibility_type = "uiautomation";
-                // accesibilityUtil2 is only set by the one-argument constructor; with the
-                // parameterless one this call throws NullReferenceException.
+                // With the parameterless constructor this is an AccessibilityUtil2.
                 accesibilityUtil2.EnableAccessibility(hwnd, request.processId);
                 automation = AutomationUtil.GetAutomation();
                 automationRootElement = AutomationUtil.GetAutomationRootElement();

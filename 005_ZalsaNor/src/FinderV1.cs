@@ -158,11 +158,11 @@ namespace ZalsaNor
 
                 Log.Log.Debug("beginning to look up element");
                 IUIAutomationElementArray automationElementArray = null;
-                // The FindFirst path searches from the window root rather than from source.
-                // Neither lookup_id nor the control-type-50025 rule narrows it.
+                // The FindFirst path searches from source too, so a lookup_id narrows it to the
+                // element found earlier.
                 if (request.lookup_first_element)
                 {
-                    return FindFirstResponse(hWnd, mainWindowHandle, automation, automationRootElement, request);
+                    return FindFirstResponse(hWnd, mainWindowHandle, automation, source, request);
                 }
                 else
                     automationElementArray =
@@ -553,9 +553,8 @@ namespace ZalsaNor
             CancellationToken token = default)
         {
             int controlTypeId = request.control_type_id;
-            // The array has three slots but only two are set. The unset slot stays null when it is
-            // passed to CreateAndConditionFromArray.
-            IUIAutomationCondition[] conditionArray = new IUIAutomationCondition[3];
+            // Two slots: the looked-up property and the control type.
+            IUIAutomationCondition[] conditionArray = new IUIAutomationCondition[2];
             IUIAutomationElement automationIdElement = null;
             int pid = GetWindowProcessID(mainWindowHandle);
 
@@ -587,8 +586,8 @@ namespace ZalsaNor
             if (automationIdElement == null)
             {
                 Log.Log.DebugFormat("Looking up by ControlType: {0}", controlTypeId);
-                // The fallback uses a fresh two-slot array with only the control type set.
-                conditionArray = new IUIAutomationCondition[2];
+                // The fallback uses a fresh one-slot array with only the control type.
+                conditionArray = new IUIAutomationCondition[1];
                 conditionArray[0] = automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId,
                     controlTypeId);
                 token.ThrowIfCancellationRequested();
@@ -984,9 +983,10 @@ namespace ZalsaNor
             AccesibilityUtil.EnableAccessibility(hWnd, true, pid, false);
             IUIElement item = null;
 
+            // The property holds left, top, width and height as doubles.
             var conditionWindow = AutomationUtil.GetAutomation().CreatePropertyCondition(
                 UIA_PropertyIds.UIA_BoundingRectanglePropertyId,
-                boundingRect);
+                new double[] { boundingRect.left, boundingRect.top, boundingRect.right - boundingRect.left, boundingRect.bottom - boundingRect.top });
             var result = AutomationUtil.GetAutomationRootElement().FindFirst(TreeScope.TreeScope_Descendants,
                 conditionWindow);
 
@@ -1207,9 +1207,10 @@ namespace ZalsaNor
                 string response = string.Empty;
                 foreach (var request in mfr)
                 {
+                    response = string.Empty;
+                    marks = new List<MarksV1>();
                     // The custom-child rule applies only while the root itself has control type
-                    // 50025. The response kept here is overwritten by later requests, and
-                    // non-empty responses are copied onto each step.
+                    // 50025. Each request starts with no marks and no response of its own.
                     if (source.CurrentControlType == 50025 && request.request.control_type_id == 50025 &&
                         request.request.lookup_scope == (int)TreeScope.TreeScope_Children)
                     {
@@ -2101,6 +2102,9 @@ namespace ZalsaNor
         {
             List<IUIAutomationElement> temp = mfr.temp_possibles;
             List<IUIAutomationElement> final = new List<IUIAutomationElement>();
+            // A request without an attributes list has nothing to filter on.
+            if (mfr.request.attributes == null)
+                return temp;
             for (int possible = 0; possible < temp.Count; possible++)
             {
                 // An element is kept only when every attribute matched, so this works as an AND
@@ -2290,7 +2294,7 @@ namespace ZalsaNor
             foreach (var request in multiFind)
             {
                 bool cssAdditionalAttribute = false;
-                if (isCssRequest)
+                if (isCssRequest && request.request.attributes != null)
                 {
                     // Only "=" attributes can become UIA property conditions. Any startsWith,
                     // endsWith or "~" attribute means the broad control-type search must run, and
@@ -2310,7 +2314,7 @@ namespace ZalsaNor
                 // conditions cannot express, and no earlier pass has collected temp_possibles. A
                 // control type of zero or less always excludes the request.
                 if (((!isCssRequest && request.response == null) || 
-                     (isCssRequest && (request.request.attributes.Count == 0 || cssAdditionalAttribute) &&
+                     (isCssRequest && (request.request.attributes == null || request.request.attributes.Count == 0 || cssAdditionalAttribute) &&
                       (request.temp_possibles == null || request.temp_possibles.Count == 0))) 
                     && request.request.control_type_id > 0)
                 {
@@ -2380,9 +2384,12 @@ namespace ZalsaNor
             {
                 Log.Log.DebugFormat("Number of elements found using {0} are {1}", property, elementCollection.Length);
 
-                foreach (var mfr in multiFind)
+                foreach (var mfr in process)
                 {
                     token.ThrowIfCancellationRequested();
+                    value = property.Equals(AutomationElementTreeCache.automationIdProperty) ? mfr.request.automation_id
+                        : property.Equals(AutomationElementTreeCache.nameProperty) ? mfr.request.name
+                        : property.Equals(AutomationElementTreeCache.classNameProperty) ? mfr.request.class_name : mfr.request.help_text;
                     ProcessElements(mfr, marksCache, process, elementCollection, value,isCssRequest,mainWindowHandle,token);
                 }
             }
@@ -2542,10 +2549,12 @@ namespace ZalsaNor
                         }
                     }
                             
+                    // A request whose property is blank adds no condition: an AND of only the
+                    // extra is_enabled or is_offscreen conditions, or of none, would match far
+                    // more than the request asks for.
+                    if (conditionArray.Count == 0)
+                        continue;
                     GetCssAdditionalPropertyConditions(mfr, conditionArray, automation);
-                    // An AND condition is added for every request that passes the outer check,
-                    // even when its property is blank. In that case the condition holds only the
-                    // extra is_enabled or is_offscreen conditions, or no conditions at all.
                     conditionOrList.Add(automation.CreateAndConditionFromArray(conditionArray.ToArray()));
                 }
             }

@@ -20,11 +20,10 @@ namespace ZalsaNor
       int num = request.control_type_id;
       int windowProcessId = GetWindowProcessID(mainWindowHandle);
       List<IUIAutomationCondition> conditions = new List<IUIAutomationCondition>();
-      // Without attributes no control type condition is added either, and the list comes back
-      // empty.
+      // The control type condition is added whether or not the request has attributes.
+      conditions.Add(automation.CreatePropertyCondition(30003, num));
       if (request.attributes == null || request.attributes.Count == 0)
         return conditions;
-      conditions.Add(automation.CreatePropertyCondition(30003, num));
       foreach (AdditionalProperty attribute in request.attributes)
       {
         // Only attributes with an "=" comparison become conditions; boolean values count as true
@@ -34,7 +33,7 @@ namespace ZalsaNor
         if (attribute.attribute.Equals(TaldabexConstants.PROPERTIES.IsOffscreen.ToString()) && attribute.type.Equals("="))
           conditions.Add(automation.CreatePropertyCondition(30022, attribute.value.ToString().ToLower().Equals("true")));
         if (attribute.attribute.Equals(TaldabexConstants.PROPERTIES.LocalizedControlType.ToString()) && attribute.type.Equals("="))
-          conditions.Add(automation.CreatePropertyCondition(30045, attribute.value));
+          conditions.Add(automation.CreatePropertyCondition(30004, attribute.value));
       }
       return conditions;
     }

@@ -172,11 +172,13 @@ namespace ZalsaNor
                 Log.Debug("beginning to look up element");
                 IUIAutomationElementArray collection = null;
 
-                // FindFirstByType resolves its own start element from the window handle. On this
-                // path the cached start element chosen above is not used.
+                // The first match is looked up from the start element chosen above, which is the
+                // cached element when the request carries a lookup id.
                 if (request.lookup_first_element == true)
                 {
-                    return FindFirstByType(request, token);
+                    IUIAutomationElement firstElement = FindFirst(request, mainWindowHandle, startElement, scope, automation, token);
+                    token.ThrowIfCancellationRequested();
+                    return CreateResponse(mainWindowHandle, request, WalkThroughCollection(firstElement != null ? new List<IUIAutomationElement>() { firstElement } : new List<IUIAutomationElement>(), true, automation));
                 }
 
                 // finding all elements with based on coordinates
@@ -277,6 +279,8 @@ namespace ZalsaNor
             IUIAutomationTreeWalker walker = automation.ControlViewWalker;
             foreach (var cssSelectorRequest in multiFindRequest)
             {
+                response = String.Empty;
+                marksList = new List<MarksV1>();
                 try
                 {
                     

@@ -45,26 +45,29 @@ namespace ZalsaNor.Finder
                 return CommonUtil.GetPropertyValue(propertyId, element).ToString();
             }
 
-            if (elementPropertiesCache.TryAndGet(runtimeId, out Dictionary<int, string> propertiesDict))
+            // The cache and its plain inner dictionaries are shared by all callers, so they are
+            // read and changed under the lock.
+            lock (lockObject)
             {
-
-                // Inner dictionaries are plain Dictionary with no lock, so concurrent Get calls
-                // for the same runtime id can race on Add.
-                if (!propertiesDict.TryGetValue(propertyId, out string value))
+                if (elementPropertiesCache.TryAndGet(runtimeId, out Dictionary<int, string> propertiesDict))
                 {
-                    value = System.Convert.ToString(CommonUtil.GetPropertyValue(propertyId, element));
-                    propertiesDict.Add(propertyId, value);
-                }
 
-                return value;
+                    if (!propertiesDict.TryGetValue(propertyId, out string value))
+                    {
+                        value = System.Convert.ToString(CommonUtil.GetPropertyValue(propertyId, element));
+                        propertiesDict.Add(propertyId, value);
+                    }
+
+                    return value;
+                }
+            
+                // Convert.ToString turns null into an empty string, so cached values are never null.
+                propertiesDict = new Dictionary<int, string> { { propertyId, Convert.ToString(CommonUtil.GetPropertyValue(propertyId, element)) } };
+            
+                elementPropertiesCache.Add(runtimeId, propertiesDict);
+            
+                return propertiesDict[propertyId];
             }
-            
-            // Convert.ToString turns null into an empty string, so cached values are never null.
-            propertiesDict = new Dictionary<int, string> { { propertyId, Convert.ToString(CommonUtil.GetPropertyValue(propertyId, element)) } };
-            
-            elementPropertiesCache.Add(runtimeId, propertiesDict);
-            
-            return propertiesDict[propertyId];
         }
     }
 }

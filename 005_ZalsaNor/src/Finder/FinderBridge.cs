@@ -20,10 +20,11 @@ namespace ZalsaNor.Finder
     {
         /// <summary>
         /// Groups multi-find requests by lower-cased accessibility type so each group goes to one
-        /// finder. Precedence is the request's own type, then the process-wide
-        /// CommonUtil._accessibility_type, then the parent request's type. Requests with no type
-        /// anywhere are dropped and get no response. The process-wide value is set by Execute
-        /// before this runs, so the parent's type is reached only when that global is still null.
+        /// finder. Precedence is the request's own type, then the parent request's type when it is
+        /// not empty, then the process-wide CommonUtil._accessibility_type, then the parent's empty
+        /// type. Requests with no type anywhere are dropped and get no response. The parent's type
+        /// is read from the request, not from the global, which a concurrent request may have
+        /// changed since Execute set it.
         /// </summary>
         private static Dictionary<string, List<MultiFindRequest>>
             GetMultifindRequestsFilteredByAccessibilityType(
@@ -37,6 +38,7 @@ namespace ZalsaNor.Finder
                 // normalize once
                 var accessibilityType =
                     (request.request.accessibilityType
+                     ?? (string.IsNullOrEmpty(parentRequest.accessibilityType) ? null : parentRequest.accessibilityType)
                      ?? CommonUtil._accessibility_type
                      ?? parentRequest.accessibilityType)
                     ?.ToLowerInvariant();
@@ -74,9 +76,10 @@ namespace ZalsaNor.Finder
             {
                 CommonUtil.sap_scripting_type = request.sapScriptingType;
             }
-            // The wrapper is chosen after the global type is updated above, so it reflects this
-            // request's type when one was given.
-            IFinderV3 automationWrapper = FinderFactory.AutomationWrapperInstance(AccesibilityUtil.GetAccessibilityType());
+            // The wrapper is chosen from this request's own type when one was given, not from the
+            // global, which a concurrent request may overwrite between the write above and here.
+            string accessibilityType = string.IsNullOrEmpty(request.accessibilityType) ? AccesibilityUtil.GetAccessibilityType() : request.accessibilityType;
+            IFinderV3 automationWrapper = FinderFactory.AutomationWrapperInstance(accessibilityType);
             try
             {
                 ResponseV1 response = null;
@@ -102,7 +105,7 @@ namespace ZalsaNor.Finder
                         AccesibilityUtil.EnableAccessibility(acctype, hWnd, false, processId, false);
                 }
                 else
-                    AccesibilityUtil.EnableAccessibility(hWnd, false, processId, false);
+                    AccesibilityUtil.EnableAccessibility(accessibilityType, hWnd, false, processId, false);
                 // An unknown nativeMethod leaves response null and still returns a FinderResponse
                 // with a null response.
                 switch (request.nativeMethod)

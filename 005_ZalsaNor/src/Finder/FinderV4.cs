@@ -168,6 +168,18 @@ namespace ZalsaNor.Finder
                     remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(remainingRequests, iterationNumber, orInOrCssRequestMapping);
                 }
 
+                // A step found by its automatic selectors takes that answer and is not searched
+                // again. The automatic requests are in the order of the steps that carry selectors.
+                List<MultiFindRequest> requestsWithSelectors = multiFindRequest.Where(r => r.request.automated_css_selectors != null).ToList();
+                for (int i = 0; i < automaticCssRequests.Count; i++)
+                {
+                    if (!string.IsNullOrEmpty(automaticCssRequests[i].response))
+                    {
+                        requestsWithSelectors[i].response = automaticCssRequests[i].response;
+                        requestsToBeFoundByShadowUI.Remove(requestsWithSelectors[i]);
+                    }
+                }
+
                 foreach (MultiFindRequest req in automaticCssRequests)
                 {
                     if (string.IsNullOrEmpty(req.response))
@@ -177,9 +189,10 @@ namespace ZalsaNor.Finder
                 }
             }
 
-            // The per-step strategy search runs when automatic CSS was not requested, or when any
-            // CSS step in the last pass came back empty.
-            if (!isAutomaticCssSelectorRequest || !didDirectCssSelectorStepsFound)
+            // The per-step strategy search runs when automatic CSS was not requested, when any
+            // CSS step in the last pass came back empty, or when steps are left that automatic CSS
+            // did not answer.
+            if (!isAutomaticCssSelectorRequest || !didDirectCssSelectorStepsFound || requestsToBeFoundByShadowUI.Count > 0)
             {
                 token.ThrowIfCancellationRequested();
                 foreach (var req in requestsToBeFoundByShadowUI)
@@ -430,7 +443,7 @@ namespace ZalsaNor.Finder
             {
                 token.ThrowIfCancellationRequested();
                 Log.DebugFormat("Found {0} steps with no response and OR based CSS selectors", remainingRequests.Count);
-                FindUsingCssAndProcessElements(multiFind, mainWindowHandle, finderTraceData, token);
+                FindUsingCssAndProcessElements(remainingRequests, mainWindowHandle, finderTraceData, token);
                 iterationNumber++;
                 remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(remainingRequests, iterationNumber, orInOrCssRequestMapping);
             }
@@ -670,15 +683,17 @@ namespace ZalsaNor.Finder
             IntPtr wndHandle = new IntPtr(Convert.ToInt32(request.wnd_handle));
             SetBaseVariables(request, wndHandle);
             Dictionary<object, MarksV1> marksCache = new Dictionary<object, MarksV1>();
-            List<MultiFindRequest> responseWrapper = GetAutomaticCssRequests(request.automated_css_selectors);
+            List<MultiFindRequest> responseWrapper = GetAutomaticCssRequests(request);
             FindAllElementsByConditionForMultiFind(responseWrapper, wndHandle, marksCache, false, token);
 
-            // The first step with any response wins, and the rest are ignored.
+            // The first step with a found response wins, and the rest are ignored. A step the
+            // selectors missed carries the fallback's 404, which is not taken as found.
             foreach (MultiFindRequest req in responseWrapper)
             {
-                if (req.response != null)
+                ResponseV1 found = req.response != null ? JsonConvert.DeserializeObject<ResponseV1>(req.response) : null;
+                if (found != null && found.status == 200)
                 {
-                    return JsonConvert.DeserializeObject<ResponseV1>(req.response);
+                    return found;
                 }
             }
 

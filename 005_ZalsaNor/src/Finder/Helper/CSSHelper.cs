@@ -21,7 +21,7 @@ namespace ZalsaNor.Finder.Helper
             {CalbeFen.TaldabexConstants.ELEMENT_IS_OFFSCREEN, 30022},
             { CalbeFen.TaldabexConstants.ELEMENT_VALUE_PATTERN, 30045 },
             {CalbeFen.TaldabexConstants.ELEMENT_CONTROL_TYPE, 30003 },
-            { CalbeFen.TaldabexConstants.ELEMENT_STATE_FOCUSED, 10018 }
+            { CalbeFen.TaldabexConstants.ELEMENT_STATE_FOCUSED, 30096 }
        };
 
         public static bool IsMatch(string property, string value, string type, IUIAutomationElement element)
