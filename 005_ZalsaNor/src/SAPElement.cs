@@ -172,8 +172,8 @@ namespace ZalsaNor
         public IList<Marks> GetMarks(IUIAutomationTreeWalker walker, string[] cssSelector, IntPtr winHandle)
         {
             Log.Debug("Creating Marks for SAP element");
-            // The selectors are joined with commas.
-            string selector = cssSelector != null ? string.Join(",", cssSelector) : string.Empty;
+            // The selectors are kept as a JSON array of strings, e.g. ["#a","b > c"].
+            string selector = cssSelector != null ? Newtonsoft.Json.JsonConvert.SerializeObject(cssSelector) : string.Empty;
             string windowTitle = CommonUtil.GetWindowTitle(winHandle);
             IList<Marks> marks = new List<Marks>() {
                                 HelperMethods.Add("index", element.id),
