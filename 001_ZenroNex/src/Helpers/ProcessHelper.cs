@@ -136,12 +136,19 @@ namespace ZenroNex.Helpers
             // Process objects from GetProcesses are not disposed here.
             foreach (Process process in Process.GetProcesses())
             {
-                string currentProcessName = process.ProcessName.ToLower();
-
-                if ((currentProcessName.Equals(processName) || currentProcessName.Equals(processExeName)) &&
-                    process.SessionId == currentSessionId)
+                try
                 {
-                    matchingIds.Add(process.Id);
+                    string currentProcessName = process.ProcessName.ToLower();
+
+                    if ((currentProcessName.Equals(processName) || currentProcessName.Equals(processExeName)) &&
+                        process.SessionId == currentSessionId)
+                    {
+                        matchingIds.Add(process.Id);
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process has exited since the listing, so it matches nothing.
                 }
             }
 
