@@ -398,9 +398,11 @@ public class FinderTests
 
         var details = bridge.GetTargetAppDetails(Request("", "\"step\":40").With(r => { r.accessibilityType = null; r.processId = Process.GetCurrentProcess().Id; }));
         var byDefaultFactory = new FinderBridgeV2(new FinderFactoryV2()).GetTargetAppDetails(Request("", "\"step\":41").With(r => { r.accessibilityType = null; r.processId = Process.GetCurrentProcess().Id; }));
+        var byDefaultBridge = new FinderBridgeV2().GetTargetAppDetails(Request("", "\"step\":42").With(r => { r.accessibilityType = null; r.processId = Process.GetCurrentProcess().Id; }));
 
         Assert.Equal("en-US", details.locale);
         Assert.Equal("en-US", byDefaultFactory?.locale);
+        Assert.Equal("en-US", byDefaultBridge?.locale);
     }
 
     [Fact]

@@ -16,6 +16,7 @@ namespace ZalsaNor.Finder
 
         public FinderBridgeV2()
         {
+            finderFactory = new FinderFactoryV2();
         }
 
         public FinderBridgeV2(IFinderFactory finderFactory)
