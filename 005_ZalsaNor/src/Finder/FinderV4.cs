@@ -173,18 +173,15 @@ namespace ZalsaNor.Finder
                 List<MultiFindRequest> requestsWithSelectors = multiFindRequest.Where(r => r.request.automated_css_selectors != null).ToList();
                 for (int i = 0; i < automaticCssRequests.Count; i++)
                 {
-                    if (!string.IsNullOrEmpty(automaticCssRequests[i].response))
-                    {
-                        requestsWithSelectors[i].response = automaticCssRequests[i].response;
-                        requestsToBeFoundByShadowUI.Remove(requestsWithSelectors[i]);
-                    }
-                }
-
-                foreach (MultiFindRequest req in automaticCssRequests)
-                {
+                    MultiFindRequest req = automaticCssRequests[i];
                     if (string.IsNullOrEmpty(req.response))
                     {
                         requestsToBeFoundByShadowUI.Add(req);
+                    }
+                    else
+                    {
+                        requestsWithSelectors[i].response = req.response;
+                        requestsToBeFoundByShadowUI.Remove(requestsWithSelectors[i]);
                     }
                 }
             }
