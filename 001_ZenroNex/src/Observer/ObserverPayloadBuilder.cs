@@ -67,8 +67,8 @@ namespace ZenroNex.Observer
             // Base64 is an encoding, not encryption; the name can be decoded straight back.
             byte[] usernameBytes = Encoding.UTF8.GetBytes(username);
             
-            string encryptedUsername = Convert.ToBase64String(usernameBytes);
-            SetPropertyValue("user", encryptedUsername);
+            string encodedUsername = Convert.ToBase64String(usernameBytes);
+            SetPropertyValue("user", encodedUsername);
 
             SetPropertyValue("device_operating_system", RuntimeInformation.OSDescription);
             SetPropertyValue("device_operating_system_version", Environment.OSVersion.Version.ToString());

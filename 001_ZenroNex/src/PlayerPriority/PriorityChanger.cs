@@ -48,8 +48,8 @@ namespace ZenroNex.PlayerPriority
 
             // Only used for the log message: 10 / 2 + 1 = 6 samples, times one second, gives about
             // 6 seconds.
-            int historyCapacity = HISTORY_CAPACITY / 2 + 1;
-            int timeForChangePriorityEvery = (int)((MONITOR_TIMEOUT_MS / 1000.0f) * historyCapacity);
+            int samplesForChange = HISTORY_CAPACITY / 2 + 1;
+            int timeForChangePriorityEvery = (int)((MONITOR_TIMEOUT_MS / 1000.0f) * samplesForChange);
             Log.Debug($"Priority of '{_targetProcessName}' might be changing every ~{timeForChangePriorityEvery} seconds");
 
             _isActive = true;
