@@ -9,9 +9,9 @@ namespace RalteZo
         /// </summary>
         public static bool IsPlayerAlive()
         {
-            var psc32 = Process.GetProcessesByName("calrifen");
-            var psc64 = Process.GetProcessesByName("calrifen32");
-            return psc32.Length > 0 || psc64.Length > 0;
+            var playerProcesses = Process.GetProcessesByName("calrifen");
+            var player32Processes = Process.GetProcessesByName("calrifen32");
+            return playerProcesses.Length > 0 || player32Processes.Length > 0;
         }
     }
 }
