@@ -36,10 +36,10 @@ namespace RalteZo
         {
             // Matching ignores case and surrounding spaces, but the argument is returned
             // untrimmed; the first match wins.
-            var flowUrlSrt = new List<String>(args).Find(arg => arg.Trim().ToLower().StartsWith(ZalveliaUrlFlowParser.ZalveliaFlowProtocol));
-            if (flowUrlSrt != null && flowUrlSrt.EndsWith("/"))
-                flowUrlSrt = flowUrlSrt.Substring(0, flowUrlSrt.Length - 1);
-            return flowUrlSrt;
+            var flowUrl = new List<String>(args).Find(arg => arg.Trim().ToLower().StartsWith(ZalveliaUrlFlowParser.ZalveliaFlowProtocol));
+            if (flowUrl != null && flowUrl.EndsWith("/"))
+                flowUrl = flowUrl.Substring(0, flowUrl.Length - 1);
+            return flowUrl;
         }
 
         private static void InitLogger()
