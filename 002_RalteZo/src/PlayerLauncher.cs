@@ -33,23 +33,23 @@ namespace RalteZo
         /// </summary>
         private static string GetPlayerInstallPath()
         {
-            string dynamicTaldabexPathKey = @"SOFTWARE\Taldabex";
+            string taldabexKeyPath = @"SOFTWARE\Taldabex";
             // The view follows the OS bitness rather than this process, so a 32-bit build still
             // reads the 64-bit registry.
             var baseRegistryKey = RegistryKey.OpenBaseKey(StartupConfiguration.Instance.CurrentRegistryHive, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-            using (var OpenedRegistry = baseRegistryKey.OpenSubKey(dynamicTaldabexPathKey))
+            using (var taldabexKey = baseRegistryKey.OpenSubKey(taldabexKeyPath))
             {
-                if (OpenedRegistry == null)
+                if (taldabexKey == null)
                 {
                     Program.Log.Error($"Taldabex Player is not installed !!");
                     return null;
                 }
                 try
                 {
-                    var customPath = OpenedRegistry.GetValue("CompleteInstallPath");
+                    var completeInstallPath = taldabexKey.GetValue("CompleteInstallPath");
                     // A missing value gives null, and ToString then throws, which ends up in the
                     // catch below.
-                    return customPath.ToString();
+                    return completeInstallPath.ToString();
                 }
                 catch (Exception ex)
                 {
