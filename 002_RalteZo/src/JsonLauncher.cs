@@ -24,8 +24,7 @@ namespace RalteZo
             }
             catch (Exception ex)
             {
-                var message = $"Cannot use data path {userTaldabexSliPlayerDataPath}: {ex.Message}";
-                Program.Log.Error(message);
+                Program.Log.Error($"Cannot use data path {userTaldabexSliPlayerDataPath}: {ex.Message}");
                 return;
             }
             Program.Log.Info($"Use data path: {userTaldabexSliPlayerDataPath}");
