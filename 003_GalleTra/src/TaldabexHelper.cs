@@ -19,12 +19,12 @@ namespace GalleTra
         /// <summary>
         /// Returns the WMI command line of the process, or an empty string when it cannot be read.
         /// </summary>
-        internal static String getCommandLines(System.Diagnostics.Process processs)
+        internal static String getCommandLines(System.Diagnostics.Process process)
         {
             try
             {
                 ManagementObjectSearcher commandLineSearcher = new ManagementObjectSearcher(
-                    "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + processs.Id);
+                    "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + process.Id);
                 string commandLine = "";
 
                 foreach (ManagementObject commandLineObject in commandLineSearcher.Get())
@@ -134,8 +134,8 @@ namespace GalleTra
                         string[] ownerInfo = new string[2] { string.Empty, string.Empty };
                         // GetOwner fills ownerInfo as [user, domain] and returns 0 on success; any
                         // other value leaves the process out.
-                        var rt = Convert.ToInt32(mo.InvokeMethod("GetOwner", ownerInfo));
-                        if (rt == 0)
+                        var getOwnerResult = Convert.ToInt32(mo.InvokeMethod("GetOwner", ownerInfo));
+                        if (getOwnerResult == 0)
                         {
                             var actualUserName = ownerInfo[1] + "\\" + ownerInfo[0]; // In some systems the user name has a space in it
                             // Normalized to match getUserName: "CORP\Jane Doe" becomes
