@@ -265,7 +265,7 @@ namespace GalleTra
                     return;
                 }
                 RemoveChromeDebugCrashpadFile();
-                Process nwProcess = Process.Start(processStartInfo);
+                Process.Start(processStartInfo);
 
                 Thread.Sleep(1000);
                 LogInfoAndShowPopUpMessage("GalleTra is Started.");
@@ -438,7 +438,7 @@ namespace GalleTra
                 RemoveChromeDebugCrashpadFile();
 
                 Log.Info("Starting nw process");
-                Process nwProcess = Process.Start(processStartInfo);
+                Process.Start(processStartInfo);
 
                 Thread.Sleep(1000);
                 LogInfoAndShowPopUpMessage("GalleTra is Started.");
