@@ -54,7 +54,7 @@ namespace GalleTra
             registryKey.SetValue("InstallPath", installationPathLegacy);
             Log?.Info($"Updating InstallPath to {installationPathLegacy}");
 
-            var galleTraFolder = Path.Combine(appDataFolder, $@"{Constants.GALLETRA}");
+            var galleTraFolder = Path.Combine(appDataFolder, Constants.GALLETRA);
             // CreateDirectory also creates missing parents. The Exists checks are there so that
             // only folders that are actually new get logged.
             if (!Directory.Exists(galleTraFolder))
@@ -63,21 +63,21 @@ namespace GalleTra
                 Log?.Info($"Created new directory {galleTraFolder}");
             }
 
-            var galleTraLogFolder = Path.Combine(galleTraFolder, $@"log");
+            var galleTraLogFolder = Path.Combine(galleTraFolder, "log");
             if (!Directory.Exists(galleTraLogFolder))
             {
                 Directory.CreateDirectory(galleTraLogFolder);
                 Log?.Info($"Created new directory {galleTraLogFolder}");
             }
 
-            var galleTraDataFolder = Path.Combine(galleTraFolder, $@"{Constants.TALDABEX_DATA_FOLDER}");
+            var galleTraDataFolder = Path.Combine(galleTraFolder, Constants.TALDABEX_DATA_FOLDER);
             if (!Directory.Exists(galleTraDataFolder))
             {
                 Directory.CreateDirectory(galleTraDataFolder);
                 Log?.Info($"Created new directory {galleTraDataFolder}");
             }
 
-            var appLocalStorageParentFolder = Path.Combine(galleTraFolder, $@"appLocalStorage");
+            var appLocalStorageParentFolder = Path.Combine(galleTraFolder, "appLocalStorage");
             if (!Directory.Exists(appLocalStorageParentFolder))
             {
                 Directory.CreateDirectory(appLocalStorageParentFolder);
