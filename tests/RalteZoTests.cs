@@ -10,7 +10,7 @@ public class RalteZoTests
     [Fact]
     public void LinkOfGalleTraProtocolStartsGalleTraWhenNoPlayerRuns()
     {
-        using (var run = new ProgramRun("002_RalteZo", "RalteZo.exe"))
+        using (var run = new ProgramRun("RalteZo", "RalteZo.exe"))
         {
             var install = Path.Combine(run.Root, "install");
             ProgramRun.FakeProgram(Path.Combine(install, "GalleTra.exe"));
@@ -30,7 +30,7 @@ public class RalteZoTests
     [Fact]
     public void LinkWritesFlowDataWhenPlayerRuns()
     {
-        using (var run = new ProgramRun("002_RalteZo", "RalteZo.exe"))
+        using (var run = new ProgramRun("RalteZo", "RalteZo.exe"))
         {
             run.StartNamed(Path.Combine(run.Root, "calrifen"));
             var flowData = Path.Combine(run.Home, ".local/share/Taldabex/Player/flow-launch.json");
