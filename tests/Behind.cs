@@ -13,7 +13,7 @@ public static class Behind
     public static ProgramRun Start()
     {
         var run = new ProgramRun("tests", "Tests.exe");
-        var output = Path.Combine(ProgramRun.RepoRoot, "003_GalleTra", "bin", ProgramRun.Configuration, "net48");
+        var output = Path.Combine(ProgramRun.RepoRoot, "GalleTra", "bin", ProgramRun.Configuration, "net48");
         File.Copy(Path.Combine(output, "GalleTra.exe"), Path.Combine(run.App, "GalleTra.exe"));
         File.Copy(Path.Combine(output, "GalleTra.exe.config"), Path.Combine(run.App, "Tests.exe.config"), true);
         File.Copy(Path.Combine(output, "startup.config.xml"), Path.Combine(run.App, "startup.config.xml"), true);

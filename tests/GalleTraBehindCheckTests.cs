@@ -98,7 +98,7 @@ public class GalleTraBehindCheckTests
     [Fact]
     public void QuoteArgumentKeepsQuotesBackslashesAndSpacesOfAnArgument()
     {
-        var quote = Assembly.LoadFrom(Path.Combine(ProgramRun.RepoRoot, "003_GalleTra", "bin", ProgramRun.Configuration, "net48", "GalleTra.exe"))
+        var quote = Assembly.LoadFrom(Path.Combine(ProgramRun.RepoRoot, "GalleTra", "bin", ProgramRun.Configuration, "net48", "GalleTra.exe"))
             .GetType("GalleTra.Program").GetMethod("QuoteArgument", BindingFlags.Static | BindingFlags.NonPublic);
         var fake = Path.Combine(Path.GetTempPath(), "quote-" + Guid.NewGuid().ToString("N"), "nw.exe");
         ProgramRun.FakeProgram(fake);

@@ -34,7 +34,7 @@ public class GalleTraTests
     [Fact]
     public void StartPlayerStartsHealthCheckerThenStopsAtCertificateCheck()
     {
-        using (var run = new ProgramRun("003_GalleTra", "GalleTra.exe"))
+        using (var run = new ProgramRun("GalleTra", "GalleTra.exe"))
         {
             var install = MakeInstall(run);
 
@@ -53,7 +53,7 @@ public class GalleTraTests
     [Fact]
     public void PreviewModeChecksEntDetailsThenEditorCertificates()
     {
-        using (var run = new ProgramRun("003_GalleTra", "GalleTra.exe"))
+        using (var run = new ProgramRun("GalleTra", "GalleTra.exe"))
         {
             var studio = Path.Combine(run.Root, "studio", "Taldabex Studio");
             ProgramRun.FakeProgram(Path.Combine(studio, "GalleTra", "nwjs-sdk-v0.86.0-win-x64", "nw.exe"));
@@ -78,7 +78,7 @@ public class GalleTraTests
     [Fact]
     public void StopPlayerLooksUpPlayerAndHealthCheckerAndWritesStopState()
     {
-        using (var run = new ProgramRun("003_GalleTra", "GalleTra.exe"))
+        using (var run = new ProgramRun("GalleTra", "GalleTra.exe"))
         {
             var install = Path.Combine(run.Root, "install");
             Directory.CreateDirectory(Path.Combine(install, "Taldabex Player"));
@@ -98,7 +98,7 @@ public class GalleTraTests
     [Fact]
     public void UnknownActionIsLoggedAsInvalid()
     {
-        using (var run = new ProgramRun("003_GalleTra", "GalleTra.exe"))
+        using (var run = new ProgramRun("GalleTra", "GalleTra.exe"))
         {
             Assert.Equal(0, run.Run("foo", "false"));
 
