@@ -38,9 +38,9 @@ namespace ZalsaNor
 
                 int tokenhashcode = token.GetHashCode();
                 var automationRootElement =
-                    GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out var isWindowAccesiblitityEnabled);
+                    GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out var isWindowAccessibilityEnabled);
 
-                if (!isWindowAccesiblitityEnabled)
+                if (!isWindowAccessibilityEnabled)
                     return CommonUtil.DummyResponse(500, request.step, request.flow_id,
                         TaldabexConstants.INTERNAL_ERROR, "Application accessibility is not enabled");
                 this.request = request;
@@ -125,8 +125,8 @@ namespace ZalsaNor
             {
                 var automation = AutomationUtil.GetAutomation();
                 var automationRootElement =
-                    GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out var isWindowAccesiblitityEnabled);
-                if (!isWindowAccesiblitityEnabled)
+                    GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out var isWindowAccessibilityEnabled);
+                if (!isWindowAccessibilityEnabled)
                     return CommonUtil.DummyResponse(500, request.step, request.flow_id,
                         INTERNAL_ERROR, "Application accessibility is not enabled");
 
@@ -555,7 +555,7 @@ namespace ZalsaNor
             int controlTypeId = request.control_type_id;
             // Two slots: the looked-up property and the control type.
             IUIAutomationCondition[] conditionArray = new IUIAutomationCondition[2];
-            IUIAutomationElement automationIdElement = null;
+            IUIAutomationElement foundElement = null;
             int pid = GetWindowProcessID(mainWindowHandle);
 
             if (!String.IsNullOrWhiteSpace(request.automation_id))
@@ -567,11 +567,11 @@ namespace ZalsaNor
                     controlTypeId);
                 Log.Log.Debug("Looking up by Automation ID " + request.automation_id);
                 token.ThrowIfCancellationRequested();
-                automationIdElement =
+                foundElement =
                     element.FindFirst(treeScope, automation.CreateAndConditionFromArray(conditionArray));
             }
 
-            if (automationIdElement == null && !String.IsNullOrEmpty(request.name))
+            if (foundElement == null && !String.IsNullOrEmpty(request.name))
             {
                 Log.Log.DebugFormat("Looking up by Name: {0}", request.name);
                 conditionArray[0] =
@@ -579,11 +579,11 @@ namespace ZalsaNor
                 conditionArray[1] = automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId,
                     controlTypeId);
                 token.ThrowIfCancellationRequested();
-                automationIdElement =
+                foundElement =
                     element.FindFirst(treeScope, automation.CreateAndConditionFromArray(conditionArray));
             }
 
-            if (automationIdElement == null)
+            if (foundElement == null)
             {
                 Log.Log.DebugFormat("Looking up by ControlType: {0}", controlTypeId);
                 // The fallback uses a fresh one-slot array with only the control type.
@@ -591,11 +591,11 @@ namespace ZalsaNor
                 conditionArray[0] = automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId,
                     controlTypeId);
                 token.ThrowIfCancellationRequested();
-                automationIdElement =
+                foundElement =
                     element.FindFirst(treeScope, automation.CreateAndConditionFromArray(conditionArray));
             }
 
-            return automationIdElement;
+            return foundElement;
         }
 
         protected ResponseV1 CreateResponse(IntPtr hWnd, List<MarksV1> marks, int currentStep, string flowId,
@@ -724,21 +724,21 @@ namespace ZalsaNor
             return marks;
         }
 
-        public virtual MarksV1 GenerateMarks(IUIAutomationTreeWalker walkerx, IUIAutomationElement element,
+        public virtual MarksV1 GenerateMarks(IUIAutomationTreeWalker walker, IUIAutomationElement element,
             bool addElementToCache, int counter, IUIAutomation automation, bool isValidationTip = false,
             CancellationToken token = default)
         {
             // The cache request preloads control type, name, automation id and localized control
             // type for the parent and siblings. This saves a cross-process call per property when
             // the marks read them.
-            var walker =GetCacheRequestForGenerateMarks();
-            var parent = walkerx.GetParentElementBuildCache(element, walker);
-            var nextSibling = walkerx.GetNextSiblingElementBuildCache(element, walker);
-            var previousSibling = walkerx.GetPreviousSiblingElementBuildCache(element, walker);
+            var cacheRequest =GetCacheRequestForGenerateMarks();
+            var parent = walker.GetParentElementBuildCache(element, cacheRequest);
+            var nextSibling = walker.GetNextSiblingElementBuildCache(element, cacheRequest);
+            var previousSibling = walker.GetPreviousSiblingElementBuildCache(element, cacheRequest);
             // The index counts the siblings to the left under the ControlView walker, so it
             // matches the tree that the walker returns for parent and siblings.
-            var index = element.GetElementIndexRelativeToSiblingsOnLeft(walkerx);
-            var parentIndex = parent.GetElementIndexRelativeToSiblingsOnLeft(walkerx);
+            var index = element.GetElementIndexRelativeToSiblingsOnLeft(walker);
+            var parentIndex = parent.GetElementIndexRelativeToSiblingsOnLeft(walker);
             var mark = GenerateMarks(element, parent, nextSibling, previousSibling, index, parentIndex,
                 isValidationTip);
             token.ThrowIfCancellationRequested();
@@ -1123,11 +1123,11 @@ namespace ZalsaNor
 
         string IFinder.GenerateElementInformation(IntPtr hWnd, IntPtr mainWindowHandle, IUIElement element)
         {
-            bool isWindowAccessibityEnabled;
+            bool isWindowAccessibilityEnabled;
             var automationRootElement =
-                GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out isWindowAccessibityEnabled);
+                GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out isWindowAccessibilityEnabled);
             // This relies on this.request having been set by an earlier GetElements call.
-            if (!isWindowAccessibityEnabled)
+            if (!isWindowAccessibilityEnabled)
                 return CommonUtil.DummyResponse(500, request.step, request.flow_id,
                   TaldabexConstants.INTERNAL_ERROR, "Application accessibility is not enabled");
 
@@ -1165,10 +1165,10 @@ namespace ZalsaNor
             try
             {
                 var automationRootElement =
-                    GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out var isWindowAccesiblitityEnabled);
+                    GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out var isWindowAccessibilityEnabled);
                 int tokenhashcode = token.GetHashCode();
 
-                if (!isWindowAccesiblitityEnabled)
+                if (!isWindowAccessibilityEnabled)
                 {
                     Log.Log.Debug(
                         "Accessibility is not enabled,sending dummy response for all MultiFindRequests");
@@ -1191,14 +1191,14 @@ namespace ZalsaNor
             {
                 var automation = AutomationUtil.GetAutomation();
                 var automationRootElement =
-                    GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out var isWindowAccesiblitityEnabled);
+                    GetAutomationRootElementFromHandle(hWnd, mainWindowHandle, out var isWindowAccessibilityEnabled);
                 int tokenhashcode = token.GetHashCode();
 
                 List<MarksV1> marks = new List<MarksV1>();
                 var treeWalker = automation.ControlViewWalker;
                 var source = automationRootElement;
 
-                if (!isWindowAccesiblitityEnabled)
+                if (!isWindowAccessibilityEnabled)
                 {
                     Log.Log.Debug(
                         "Accessibility is not enabled,sending dummy response for all MultiFindRequests");
@@ -1401,16 +1401,16 @@ namespace ZalsaNor
             return response;
         }
 
-        public MarksV1 GenerateMarks(bool isCssRequest, IUIAutomationTreeWalker walkerx, IUIAutomationElement element,
+        public MarksV1 GenerateMarks(bool isCssRequest, IUIAutomationTreeWalker walker, IUIAutomationElement element,
             IUIAutomation automation, CancellationToken token)
         {
             // In CSS mode no tree walking is done, which avoids three walker calls and two index
             // scans per element.
-            var parent = isCssRequest ? null : walkerx.GetParentElement(element);
-            var nextSibling = isCssRequest ? null : walkerx.GetNextSiblingElement(element);
-            var previousSibling = isCssRequest ? null : walkerx.GetPreviousSiblingElement(element);
-            var index = isCssRequest ? -1 : element.GetElementIndexRelativeToSiblingsOnLeft(walkerx);
-            var parentIndex = isCssRequest ? -1 : parent.GetElementIndexRelativeToSiblingsOnLeft(walkerx);
+            var parent = isCssRequest ? null : walker.GetParentElement(element);
+            var nextSibling = isCssRequest ? null : walker.GetNextSiblingElement(element);
+            var previousSibling = isCssRequest ? null : walker.GetPreviousSiblingElement(element);
+            var index = isCssRequest ? -1 : element.GetElementIndexRelativeToSiblingsOnLeft(walker);
+            var parentIndex = isCssRequest ? -1 : parent.GetElementIndexRelativeToSiblingsOnLeft(walker);
             var mark = GenerateMarks(element, parent, nextSibling, previousSibling, index, parentIndex, false);
             Log.Log.DebugFormat("Generating marks with token: {0}", token.GetHashCode());
             token.ThrowIfCancellationRequested();
@@ -2597,13 +2597,13 @@ namespace ZalsaNor
         /// </summary>
         private IUIAutomationCacheRequest GetCacheRequestForGenerateMarks()
         {
-            var walker = AutomationUtil.GetAutomation().CreateCacheRequest();
-            walker.AddProperty(UIA_PropertyIds.UIA_ControlTypePropertyId);
-            walker.AddProperty(UIA_PropertyIds.UIA_NamePropertyId);
-            walker.AddProperty(UIA_PropertyIds.UIA_AutomationIdPropertyId);
-            walker.AddProperty(UIA_PropertyIds.UIA_LocalizedControlTypePropertyId);
+            var cacheRequest = AutomationUtil.GetAutomation().CreateCacheRequest();
+            cacheRequest.AddProperty(UIA_PropertyIds.UIA_ControlTypePropertyId);
+            cacheRequest.AddProperty(UIA_PropertyIds.UIA_NamePropertyId);
+            cacheRequest.AddProperty(UIA_PropertyIds.UIA_AutomationIdPropertyId);
+            cacheRequest.AddProperty(UIA_PropertyIds.UIA_LocalizedControlTypePropertyId);
 
-            return walker;
+            return cacheRequest;
         }
 
         #endregion MultiFind

@@ -92,12 +92,12 @@ namespace ZalsaNor
             return result;
         }
 
-        public override MarksV1 GenerateMarks(IUIAutomationTreeWalker walkerx, IUIAutomationElement element, bool addElementToCache, int counter, IUIAutomation automation, bool isValidationTip = false, CancellationToken token = default(CancellationToken))
+        public override MarksV1 GenerateMarks(IUIAutomationTreeWalker walker, IUIAutomationElement element, bool addElementToCache, int counter, IUIAutomation automation, bool isValidationTip = false, CancellationToken token = default(CancellationToken))
         {
             // Outside the display selector flow the base marks are used unchanged.
             if (!request.is_display_selector_flow)
             {
-                return base.GenerateMarks(walkerx, element, addElementToCache, counter, automation, isValidationTip, token);
+                return base.GenerateMarks(walker, element, addElementToCache, counter, automation, isValidationTip, token);
             }
 
             // Neighbours are fetched from the tree only when one of their properties was
@@ -105,31 +105,31 @@ namespace ZalsaNor
             IUIAutomationElement parentElement = null;
             if (PropertiesRequested(typeof(TaldabexConstants.PARENT_PROPERTIES)))
             {
-                parentElement = walkerx.GetParentElement(element);
+                parentElement = walker.GetParentElement(element);
             }
 
             IUIAutomationElement nextSibling = null;
             if (PropertiesRequested(typeof(TaldabexConstants.FOLLOWING_SIBLING_PROPERTIES)))
             {
-                nextSibling = walkerx.GetNextSiblingElement(element);
+                nextSibling = walker.GetNextSiblingElement(element);
             }
 
             IUIAutomationElement previousSibling = null;
             if (PropertiesRequested(typeof(TaldabexConstants.PRECENDING_SIBLING_PROPERTIES)))
             {
-                previousSibling = walkerx.GetPreviousSiblingElement(element);
+                previousSibling = walker.GetPreviousSiblingElement(element);
             }
 
             // -1 marks that the element index was not requested.
             int element_index = -1;
             if (PropertyRequested(TaldabexConstants.PROPERTIES.Element_Index.ToString()))
             {
-                element_index = element.GetElementIndexRelativeToSiblingsOnLeft(walkerx);
+                element_index = element.GetElementIndexRelativeToSiblingsOnLeft(walker);
             }
 
             // The parent index is computed whether or not parent properties were requested, so it
             // is called on a null parentElement when none were.
-            int parent_element_index = parentElement.GetElementIndexRelativeToSiblingsOnLeft(walkerx);
+            int parent_element_index = parentElement.GetElementIndexRelativeToSiblingsOnLeft(walker);
 
             MarksV1 marks = GenerateMarks(element, parentElement, nextSibling, previousSibling, element_index, parent_element_index, isValidationTip);
 
