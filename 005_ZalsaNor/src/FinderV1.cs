@@ -80,8 +80,7 @@ namespace ZalsaNor
                 var marks = WalkThroughCollection(automationElementArray, true, automation, token);
 
                 Log.Log.Debug("marks created");
-                var result = CreateResponse(hWnd, mainWindowHandle, request, marks);
-                return result;
+                return CreateResponse(hWnd, mainWindowHandle, request, marks);
             }
             catch (OperationCanceledException e)
             {
@@ -146,10 +145,10 @@ namespace ZalsaNor
                 // Control type 50025 under a parent of the same type, with Children scope, is
                 // found by walking direct children with the tree walker instead of a FindAll
                 // property search.
-                if (source.CurrentControlType == 50025 && request.control_type_id == 50025 && treeScope == TreeScope.TreeScope_Children)
+                if (source.CurrentControlType == FinderConstants.CustomControlType && request.control_type_id == FinderConstants.CustomControlType && treeScope == TreeScope.TreeScope_Children)
                 {
                     Log.Log.Debug("need to look up child custom control type from parent custom control type");
-                    var customChildren = GetChildrenBy(source, 50025, request.lookup_first_element, automation);
+                    var customChildren = GetChildrenBy(source, FinderConstants.CustomControlType, request.lookup_first_element, automation);
                     Log.Log.DebugFormat("custom children: {0}", customChildren.Count);
                     var marksCustom = WalkThroughCollection(customChildren, true, automation, false, CancellationToken.None);
                     Log.Log.Debug("marks created");
@@ -621,9 +620,9 @@ namespace ZalsaNor
                 marksHierarchy = marks
             };
 
-            // When the window type is 2, the marks are dropped from the response and only the
-            // window bounds are sent.
-            if (targetWindowType == 2)
+            // When the window is shown minimized, the marks are dropped from the response and only
+            // the window bounds are sent.
+            if (targetWindowType == WndTrigger.SW_SHOWMINIMIZED)
             {
                 response.marksHierarchy = new List<MarksV1>();
             }
@@ -782,9 +781,9 @@ namespace ZalsaNor
                 type = elementproperties.Get(UIA_PropertyIds.UIA_ControlTypePropertyId, uniqueId, uiElement),
                 runtime_id = (int[])runtimeID,
                 class_name = elementproperties.Get(UIA_PropertyIds.UIA_ClassNamePropertyId, uniqueId, uiElement),
-                is_offscreen = ((object)CommonUtil.GetPropertyValue(UIA_PropertyIds.UIA_IsOffscreenPropertyId, uiElement))
+                is_offscreen = CommonUtil.GetPropertyValue(UIA_PropertyIds.UIA_IsOffscreenPropertyId, uiElement)
                     .ToString(),
-                is_enabled = ((object)CommonUtil.GetPropertyValue(UIA_PropertyIds.UIA_IsEnabledPropertyId, uiElement))
+                is_enabled = CommonUtil.GetPropertyValue(UIA_PropertyIds.UIA_IsEnabledPropertyId, uiElement)
                     .ToString(),
                 value_pattern = patternValue
             };
@@ -794,7 +793,7 @@ namespace ZalsaNor
                 // Reads the LegacyIAccessible value through its raw property id. ToString throws
                 // if the property comes back null.
                 mark.element_text = uiElement.GetCurrentPropertyValue(LEGACYIACCESSIBLEVALUEID).ToString();
-                ((Request)mark).isValidationTip = true;
+                mark.isValidationTip = true;
             }
 
             if (parent != null)
@@ -1211,11 +1210,11 @@ namespace ZalsaNor
                     marks = new List<MarksV1>();
                     // The custom-child rule applies only while the root itself has control type
                     // 50025. Each request starts with no marks and no response of its own.
-                    if (source.CurrentControlType == 50025 && request.request.control_type_id == 50025 &&
+                    if (source.CurrentControlType == FinderConstants.CustomControlType && request.request.control_type_id == FinderConstants.CustomControlType &&
                         request.request.lookup_scope == (int)TreeScope.TreeScope_Children)
                     {
                         Log.Log.Debug("need to look up child custom control type from parent custom control type");
-                        var customChildren = GetChildrenBy(source, 50025, request.request.lookup_first_element, automation);
+                        var customChildren = GetChildrenBy(source, FinderConstants.CustomControlType, request.request.lookup_first_element, automation);
                         Log.Log.DebugFormat("custom children: {0}", customChildren.Count);
                         foreach (var child in customChildren)
                         {
@@ -1387,7 +1386,7 @@ namespace ZalsaNor
                 marksHierarchy = marks
             };
 
-            if (targetWindowType == 2)
+            if (targetWindowType == WndTrigger.SW_SHOWMINIMIZED)
             {
                 response.marksHierarchy = new List<MarksV1>();
             }
@@ -1808,7 +1807,7 @@ namespace ZalsaNor
             if (mfr.request.isValidationTip)
             {
                 mark.element_text = element.automationElement.GetCurrentPropertyValue(LEGACYIACCESSIBLEVALUEID).ToString();
-                ((Request)mark).isValidationTip = true;
+                mark.isValidationTip = true;
             }
             if (element.parentElement != null)
             {
@@ -2016,10 +2015,7 @@ namespace ZalsaNor
                     mfr.request.flow_id, mfr.request.step, token.GetHashCode());
 
                 var marks = WalkThroughCollection(source, mfr, marksCache, mainWindowHandle, token);
-                var response = CreateResponse(mainWindowHandle, mfr, marks, marksCache,token);
-
-
-                mfr.response = response;
+                mfr.response = CreateResponse(mainWindowHandle, mfr, marks, marksCache,token);
             }
         }
 
@@ -2274,7 +2270,7 @@ namespace ZalsaNor
                 if (mfr.request.isValidationTip)
                 {
                     mark.element_text = automationElement.GetCurrentPropertyValue(LEGACYIACCESSIBLEVALUEID).ToString();
-                    ((Request)mark).isValidationTip = true;
+                    mark.isValidationTip = true;
                 }
                 
                 marks.Add(mark);

@@ -17,11 +17,11 @@ namespace ZalsaNor
     private List<IUIAutomationCondition> getDefaultConditions(Request request, IUIAutomation automation)
     {
       // The control type id is matched against UIA property 30003 (ControlType).
-      int num = request.control_type_id;
+      int controlTypeId = request.control_type_id;
       int windowProcessId = GetWindowProcessID(mainWindowHandle);
       List<IUIAutomationCondition> conditions = new List<IUIAutomationCondition>();
       // The control type condition is added whether or not the request has attributes.
-      conditions.Add(automation.CreatePropertyCondition(30003, num));
+      conditions.Add(automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, controlTypeId));
       if (request.attributes == null || request.attributes.Count == 0)
         return conditions;
       foreach (AdditionalProperty attribute in request.attributes)
@@ -29,11 +29,11 @@ namespace ZalsaNor
         // Only attributes with an "=" comparison become conditions; boolean values count as true
         // only for the text "true", ignoring case.
         if (attribute.attribute.Equals(TaldabexConstants.PROPERTIES.IsNumberEditorValue.ToString()) && attribute.type.Equals("="))
-          conditions.Add(automation.CreatePropertyCondition(30010, attribute.value.ToString().ToLower().Equals("true")));
+          conditions.Add(automation.CreatePropertyCondition(UIA_PropertyIds.UIA_IsEnabledPropertyId, attribute.value.ToString().ToLower().Equals("true")));
         if (attribute.attribute.Equals(TaldabexConstants.PROPERTIES.IsOffscreen.ToString()) && attribute.type.Equals("="))
-          conditions.Add(automation.CreatePropertyCondition(30022, attribute.value.ToString().ToLower().Equals("true")));
+          conditions.Add(automation.CreatePropertyCondition(UIA_PropertyIds.UIA_IsOffscreenPropertyId, attribute.value.ToString().ToLower().Equals("true")));
         if (attribute.attribute.Equals(TaldabexConstants.PROPERTIES.LocalizedControlType.ToString()) && attribute.type.Equals("="))
-          conditions.Add(automation.CreatePropertyCondition(30004, attribute.value));
+          conditions.Add(automation.CreatePropertyCondition(UIA_PropertyIds.UIA_LocalizedControlTypePropertyId, attribute.value));
       }
       return conditions;
     }
@@ -55,7 +55,7 @@ namespace ZalsaNor
            
             if (!string.IsNullOrWhiteSpace(request.automation_id))
             {
-                conditions.Add(automation.CreatePropertyCondition(30011, request.automation_id));
+                conditions.Add(automation.CreatePropertyCondition(UIA_PropertyIds.UIA_AutomationIdPropertyId, request.automation_id));
                 Log.Log.DebugFormat("FinderV2:Adding Automation ID for Finder Condition: {0}", request.automation_id);
             }
             
@@ -65,20 +65,20 @@ namespace ZalsaNor
             if (!string.IsNullOrEmpty(request.name))
             {
                 Log.Log.DebugFormat("FinderV2:Adding Name for Finder Condition: {0}",request.name);
-                conditions.Add(automation.CreatePropertyCondition(30005, request.name));
+                conditions.Add(automation.CreatePropertyCondition(UIA_PropertyIds.UIA_NamePropertyId, request.name));
             }
 
             if (!string.IsNullOrWhiteSpace(request.class_name))
             {
                 Log.Log.DebugFormat("FinderV2:Adding ClassName for Finder Condition : {0}",request.class_name);
-                conditions.Add(automation.CreatePropertyCondition(30012, request.class_name));
+                conditions.Add(automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ClassNamePropertyId, request.class_name));
             }
             
 
             if (!string.IsNullOrWhiteSpace(request.help_text))
             {
                 Log.Log.DebugFormat("FinderV2:Adding HelpText for Finder Condition : {0}",request.help_text);
-                conditions.Add(automation.CreatePropertyCondition(30013, request.help_text));
+                conditions.Add(automation.CreatePropertyCondition(UIA_PropertyIds.UIA_HelpTextPropertyId, request.help_text));
             }
 
             // Cancellation is checked once, just before the query, because the UIA search itself
@@ -88,8 +88,7 @@ namespace ZalsaNor
             Log.Log.DebugFormat("FinderV2:Executing Query with condition: {0}",conditions);
             // CreateAndConditionFromArray joins every collected condition, so each one given must
             // match on the same element.
-            IUIAutomationElement result = element.FindFirst(treeScope, automation.CreateAndConditionFromArray(conditions.ToArray()));
-            return result;
+            return element.FindFirst(treeScope, automation.CreateAndConditionFromArray(conditions.ToArray()));
         }
 
         public override MarksV1 GenerateMarks(IUIAutomationTreeWalker walker, IUIAutomationElement element, bool addElementToCache, int counter, IUIAutomation automation, bool isValidationTip = false, CancellationToken token = default(CancellationToken))
