@@ -97,8 +97,8 @@ namespace ZalsaNor.Ocr
                     height = bitmap.Height;
             }
 
-            Bitmap stichedBitmap = ImageProcessing.EmptyBitmap(width, height);
-            using (Graphics gfx = Graphics.FromImage(stichedBitmap))
+            Bitmap stitchedBitmap = ImageProcessing.EmptyBitmap(width, height);
+            using (Graphics gfx = Graphics.FromImage(stitchedBitmap))
             {
                 int index = 0;
                 foreach (var image in bitmaps)
@@ -110,7 +110,7 @@ namespace ZalsaNor.Ocr
                 }
             }
 
-            return stichedBitmap;
+            return stitchedBitmap;
         }
 
         public static Bitmap InvertColorMatrix(Bitmap imgSource)
