@@ -16,8 +16,8 @@ namespace ZalsaNor
         /// </summary>
         public static void EnableAccessibility(IntPtr hwnd, bool MinimizeEnd,int targetProcessId, bool firstTime = false)
         {
-            string accessbilityType = GetAccessibilityType();
-            if (IsJava(accessbilityType))
+            string accessibilityType = GetAccessibilityType();
+            if (IsJava(accessibilityType))
             {
                 return;
             }

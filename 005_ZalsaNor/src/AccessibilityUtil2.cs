@@ -12,9 +12,9 @@ namespace ZalsaNor
         public void EnableAccessibility(IntPtr hwnd, int targetProcessId)
         {
             // Reads the process-wide type that FinderFactoryV2 sets per request.
-            string accessbilityType = GetAccessibilityType();
+            string accessibilityType = GetAccessibilityType();
             // Java apps are skipped entirely, so no enabler is looked up for them.
-            if (AccesibilityUtil.IsJava(accessbilityType))
+            if (AccesibilityUtil.IsJava(accessibilityType))
             {
                 return;
             }

@@ -38,11 +38,11 @@ namespace ZalsaNor
                 // The accessibility type is read only when a finder is first built for a version,
                 // so a cached v2 finder keeps the SAP or non-SAP choice made at that time until
                 // ResetValues.
-                string accesibilityType = AccesibilityUtil.GetAccessibilityType();
+                string accessibilityType = AccesibilityUtil.GetAccessibilityType();
                 switch (activeFinderVersion)
                 {
                     case FINDER_V2:
-                        if (AccesibilityUtil.IsSAPGUI(accesibilityType))
+                        if (AccesibilityUtil.IsSAPGUI(accessibilityType))
                         {
                             finderInstance = new SAPFinder();
                         }

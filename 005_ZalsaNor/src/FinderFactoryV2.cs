@@ -15,18 +15,18 @@ namespace ZalsaNor
     public class FinderFactoryV2:IFinderFactory
     {
 
-        private IAccessibilityUtil accesibilityUtil2;
+        private IAccessibilityUtil accessibilityUtil;
         private IUIAutomation automation;
         private IUIAutomationElement automationRootElement;
 
         public FinderFactoryV2()
         {
-            accesibilityUtil2 = new AccessibilityUtil2();
+            accessibilityUtil = new AccessibilityUtil2();
         }
 
-        public FinderFactoryV2(IAccessibilityUtil accesibilityUtil2)
+        public FinderFactoryV2(IAccessibilityUtil accessibilityUtil)
         {
-            this.accesibilityUtil2 = accesibilityUtil2;
+            this.accessibilityUtil = accessibilityUtil;
         }
         public IAutomationWrapper AutomationWrapperInstance(Request request)
         {
@@ -41,7 +41,7 @@ namespace ZalsaNor
             {
                 CommonUtil._accessibility_type = "uiautomation";
                 // With the parameterless constructor this is an AccessibilityUtil2.
-                accesibilityUtil2.EnableAccessibility(hwnd, request.processId);
+                accessibilityUtil.EnableAccessibility(hwnd, request.processId);
                 automation = AutomationUtil.GetAutomation();
                 automationRootElement = AutomationUtil.GetAutomationRootElement();
                 wrapper = new AutomationWrapper(automation, automationRootElement);

@@ -125,13 +125,13 @@ namespace ZalsaNor
             //* Random element verification step
 
             // Enable accessibility using random elements verification
-            bool isAccessibiltyEnabled = EnableAccessibilityUsingRandomFirstElements(hwnd);
-            Logger.Debug($"Accessibility Enabled for handle {hwnd} for process {CalbeFen.Helper.ProcessUtil.GetProcessNameByProcessId(CalbeFen.Helper.ProcessUtil.GetProcessIdFromHandle(hwnd))}? : {isAccessibiltyEnabled}");
+            bool isAccessibilityEnabled = EnableAccessibilityUsingRandomFirstElements(hwnd);
+            Logger.Debug($"Accessibility Enabled for handle {hwnd} for process {CalbeFen.Helper.ProcessUtil.GetProcessNameByProcessId(CalbeFen.Helper.ProcessUtil.GetProcessIdFromHandle(hwnd))}? : {isAccessibilityEnabled}");
 
             // If accessibility is not enabled, try to enable it using resize window workaround
             // Resize window workaround after the random elements verification step
             // and then perform the findall verification step
-            if (!isAccessibiltyEnabled)
+            if (!isAccessibilityEnabled)
             {
                 // When adjustment is disabled the window is not resized, and the FindAll check
                 // below falls back to the same control type probe that has just failed.
@@ -140,8 +140,8 @@ namespace ZalsaNor
                     Logger.Debug("Trying to enable accessibility using resize window workaround.");
                     RestoreWindowForAccessibility(hwnd);
                 }
-                isAccessibiltyEnabled = EnableAccessibilityUsingFindAll(hwnd);
-                if (!isAccessibiltyEnabled)
+                isAccessibilityEnabled = EnableAccessibilityUsingFindAll(hwnd);
+                if (!isAccessibilityEnabled)
                 {
                     // Stores false, not a removal, so EnableAccessibility skips this handle until
                     // it is cleared or no longer active.
@@ -149,7 +149,7 @@ namespace ZalsaNor
                     Logger.DebugFormat("Failed to enable accessibility for this handle {0}.", hwnd);
                 }
             }
-            return isAccessibiltyEnabled;
+            return isAccessibilityEnabled;
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace ZalsaNor.Finder
                 // Segmentation requests get their accessibility type from control_type before
                 // grouping, which overwrites any type they came with.
                 if (request.nativeMethod.Equals("desktop_get_elements_for_multifind_segmentation")) {
-                    PopulateAccesibiltyType(request.multi_find_request);
+                    PopulateAccessibilityType(request.multi_find_request);
                 } 
                 if (request.nativeMethod.Equals("desktop_get_elements_for_multifind") || request.nativeMethod.Equals("desktop_get_elements_for_multifind_segmentation"))
                 {
@@ -260,7 +260,7 @@ namespace ZalsaNor.Finder
         /// Controls whose type starts with "GUI", case-insensitively, are treated as SAP GUI.
         /// Everything else is treated as UI Automation. A null control_type throws here.
         /// </summary>
-        private static void PopulateAccesibiltyType(Request[] multiFindRequest)
+        private static void PopulateAccessibilityType(Request[] multiFindRequest)
         {
             foreach (var request in multiFindRequest)
             {
