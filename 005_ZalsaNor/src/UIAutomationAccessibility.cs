@@ -260,8 +260,7 @@ namespace ZalsaNor
             int processId = CalbeFen.Helper.ProcessUtil.GetProcessIdFromHandle(hwnd);
             // A process id of 0 means the handle resolved to no process, for example a stale
             // handle.
-            bool ret = (processId == 0 || CalbeFen.Helper.ProcessUtil.GetProcessNameByProcessId(processId) == "Idle" || CalbeFen.Helper.WinApiHelper.IsWindowHandleNW(hwnd)) || !CalbeFen.Helper.ProcessUtil.IsHandleOfTargetProcess(hwnd);
-            return ret;
+            return (processId == 0 || CalbeFen.Helper.ProcessUtil.GetProcessNameByProcessId(processId) == "Idle" || CalbeFen.Helper.WinApiHelper.IsWindowHandleNW(hwnd)) || !CalbeFen.Helper.ProcessUtil.IsHandleOfTargetProcess(hwnd);
         }
 
         private bool IsValidElement(IUIAutomationElement element)
@@ -295,8 +294,8 @@ namespace ZalsaNor
             // Saves the normal restore rectangle so it can be put back after the toggle.
             int left = placement.rcNormalPosition.X;
             int top = placement.rcNormalPosition.Y;
-            int right = placement.rcNormalPosition.Width;
-            int bottom = placement.rcNormalPosition.Height;
+            int width = placement.rcNormalPosition.Width;
+            int height = placement.rcNormalPosition.Height;
             placement.rcNormalPosition.X = rc.Left; // pass out x,y
             placement.rcNormalPosition.Y = rc.Top;
             placement.rcNormalPosition.Width = len;
@@ -312,8 +311,8 @@ namespace ZalsaNor
             // restore the rect value
             placement.rcNormalPosition.X = left;
             placement.rcNormalPosition.Y = top;
-            placement.rcNormalPosition.Width = right;
-            placement.rcNormalPosition.Height = bottom;
+            placement.rcNormalPosition.Width = width;
+            placement.rcNormalPosition.Height = height;
             placement.showCmd = NativeMethods.ShowWindowCommands.ShowMaximized;
             NativeMethods.SetWindowPlacement(hwnd, ref placement);
         }
@@ -401,7 +400,7 @@ namespace ZalsaNor
                 // probe instead.
                 if (!CommonUtil.DisableAccessibilityAdjustment)
                 {
-                    var enableAccessibilityCondition = automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, 50000);
+                    var enableAccessibilityCondition = automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, UIAutomationControlTypeIdentifiers.ButtonControlType);
                     var accessibleElementsArrayWithEmptyLabel = rootElement.FindAll(TreeScope.TreeScope_Descendants, enableAccessibilityCondition);
                     if (accessibleElementsArrayWithEmptyLabel.Length > 0)
                     {
@@ -452,7 +451,7 @@ namespace ZalsaNor
         {
             Guid guid = new Guid("{618736E0-3C3D-11CF-810C-00AA00389B71}");
             Guid guid2 = new Guid("{E89F726E-C4F4-4C19-BB19-B647D7FA8478}");
-            int num = 0;
+            int retries = 0;
 
             // Loops at most twice. A missing second interface is retried once, and the second miss
             // returns -1.
@@ -481,12 +480,12 @@ namespace ZalsaNor
                         obj = m_spAccessible2 as IAccessible;
                         if (obj == null)
                         {
-                            if (num == 1)
+                            if (retries == 1)
                             {
                                 return -1;
                             }
 
-                            num++;
+                            retries++;
                             continue;
                         }
                     }
