@@ -37,14 +37,13 @@ namespace ZalsaNor
             Logger.Log.Info("desktop_get_element_by_type:");
             this.mainWindowHandle = mainWindowHandle;
 
-            List<IUIElement> elementCollection = FindAll(@request, hWnd);
+            List<IUIElement> elementCollection = FindAll(request, hWnd);
             if (elementCollection == null || elementCollection.Count == 0)
             {
                 Logger.Log.WarnFormat("No element found for step {0}", request.step);
                 return DummyResponse(404, request.step, request.flow_id);
             }
-            string response = CreateResponse(hWnd, mainWindowHandle, request, elementCollection);
-            return response;
+            return CreateResponse(hWnd, mainWindowHandle, request, elementCollection);
         }
 
         public string GetElementsByCondition(IntPtr hWnd, IntPtr mainWindowHandle, string utfString, Request message)
@@ -102,8 +101,7 @@ namespace ZalsaNor
                 return DummyResponse(404, message.step, message.flow_id);
             }
 
-            string response = CreateResponse(hWnd, mainWindowHandle, message, searchElements);
-            return response;
+            return CreateResponse(hWnd, mainWindowHandle, message, searchElements);
         }
 
         protected bool doesElementMatch(Request message, GuiComponent component)
@@ -126,7 +124,7 @@ namespace ZalsaNor
             "Step: " + request.step.ToString() + " " +
             "ID: " + request.automation_id + " " +
             request.name);
-            int isElementFound = 0;
+            int foundCount = 0;
             List<IUIElement> foundUIElements = new List<IUIElement>();
             GuiSession currentSession = SAPElementProcessor.Instance.getSession(hWnd);
 
@@ -173,7 +171,7 @@ namespace ZalsaNor
                         SapFinderRequestThrottler.Instance.Add(request.automation_id);
                     }
                     Logger.Log.DebugFormat("AutomationId lookup found {0} elements", foundUIElements.Count);
-                    isElementFound = foundUIElements.Count;
+                    foundCount = foundUIElements.Count;
                 }
                 else
                 {
@@ -183,7 +181,7 @@ namespace ZalsaNor
 
             // Name lookup is only a fallback, used when the id path found nothing, was throttled,
             // or no id was given.
-            if (isElementFound == 0 && false == string.IsNullOrEmpty(request.name))
+            if (foundCount == 0 && false == string.IsNullOrEmpty(request.name))
             {
                 // Process for finding element by name, if not already throttled due to not finding etc.
                 if (false == SapFinderRequestThrottler.Instance.IsThrottled(request.name))
@@ -203,7 +201,7 @@ namespace ZalsaNor
                     {
                         SapFinderRequestThrottler.Instance.Add(request.name);
                     }
-                    isElementFound = foundUIElements.Count;
+                    foundCount = foundUIElements.Count;
                 }
                 else
                 {
@@ -211,7 +209,7 @@ namespace ZalsaNor
                 }
             }
 
-            if (isElementFound == 0)
+            if (foundCount == 0)
             {
                 Logger.Log.DebugFormat("ControlTypeId lookup found {0} elements", foundUIElements.Count);
             }
@@ -224,9 +222,9 @@ namespace ZalsaNor
         {
             List<MarksV1> hierarchy = WalkThroughCollection(elementCollection, hWnd);
             NativeMethods.RECT rect;
-            int x, y;
+            int width, height;
             //evaluate the window size and status
-            int result = ScalingMethods.GetTargetWindowSize(hWnd, out rect, out x, out y);
+            int result = ScalingMethods.GetTargetWindowSize(hWnd, out rect, out width, out height);
 
             // Scale the Window rect with AppScale if it is not native rectangle.
             CommonUtil.ScaleWindowRect(ref rect, windowScaleFactor);
@@ -237,9 +235,9 @@ namespace ZalsaNor
                 status = 200,
                 flow_id = flowId
             };
-            // A window size result of 2 suppresses all marks. The window rect and handle are still
+            // A minimized window suppresses all marks. The window rect and handle are still
             // reported with status 200.
-            if (result == 2)
+            if (result == TaldabexConstants.WndTrigger.SW_SHOWMINIMIZED)
             {
                 response.marksHierarchy = new List<MarksV1>();
             }
@@ -262,9 +260,9 @@ namespace ZalsaNor
         protected ResponseV1 CreateResponseForCache(IntPtr hWnd, Request request, List<MarksV1> marks, CancellationToken token = default(CancellationToken))
         {
             NativeMethods.RECT rect;
-            int x, y;
+            int width, height;
             //evaluate the window size and status
-            int result = ScalingMethods.GetTargetWindowSize(hWnd, out rect, out x, out y);
+            int result = ScalingMethods.GetTargetWindowSize(hWnd, out rect, out width, out height);
 
             // Scale the Window rect with AppScale if it is not native rectangle.
             CommonUtil.ScaleWindowRect(ref rect, windowScaleFactor);
@@ -275,7 +273,7 @@ namespace ZalsaNor
                 status = 200,
                 flow_id = request.flow_id
             };
-            if (result == 2)
+            if (result == TaldabexConstants.WndTrigger.SW_SHOWMINIMIZED)
             {
                 response.marksHierarchy = new List<MarksV1>();
             }
@@ -301,9 +299,7 @@ namespace ZalsaNor
                 ((ZalveliaSAPWrapper)elementCollection[0].getElement()).id = request.automation_id;
             }
 
-            ResponseV1 response = CreateResponse(hWnd, elementCollection, request.step, request.flow_id);
-
-            return response;
+            return CreateResponse(hWnd, elementCollection, request.step, request.flow_id);
         }
 
         private string CreateResponse(IntPtr hWnd, IntPtr mainWindowHandle, Request request, List<IUIElement> elementCollection)
@@ -420,16 +416,16 @@ namespace ZalsaNor
         {
 
             NativeMethods.RECT rect;
-            int x, y;
+            int width, height;
             //evaluate the window size and status
-            int result = ScalingMethods.GetTargetWindowSize(hWnd, out rect, out x, out y);
+            int result = ScalingMethods.GetTargetWindowSize(hWnd, out rect, out width, out height);
 
             // Scale the Window rect with AppScale if it is not native rectangle.
             CommonUtil.ScaleWindowRect(ref rect, windowScaleFactor);
 
             List<MarksV1> hierarchy = WalkThroughCollection(elementCollection, hWnd);
             ResponseV1 response = new ResponseV1();
-            if (result == 2)
+            if (result == TaldabexConstants.WndTrigger.SW_SHOWMINIMIZED)
             {
                 response.marksHierarchy = new List<MarksV1>();
             }
@@ -997,9 +993,9 @@ namespace ZalsaNor
             }
 
             NativeMethods.RECT rect;
-            int x, y;
+            int width, height;
             //evaluate the window size and status
-            int result = ScalingMethods.GetTargetWindowSize(hWnd, out rect, out x, out y);
+            int result = ScalingMethods.GetTargetWindowSize(hWnd, out rect, out width, out height);
 
             // Scale the Window rect with AppScale if it is not native rectangle.
             CommonUtil.ScaleWindowRect(ref rect, windowScaleFactor);
@@ -1010,9 +1006,9 @@ namespace ZalsaNor
                 status = 200,
                 flow_id = mfr.request.flow_id
             };
-            // Here the marks are also dropped when the hierarchy is empty, and a result of 2
+            // Here the marks are also dropped when the hierarchy is empty, and a minimized window
             // yields an empty list.
-            if (result != 2 && marksHierarchy.Count > 0)
+            if (result != TaldabexConstants.WndTrigger.SW_SHOWMINIMIZED && marksHierarchy.Count > 0)
             {
                 response.marksHierarchy = marksHierarchy;
             }
@@ -1060,7 +1056,7 @@ namespace ZalsaNor
 
             if(mfr.request.isValidationTip){
                 marks.element_text = tooltip;
-                ((Request)marks).isValidationTip = true;
+                marks.isValidationTip = true;
             }
 
 
@@ -1107,7 +1103,7 @@ namespace ZalsaNor
                     // For validation tips, help_text is copied into element_text. The cached mark
                     // is also modified, so this persists for later steps that reuse it.
                     markOfElement.element_text = markOfElement.help_text;
-                    ((Request)markOfElement).isValidationTip = true;
+                    markOfElement.isValidationTip = true;
                 }
 
                 marksCollection.Add(markOfElement);

@@ -118,12 +118,10 @@ namespace ZalsaNor.Finder
         public ResponseV1 FindAllElementsByType(Request request, CancellationToken token)
         {
             Stopwatch perflogger = Stopwatch.StartNew();
-            ResponseV1 response = null;
             int elementCount = 0;
             try
             {
-                response = FindByType(request, token, ref elementCount);
-                return response;
+                return FindByType(request, token, ref elementCount);
             }
             finally
             {
@@ -139,12 +137,10 @@ namespace ZalsaNor.Finder
         public ResponseV1 FindFirstByType(Request request, CancellationToken token)
         {
             Stopwatch perflogger = Stopwatch.StartNew();
-            ResponseV1 response = null;
             int elementCount = 0;
             try
             {
-                response = FindByType(request, token, ref elementCount);
-                return response;
+                return FindByType(request, token, ref elementCount);
             }
             finally
             {
@@ -328,7 +324,7 @@ namespace ZalsaNor.Finder
         /// </summary>
         public string GenerateElementInformationForMultiFind(IntPtr mainWindowHandle, List<object> cachedElement, Dictionary<object, MarksV1> marksCache, MultiFindRequest request, CancellationToken token)
         {
-            string id = null;
+            string response = null;
             List<MarksV1> markList = new List<MarksV1>();
             MarksV1 mark = new MarksV1();
             windowScaleFactor = CommonUtil.DisableScaleFactor ? 1d : CommonUtil.GetMonitorScaleFactor(mainWindowHandle);
@@ -369,9 +365,9 @@ namespace ZalsaNor.Finder
             }
             if (markList.Count > 0)
             {
-                id = MultiFinderRouterV2.InstanceV2.CreateResponseForCache(mainWindowHandle, request.request, markList, token);
+                response = MultiFinderRouterV2.InstanceV2.CreateResponseForCache(mainWindowHandle, request.request, markList, token);
             }
-            return id;
+            return response;
         }
         public ResponseV1[] FindAllElementsByConditionForSegmentation(List<MultiFindRequest> multiFindRequest, IntPtr mainWindowHandle, CancellationToken token)
         {
@@ -394,8 +390,7 @@ namespace ZalsaNor.Finder
                 {
                     if (currentRequest.response != null)
                     {
-                        ResponseV1 resp = JsonConvert.DeserializeObject<ResponseV1>(currentRequest.response);
-                        finalResponse[index] = resp;
+                        finalResponse[index] = JsonConvert.DeserializeObject<ResponseV1>(currentRequest.response);
                     }
                     else
                     {
