@@ -66,12 +66,12 @@ namespace ZalsaNor
         {
             foreach (Tuple<string, string, string, int> tupleKey in _cacheForMultiFind.Keys)
             {
-                List<Object> xx;
+                List<Object> removedElements;
                 // Entries of the same transaction and content type cached for another flow are
                 // dropped, so a stale match of an earlier flow is not offered again.
                 if(tupleKey.Item1 == mfr.transaction_id && tupleKey.Item2 == mfr.request.content_type && tupleKey.Item3 != mfr.request.flow_id)
                 {
-                    _cacheForMultiFind.TryRemove(tupleKey, out xx);
+                    _cacheForMultiFind.TryRemove(tupleKey, out removedElements);
                 }
             }
         }

@@ -94,15 +94,15 @@ namespace ZalsaNor
                 // ones for that version.
                 IFinder _finder = FinderFactory.FinderInstance(versionEntry.Key);
 
-                Dictionary<string, List<MultiFindRequest>> mPFinderRequests = versionEntry.Value;
+                Dictionary<string, List<MultiFindRequest>> requestsByKind = versionEntry.Value;
 
-                if (mPFinderRequests.ContainsKey(nonCSSRequest))
+                if (requestsByKind.ContainsKey(nonCSSRequest))
                 {
-                    _finder.GetElements(mPFinderRequests[nonCSSRequest], marksList,hwnd, mainwindowhandle, token);
+                    _finder.GetElements(requestsByKind[nonCSSRequest], marksList,hwnd, mainwindowhandle, token);
                 }
-                if (mPFinderRequests.ContainsKey(cssRequest))
+                if (requestsByKind.ContainsKey(cssRequest))
                 {
-                    _finder.GetElementsByCondition(mPFinderRequests[cssRequest], marksList, hwnd, mainwindowhandle, token);
+                    _finder.GetElementsByCondition(requestsByKind[cssRequest], marksList, hwnd, mainwindowhandle, token);
                 }
             }
 
@@ -136,11 +136,11 @@ namespace ZalsaNor
                 if (x.response == null)
                 {
                     string version = x.request.native_finder_version;
-                    Dictionary<string, List<MultiFindRequest>> xx = versionMap.ContainsKey(version) ? versionMap[version] : null;
-                    if (xx == null)
+                    Dictionary<string, List<MultiFindRequest>> requestsByKind = versionMap.ContainsKey(version) ? versionMap[version] : null;
+                    if (requestsByKind == null)
                     {
-                        xx = new Dictionary<string, List<MultiFindRequest>>();
-                        versionMap.Add(version, xx);
+                        requestsByKind = new Dictionary<string, List<MultiFindRequest>>();
+                        versionMap.Add(version, requestsByKind);
                     } 
 
                     // The display-selector flag decides the bucket: false goes to "non_css", true
@@ -151,7 +151,7 @@ namespace ZalsaNor
                         if (nonCSSList == null)
                         {
                             nonCSSList = new List<MultiFindRequest>();
-                            xx.Add(nonCSSRequest, nonCSSList);
+                            requestsByKind.Add(nonCSSRequest, nonCSSList);
                         }
                         nonCSSList.Add(x);
                     }
@@ -161,7 +161,7 @@ namespace ZalsaNor
                         if (CSSList == null)
                         {
                             CSSList = new List<MultiFindRequest>();
-                            xx.Add(cssRequest, CSSList);
+                            requestsByKind.Add(cssRequest, CSSList);
                         }
                         CSSList.Add( x);
                     }

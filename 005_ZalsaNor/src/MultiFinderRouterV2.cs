@@ -163,12 +163,12 @@ namespace ZalsaNor
         public string CreateResponseForCache(IntPtr hWnd,
             CalbeFen.Contract.Request request, List<MarksV1> marks, System.Threading.CancellationToken token)
         {
-            int returnValue;
+            int targetWindowType;
             NativeMethods.RECT windowRect;
-            int x;
-            int y;
+            int width;
+            int height;
 
-            returnValue = CalbeFen.Win32.ScalingMethods.GetTargetWindowSize(hWnd, out windowRect, out x, out y);
+            targetWindowType = CalbeFen.Win32.ScalingMethods.GetTargetWindowSize(hWnd, out windowRect, out width, out height);
 
             // Passing 0 as the factor is used when scaling is disabled.
             CommonUtil.ScaleWindowRect(ref windowRect,
@@ -180,9 +180,9 @@ namespace ZalsaNor
                 status = CalbeFen.TaldabexConstants.OK_200,
                 flow_id = request.flow_id
             };
-            // A return value of 2 from GetTargetWindowSize causes the marks to be replaced with an
-            // empty list, while the window bounds are still reported.
-            if (returnValue != 2)
+            // A minimized window causes the marks to be replaced with an empty list, while the
+            // window bounds are still reported.
+            if (targetWindowType != TaldabexConstants.WndTrigger.SW_SHOWMINIMIZED)
             {
                 findResponse.marksHierarchy = marks;
             }
