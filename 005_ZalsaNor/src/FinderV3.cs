@@ -64,10 +64,10 @@ namespace ZalsaNor
 
             // The token's hash is used only as a correlation number in the log lines. It does not
             // identify the request anywhere else.
-            int transactionHash = token.GetHashCode();
+            int tokenHash = token.GetHashCode();
             if (collection == null)
             {
-                Log.WarnFormat("No element found for token {0} and step {1}", transactionHash, request.step);
+                Log.WarnFormat("No element found for token {0} and step {1}", tokenHash, request.step);
 
                 // A null collection from FindAll becomes a 404 response, not an exception. Callers
                 // must check the status code.
@@ -425,8 +425,7 @@ namespace ZalsaNor
                 {
                     if(cssSelectorRequest.response != null)
                     {
-                        ResponseV1 responseV1 = JsonConvert.DeserializeObject<ResponseV1>(cssSelectorRequest.response);
-                        responses[i] = responseV1;
+                        responses[i] = JsonConvert.DeserializeObject<ResponseV1>(cssSelectorRequest.response);
                     }
                     else
                     {
@@ -522,7 +521,7 @@ namespace ZalsaNor
             // The integer flags become the strings "True" or "False" (1 means true).
             is_offscreen = Convert.ToString(element.CurrentIsOffscreen == 1);
             is_enabled = Convert.ToString(element.CurrentIsEnabled == 1);
-            value_pattern = CommonUtil.GetPatternValue(element, (int)UIA_PropertyIds.UIA_ValueValuePropertyId);
+            value_pattern = CommonUtil.GetPatternValue(element, UIA_PropertyIds.UIA_ValueValuePropertyId);
         }
 
         public void setPrevSibling(IUIAutomationElement prevSibling)

@@ -150,9 +150,9 @@ namespace ZalsaNor.Finder
             {
                 token.ThrowIfCancellationRequested();
                 List<MultiFindRequest> automaticCssRequests = GetAutomaticCssRequestsForMultiFind(multiFindRequest);
-                var orInOrCssRequestMapping = MultiFinderRouter.Instance.GetORBasedCssRequestMapping(multiFindRequest);
+                var orBasedCssRequestMapping = MultiFinderRouter.Instance.GetORBasedCssRequestMapping(multiFindRequest);
                 int iterationNumber = 0;
-                List<MultiFindRequest> remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(automaticCssRequests, iterationNumber, orInOrCssRequestMapping);
+                List<MultiFindRequest> remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(automaticCssRequests, iterationNumber, orBasedCssRequestMapping);
                 // The first pass covers every automatic CSS request. Later passes overwrite
                 // didDirectCssSelectorStepsFound, so the fallback below depends on the result of
                 // the last pass only.
@@ -165,7 +165,7 @@ namespace ZalsaNor.Finder
                 {
                     didDirectCssSelectorStepsFound = FindUsingCssAndProcessElements(remainingRequests, mainWindowHandle, finderTraceData, token);
                     iterationNumber++;
-                    remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(remainingRequests, iterationNumber, orInOrCssRequestMapping);
+                    remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(remainingRequests, iterationNumber, orBasedCssRequestMapping);
                 }
 
                 // A step found by its automatic selectors takes that answer and is not searched
@@ -272,20 +272,20 @@ namespace ZalsaNor.Finder
             Stopwatch stopWatch = Stopwatch.StartNew();
             List<MultiFindRequest> notFoundRequests = new List<MultiFindRequest>();
 
-            var orInOrCssRequestMapping = MultiFinderRouter.Instance.GetORBasedCssRequestMapping(multiFindRequest);
+            var orBasedCssRequestMapping = MultiFinderRouter.Instance.GetORBasedCssRequestMapping(multiFindRequest);
             token.ThrowIfCancellationRequested();
             // The first pass covers all requests. OR alternatives are then retried in rounds until
             // the router reports nothing left.
             bool didDirectCssSelectorStepsFound = FindUsingCssAndProcessElements(multiFindRequest, mainWindowHandle, finderTraceData, token);
 
             int iterationNumber = 0;
-            List<MultiFindRequest> remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(multiFindRequest, iterationNumber, orInOrCssRequestMapping);
+            List<MultiFindRequest> remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(multiFindRequest, iterationNumber, orBasedCssRequestMapping);
             while (remainingRequests.Count > 0)
             {
                 token.ThrowIfCancellationRequested();
                 didDirectCssSelectorStepsFound = FindUsingCssAndProcessElements(remainingRequests, mainWindowHandle, finderTraceData, token);
                 iterationNumber++;
-                remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(remainingRequests, iterationNumber, orInOrCssRequestMapping);
+                remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(remainingRequests, iterationNumber, orBasedCssRequestMapping);
             }
 
             int requests = 0;
@@ -358,10 +358,10 @@ namespace ZalsaNor.Finder
             // watch: start timer
             FinderTraceData finderTraceData = new FinderTraceData();
             Stopwatch stopwatch = Stopwatch.StartNew();
-            // enter counts every request and is also the write index into response, so the output
-            // order matches the input order. exit counts only the found ones.
-            int enter = 0;
-            int exit = 0;
+            // requestCount counts every request and is also the write index into response, so the
+            // output order matches the input order. foundCount counts only the found ones.
+            int requestCount = 0;
+            int foundCount = 0;
             // evaluating all css directly in finder 4
             try
             {
@@ -379,21 +379,20 @@ namespace ZalsaNor.Finder
                     if (req.response != null)
                     {
                         // response not null, that means element found
-                        ResponseV1 reponseObj = JsonConvert.DeserializeObject<ResponseV1>(req.response);
-                        response[enter] = reponseObj;
-                        exit++;
+                        response[requestCount] = JsonConvert.DeserializeObject<ResponseV1>(req.response);
+                        foundCount++;
                     }
                     else
                     {
                         SetAlgorithmInFinderTraceData(finderTraceData, req.request.step, "DummyResponse");
                         string reason = "CSS selector element not found";
                         Log.DebugFormat("[Widget] step: {0}, flowId: {1}, element: [{2}], window handle: {3}, current window title: {4}, reason: {5}", req.request.step, req.request.flow_id, req.request.GetPropertiesShortView(), mainWindowHandle, currentWindowTitle, reason);
-                        response[enter] = CommonUtil.DummyResponseObj(404, req.request.step, req.request.flow_id);
+                        response[requestCount] = CommonUtil.DummyResponseObj(404, req.request.step, req.request.flow_id);
                     }
-                    enter++;
+                    requestCount++;
                 }
                 
-                Log.DebugFormat("Lookup completed and found elements for {0} out of {1} requests for segmentation evaluation", exit, enter);
+                Log.DebugFormat("Lookup completed and found elements for {0} out of {1} requests for segmentation evaluation", foundCount, requestCount);
                 return response;
             }
             catch (OperationCanceledException ex)
@@ -430,19 +429,19 @@ namespace ZalsaNor.Finder
             // are evaluated against it.
             ShadowUIManager.RunPopulateShadowUIThread(mainWindowHandle, token, true);
 
-            var orInOrCssRequestMapping = MultiFinderRouter.Instance.GetORBasedCssRequestMapping(multiFind);
+            var orBasedCssRequestMapping = MultiFinderRouter.Instance.GetORBasedCssRequestMapping(multiFind);
             token.ThrowIfCancellationRequested();
             FindUsingCssAndProcessElements(multiFind, mainWindowHandle, finderTraceData, token);
 
             int iterationNumber = 0;
-            List<MultiFindRequest> remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(multiFind, iterationNumber, orInOrCssRequestMapping);
+            List<MultiFindRequest> remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(multiFind, iterationNumber, orBasedCssRequestMapping);
             while (remainingRequests.Count > 0)
             {
                 token.ThrowIfCancellationRequested();
                 Log.DebugFormat("Found {0} steps with no response and OR based CSS selectors", remainingRequests.Count);
                 FindUsingCssAndProcessElements(remainingRequests, mainWindowHandle, finderTraceData, token);
                 iterationNumber++;
-                remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(remainingRequests, iterationNumber, orInOrCssRequestMapping);
+                remainingRequests = MultiFinderRouter.Instance.GetNotFoundRequests(remainingRequests, iterationNumber, orBasedCssRequestMapping);
             }
         }
 
