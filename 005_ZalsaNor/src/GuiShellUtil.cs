@@ -38,7 +38,7 @@ namespace ZalsaNor
             if (compFound == null)
             {
                 string[] wordList = id.Split('/');
-                string shellId = wordList[wordList.Length - 1];
+                string idInShell = wordList[wordList.Length - 1];
                 wordList = wordList.Take(wordList.Count() - 1).ToArray();
                 string shellBaseId = String.Join("/", wordList);
 
@@ -50,7 +50,7 @@ namespace ZalsaNor
                     Logger.Log.Debug("SAP Element Not Found, id: " + id);
                     element = null;
                 }
-                else GetShellComponentById(compFound, shellId, true, out element);
+                else GetShellComponentById(compFound, idInShell, true, out element);
             }
             else
             {

@@ -13,21 +13,21 @@ namespace ZalsaNor
     class SAPCommonUtil
     {
         /// <summary>
-        /// Reads every property by name through PlayerUtil, so the id argument must be a
+        /// Reads every property by name through PlayerUtil, so the component argument must be a
         /// GuiComponent that has all of these properties. A missing or null property fails on the
         /// cast or on ToString.
         /// </summary>
-        public static void GetZalveliaWrapper<T>(ZalveliaSAPWrapper element, T id) where T : class
+        public static void GetZalveliaWrapper<T>(ZalveliaSAPWrapper element, T component) where T : class
         {
             //setting default values
-            element.setSAPElement((sapfewse.GuiComponent)id);
-            element.screenLeft = (int)PlayerUtil.GetProperty(id, "ScreenLeft");
-            element.id = PlayerUtil.GetProperty(id, "Id").ToString();
-            element.height = (int)PlayerUtil.GetProperty(id, "Height");
-            element.screenTop = (int)PlayerUtil.GetProperty(id, "ScreenTop");
-            element.helpText = PlayerUtil.GetProperty(id, "Text").ToString();
+            element.setSAPElement((sapfewse.GuiComponent)component);
+            element.screenLeft = (int)PlayerUtil.GetProperty(component, "ScreenLeft");
+            element.id = PlayerUtil.GetProperty(component, "Id").ToString();
+            element.height = (int)PlayerUtil.GetProperty(component, "Height");
+            element.screenTop = (int)PlayerUtil.GetProperty(component, "ScreenTop");
+            element.helpText = PlayerUtil.GetProperty(component, "Text").ToString();
             element.relativeId = SAPCommonUtil.GetRelativeId(element.id);
-            var par = PlayerUtil.GetProperty(id, "Parent");
+            var par = PlayerUtil.GetProperty(component, "Parent");
             // Parent details are only filled when a parent exists. Otherwise the p_ fields keep
             // whatever values the wrapper already had.
             if (par != null)
@@ -37,13 +37,13 @@ namespace ZalsaNor
                 element.p_type = (int)PlayerUtil.GetProperty(par, "TypeAsNumber");
                 element.p_typeName = PlayerUtil.GetProperty(par, "Type").ToString();
             }
-            element.name = PlayerUtil.GetProperty(id, "Name").ToString();
-            element.left = (int)PlayerUtil.GetProperty(id, "Left");
-            element.top = (int)PlayerUtil.GetProperty(id, "Top");
-            element.type = (int)PlayerUtil.GetProperty(id, "TypeAsNumber");
-            element.typeName = PlayerUtil.GetProperty(id, "Type").ToString();
-            element.containerType = (bool)PlayerUtil.GetProperty(id, "ContainerType");
-            element.width = (int)PlayerUtil.GetProperty(id, "Width");
+            element.name = PlayerUtil.GetProperty(component, "Name").ToString();
+            element.left = (int)PlayerUtil.GetProperty(component, "Left");
+            element.top = (int)PlayerUtil.GetProperty(component, "Top");
+            element.type = (int)PlayerUtil.GetProperty(component, "TypeAsNumber");
+            element.typeName = PlayerUtil.GetProperty(component, "Type").ToString();
+            element.containerType = (bool)PlayerUtil.GetProperty(component, "ContainerType");
+            element.width = (int)PlayerUtil.GetProperty(component, "Width");
         }
 
         /// <summary>
@@ -53,11 +53,10 @@ namespace ZalsaNor
         /// </summary>
         public static string GetRelativeId(string id)
         {
-            string s = id;
-            int i = s.IndexOf("/wnd[");
+            int i = id.IndexOf("/wnd[");
             if (i != -1)
             {
-                return s.Substring(i);
+                return id.Substring(i);
             }
             return id;
         }

@@ -125,12 +125,12 @@ namespace ZalsaNor
             {
 
                 string automationId = request.automation_id;
-                string[] filearray = automationId.Split('/');
-                string lastPartId = filearray[filearray.Length - 1];
+                string[] idParts = automationId.Split('/');
+                string lastPartId = idParts[idParts.Length - 1];
 
-                //remove last element of array and assign it to filearray
-                filearray = filearray.Take(filearray.Count() - 1).ToArray();
-                string secondLastPartId = string.Join("/", filearray);
+                //remove last element of array and assign it to idParts
+                idParts = idParts.Take(idParts.Count() - 1).ToArray();
+                string secondLastPartId = string.Join("/", idParts);
 
                 GuiShell hostShellComponent = (GuiShell)element.getSAPElement();
                 SAPGuiShellFactory guiFactory = new SAPGuiShellFactory();

@@ -46,16 +46,16 @@ namespace ZalsaNor
         }
 
         //This will return the last item that matches the point
-        private object getLastElement<T>(T id, tagPOINT cursorCoordinates, int parentX, int parentY) where T : class
+        private object getLastElement<T>(T component, tagPOINT cursorCoordinates, int parentX, int parentY) where T : class
         {
-            string name = (string)PlayerUtil.GetProperty(id, "Name");
-            string type = (string)PlayerUtil.GetProperty(id, "Type");
-            bool containerType = (bool)PlayerUtil.GetProperty(id, "ContainerType");
+            string name = (string)PlayerUtil.GetProperty(component, "Name");
+            string type = (string)PlayerUtil.GetProperty(component, "Type");
+            bool containerType = (bool)PlayerUtil.GetProperty(component, "ContainerType");
             if (containerType)
             {
                 try
                 {
-                    var childVector = (GuiComponentCollection)PlayerUtil.GetProperty(id, "Children");
+                    var childVector = (GuiComponentCollection)PlayerUtil.GetProperty(component, "Children");
                     for (int i = 0; i < childVector.Count; i++)
                     {
                         GuiComponent childCom = childVector.ElementAt(i);
@@ -84,7 +84,7 @@ namespace ZalsaNor
             {
                 Logger.Log.Debug("Element is not container, hence returning the input element: " + name + " Type: " + type);
             }
-            return id;
+            return component;
         }
 
 
@@ -153,7 +153,7 @@ namespace ZalsaNor
             var childCollection = ((sapfewse.ISapSessionTarget)session).FindByPosition(point.x, point.y, false);
             string activeWindowName = session.ActiveWindow.Text;
             string activeWindowId = session.ActiveWindow.Id;
-            GuiComponent lastChiledElement = null;
+            GuiComponent lastChildElement = null;
             ZalveliaSAPWrapper element = null;
             if (childCollection == null)
             {
@@ -171,13 +171,13 @@ namespace ZalsaNor
                 // Offsets stay 0,0 at every level because the children's ScreenLeft and ScreenTop
                 // values are already absolute.
                 var lastElement = getLastElement(par, point, 0, 0);
-                lastChiledElement = (GuiComponent)lastElement;
-                Logger.Log.Debug("Element found " + lastChiledElement.TypeAsNumber.ToString() + " Name " + lastChiledElement.Name);
-                if (lastChiledElement.TypeAsNumber == GuiShell_TYPE)
+                lastChildElement = (GuiComponent)lastElement;
+                Logger.Log.Debug("Element found " + lastChildElement.TypeAsNumber.ToString() + " Name " + lastChildElement.Name);
+                if (lastChildElement.TypeAsNumber == GuiShell_TYPE)
                 {
                     //this is shell type element, which can have multiple child components
-                    Logger.Log.Debug("Shell located: " + lastChiledElement.Id);
-                    GuiShell shell = (GuiShell)lastChiledElement;
+                    Logger.Log.Debug("Shell located: " + lastChildElement.Id);
+                    GuiShell shell = (GuiShell)lastChildElement;
 
                     /* In case the control type is SAPGui shell, creating shellFactory instance to get
                      * the particular child component element.*/
@@ -221,14 +221,14 @@ namespace ZalsaNor
         /// <param name="session">SAP gui session received from the connection</param>
         private void WaitForSessionAvailability(sapfewse.GuiSession session)
         {
-            int remainingTime = 0;
+            int waitedTime = 0;
             if (session != null && session.IsActive)
             {
-                while (session.Busy && (remainingTime < 60000))
+                while (session.Busy && (waitedTime < 60000))
                 {
                     Logger.Log.Debug("The session is busy, waiting for it to become free");
                     System.Threading.Thread.Sleep(10);
-                    remainingTime += 10;
+                    waitedTime += 10;
                 }
             }
         }
@@ -358,8 +358,8 @@ namespace ZalsaNor
                 try
                 {
                     /* Non Shell Components are directly found with the help of FindAllByNameEx */
-                    var element = ancestorElement.FindAllByNameEx(name, controlTypeId);
-                    foreach (GuiComponent node in element)
+                    var foundComponents = ancestorElement.FindAllByNameEx(name, controlTypeId);
+                    foreach (GuiComponent node in foundComponents)
                     {
                         Logger.Log.Debug("Element Found : Type " + node.TypeAsNumber + " Name " + node.Name);
                         ZalveliaSAPWrapper childElement = new ZalveliaSAPWrapper();

@@ -39,8 +39,8 @@ namespace ZalsaNor
             Logger.Log.Debug("GridView located: " + gridView.Id);
 
             // two lines to get the screenTop and screenLeft during the search process
-            int gridViewScreenTop = (int)gridView.ScreenTop;
-            int gridViewScreenLeft = (int)gridView.ScreenLeft;
+            int gridViewScreenTop = gridView.ScreenTop;
+            int gridViewScreenLeft = gridView.ScreenLeft;
 
             // Convert object[] to string []
             string[] columnIds = GetColumnIds(gridView.ColumnOrder);
@@ -117,8 +117,8 @@ namespace ZalsaNor
             Logger.Log.Debug("GridView located: " + gridView.Id);
 
             // two lines to get the screenTop and screenLeft during the search process
-            int gridViewScreenTop = (int)gridView.ScreenTop;
-            int gridViewScreenLeft = (int)gridView.ScreenLeft;
+            int gridViewScreenTop = gridView.ScreenTop;
+            int gridViewScreenLeft = gridView.ScreenLeft;
 
             // Expects the form "[row,columnId]". Example: "[3,MATNR]" gives row 3 and column
             // "MATNR". A malformed id throws on the index or on the parse.
@@ -166,8 +166,7 @@ namespace ZalsaNor
         public List<IUIElement> GetElementByName(string name)
         {
             // Grid cells are never matched by name; this always returns an empty list.
-            List<IUIElement> sapElements = new List<IUIElement>();
-            return sapElements;
+            return new List<IUIElement>();
         }
 
         /// <summary>
@@ -192,8 +191,8 @@ namespace ZalsaNor
 
             Logger.Log.Debug("GridView located: " + gridView.Id);
 
-            int gridViewScreenTop = (int)gridView.ScreenTop;
-            int gridViewScreenLeft = (int)gridView.ScreenLeft;
+            int gridViewScreenTop = gridView.ScreenTop;
+            int gridViewScreenLeft = gridView.ScreenLeft;
 
             // Same "[row,columnId]" parsing as GetElementById; only geometry and helpText are
             // updated here.
