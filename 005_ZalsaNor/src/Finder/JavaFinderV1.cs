@@ -416,7 +416,7 @@ namespace ZalsaNor.Finder
             var monitorScalingFactor = CommonUtil.GetMonitorScaleFactor(new IntPtr(handle));
             Log.Info($"Monitor scaleFactor used for step {request.step} is {monitorScalingFactor}.");
 
-            IList<MarksV1> marksV1Tuple = new List<MarksV1>();
+            IList<MarksV1> marksList = new List<MarksV1>();
             foreach (ElementLocalityContext context in contexts)
             {
                 token.ThrowIfCancellationRequested();
@@ -457,9 +457,9 @@ namespace ZalsaNor.Finder
                 }
 
                 UpdateLookupId(request, updateElementInCache, context, marks_v1);
-                marksV1Tuple.Add(marks_v1);
+                marksList.Add(marks_v1);
             }
-            return marksV1Tuple;
+            return marksList;
         }
 
         private static void UpdateLookupId(Request request, bool updateElementInCache, ElementLocalityContext ctx, MarksV1 marks)
@@ -536,8 +536,7 @@ namespace ZalsaNor.Finder
                     };
                     // False keeps the cached entry and its lookup_id, since removing it would
                     // invalidate the id just used.
-                    var result = GetResponse(new IntPtr(handle), new List<ElementLocalityContext> { localityContext }, request, token, false);
-                    return result;
+                    return GetResponse(new IntPtr(handle), new List<ElementLocalityContext> { localityContext }, request, token, false);
                 }
                 catch (Exception e)
                 {

@@ -141,8 +141,7 @@ namespace ZalsaNor.Finder.Java
             // The index sent with every mark is the total number of contexts, not the element's
             // position.
             var marks = CreateMarks(contexts, request, contexts.Count.ToString(), token, updateElementInCache);
-            var response = CreateResponse(request, rect, marks);
-            return response;
+            return CreateResponse(request, rect, marks);
         }
 
         internal ResponseV1 GetResponseFromCache(Request request, int handle, CancellationToken token = new CancellationToken())
@@ -158,9 +157,7 @@ namespace ZalsaNor.Finder.Java
 
                     // Passes false so the cached entry is not cleared and re-added while it is
                     // being answered.
-                    var response = GetResponse(new System.IntPtr(handle),new List<JavaElementLocalityContextV2>() {new JavaElementLocalityContextV2(cachedElement)},request,token,false);
-
-                    return response;
+                    return GetResponse(new System.IntPtr(handle),new List<JavaElementLocalityContextV2>() {new JavaElementLocalityContextV2(cachedElement)},request,token,false);
                 }
                 catch (System.Exception exception)
                 {

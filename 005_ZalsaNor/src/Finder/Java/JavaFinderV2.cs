@@ -239,8 +239,8 @@ namespace ZalsaNor.Finder.Java
            {
                AdditionalProperty nameAttribute = GetAttribute(request.attributes, "name");
                bool hasControl = request.control_type != null && request.control_type.Trim().Length > 0;
-               bool hasAtributeName = nameAttribute != null && nameAttribute.value.Trim().Length > 0;
-               return hasAtributeName && hasControl;
+               bool hasAttributeName = nameAttribute != null && nameAttribute.value.Trim().Length > 0;
+               return hasAttributeName && hasControl;
            });
             if (listWithAttributes.Count == 0) return listWithAttributes;
             Request lastRequestWithName = listWithAttributes[listWithAttributes.Count - 1];
@@ -299,24 +299,24 @@ namespace ZalsaNor.Finder.Java
         private bool IsNameMatching(AdditionalProperty property, string elementName)
         {
             if (null == property) return true;
-            string escapedValue = System.Net.WebUtility.UrlDecode(property.value);
+            string decodedValue = System.Net.WebUtility.UrlDecode(property.value);
             switch (property.type)
             {
                 case "startsWith":
                     {
-                        return elementName.StartsWith(escapedValue);
+                        return elementName.StartsWith(decodedValue);
                     }
                 case "endsWith":
                     {
-                        return elementName.EndsWith(escapedValue);
+                        return elementName.EndsWith(decodedValue);
                     }
                 case "~":
                     {
-                        return elementName.Contains(escapedValue);
+                        return elementName.Contains(decodedValue);
                     }
                 case "=":
                     {
-                        return elementName.Equals(escapedValue);
+                        return elementName.Equals(decodedValue);
                     }
                 default: return false;
             }
