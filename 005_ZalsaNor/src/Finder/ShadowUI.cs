@@ -233,11 +233,11 @@ namespace ZalsaNor.Finder
                 {
                     return;
                 }
-                if (RuntimeIdControlTypeDictionary.TryGetValue(uniqueId, out int controlTypes))
+                if (RuntimeIdControlTypeDictionary.TryGetValue(uniqueId, out int controlType))
                 {
-                    if (controlTypeRuntimeIdDictionary.ContainsKey(controlTypes))
+                    if (controlTypeRuntimeIdDictionary.ContainsKey(controlType))
                     {
-                        var runtimeIdDict = controlTypeRuntimeIdDictionary[controlTypes];
+                        var runtimeIdDict = controlTypeRuntimeIdDictionary[controlType];
                         if (runtimeIdDict.ContainsKey(uniqueId))
                         {
                             runtimeIdDict.Remove(uniqueId);
@@ -510,9 +510,9 @@ namespace ZalsaNor.Finder
             {
                 return false;
             }
-            var queryName = CommonUtil.GetPropertyValue(UIPropertyKey.UIA_NamePropertyId, element).ToString();
-            var queryAutomationId = CommonUtil.GetPropertyValue(UIPropertyKey.UIA_AutomationIdPropertyId, element).ToString();
-            if (query.Name.Equals(queryName, StringComparison.OrdinalIgnoreCase) || (PartialMatch(query.Name, queryName) && PartialMatch(query.AutomationId, queryAutomationId))) 
+            var elementName = CommonUtil.GetPropertyValue(UIPropertyKey.UIA_NamePropertyId, element).ToString();
+            var elementAutomationId = CommonUtil.GetPropertyValue(UIPropertyKey.UIA_AutomationIdPropertyId, element).ToString();
+            if (query.Name.Equals(elementName, StringComparison.OrdinalIgnoreCase) || (PartialMatch(query.Name, elementName) && PartialMatch(query.AutomationId, elementAutomationId))) 
             {
                 return true;
             }
@@ -535,7 +535,7 @@ namespace ZalsaNor.Finder
 
         private string GetCacheKey(FinderQueryData query)
         {
-            var controlType = (int)(query.ControlType);
+            var controlType = query.ControlType;
             var automationId = query.AutomationId;
             var className = query.ClassName;
             var name = query.Name;

@@ -59,8 +59,7 @@ namespace ZalsaNor.Finder.Helper
         {
             int processId = ProcessUtil.GetProcessIdFromHandle(windowHandle);
             var eventsDetector = GetOrCreateDetector(processId);
-            var result = eventsDetector.AcquireEventsCount();
-            return result;
+            return eventsDetector.AcquireEventsCount();
         }
 
         private static bool HasRecentChanges(System.IntPtr windowHandle)

@@ -113,9 +113,9 @@ namespace ZalsaNor.Finder.Shadowui
         {
             // The keys are copied first because Cleanup removes entries from ShadowUIMap during
             // the loop.
-            IList<IntPtr> routedUpHandles = ShadowUIMap.Keys.ToList();
+            IList<IntPtr> windowHandles = ShadowUIMap.Keys.ToList();
             int pid = 0;
-            foreach (IntPtr handle in routedUpHandles)
+            foreach (IntPtr handle in windowHandles)
             {
                 NativeMethods.GetWindowThreadProcessId(handle, out pid);
                 if (pid != processId) continue;
@@ -439,9 +439,7 @@ namespace ZalsaNor.Finder.Shadowui
 
         public static bool ShouldFallbackAndPopulate(IntPtr windowHandle)
         {
-            bool shouldFallback = IsCacheRepopulationNeeded(windowHandle);
-
-            return shouldFallback;
+            return IsCacheRepopulationNeeded(windowHandle);
         }
 
         private static IUIAutomationCondition CreateEmptyCondition()

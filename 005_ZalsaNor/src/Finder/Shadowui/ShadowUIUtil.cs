@@ -34,8 +34,7 @@ namespace ZalsaNor.Finder.Shadowui
             FinderQueryData query = GetFinderQuery(request);
             IShadowUI instanceOfShadowUI = ShadowUIManager.GetFor(mainWindowHandle);
             
-            List<IUIAutomationElement> elements = instanceOfShadowUI.FindElementsUsingCss(query);
-            return elements;
+            return instanceOfShadowUI.FindElementsUsingCss(query);
         }
 
         public static List<IUIAutomationElement> FindInCacheUsingCss(Request request, IntPtr mainWindowHandle, CancellationToken token)

@@ -17,13 +17,11 @@ namespace ZalsaNor.Finder.Strategy
         /// </summary>
         public virtual List<IUIAutomationElement> FindElements(Request request, CancellationToken token, int matchPercentage = 50)
         {
-            List<IUIAutomationElement> foundElements;
             IntPtr hWnd = new IntPtr(Convert.ToInt32(request.wnd_handle));
             FinderQueryData query = ShadowUIUtil.GetFinderQuery(request);
             IShadowUI shadowUi = ShadowUIManager.GetFor(hWnd);
             shadowUi.MinPercentageMatchNeeded = matchPercentage;
-            foundElements = shadowUi.Find(query);
-            return foundElements;
+            return shadowUi.Find(query);
         }
     }
 }
