@@ -92,7 +92,7 @@ namespace ZalsaNor
                         hasElementTreeChanged = hasElementTreeChanged || !lookupElementsForDelta.Contains(parentElementTree);
                     }
 
-                    List<AutomationElementTree> nodeChildrens = new List<AutomationElementTree>();
+                    List<AutomationElementTree> nodeChildren = new List<AutomationElementTree>();
                     if (elementToTreeCache.ContainsKey(node))
                     {
                         // Children are linked to their siblings in walker order. previousSibling is
@@ -104,7 +104,7 @@ namespace ZalsaNor
                         while (child != null)
                         {
                             AutomationElementTree childElement = new AutomationElementTree(child, parentElementTree);
-                            nodeChildrens.Add(childElement);
+                            nodeChildren.Add(childElement);
                             // TryAdd keeps the first tree if the same element is reached again. The
                             // new childElement is still queued and still attached to this parent's
                             // child list.
@@ -117,21 +117,21 @@ namespace ZalsaNor
                         }
                     }
                 
-                    parentElementTree.setChildren(nodeChildrens);
+                    parentElementTree.setChildren(nodeChildren);
                     // node is always in the map at this point, so this is the same tree as
                     // parentElementTree. Each node is indexed once, under every non-empty property
                     // value it has.
-                    var childrenList = elementToTreeCache.ContainsKey(node) ? elementToTreeCache[node] : default;
-                    populateDictionary(automationIdProperty,childrenList.automation_id , parentElementTree);
-                    populateDictionary(nameProperty, childrenList.name, parentElementTree);
-                    populateDictionary(controlTypeProperty,childrenList.type ,parentElementTree);
-                    populateDictionary(classNameProperty,childrenList.class_name ,parentElementTree);
-                    populateDictionary(helpTextProperty, childrenList.help_text, parentElementTree);
+                    var nodeTree = elementToTreeCache.ContainsKey(node) ? elementToTreeCache[node] : default;
+                    populateDictionary(automationIdProperty,nodeTree.automation_id , parentElementTree);
+                    populateDictionary(nameProperty, nodeTree.name, parentElementTree);
+                    populateDictionary(controlTypeProperty,nodeTree.type ,parentElementTree);
+                    populateDictionary(classNameProperty,nodeTree.class_name ,parentElementTree);
+                    populateDictionary(helpTextProperty, nodeTree.help_text, parentElementTree);
                     // The enabled and offscreen values are lower-cased before indexing. Lookups on
                     // these two properties therefore need lower-case values such as "true".
-                    populateDictionary(isEnabledProperty, childrenList.is_enabled.ToLower() , parentElementTree);
-                    populateDictionary(isOffScreenProperty, childrenList.is_offscreen.ToLower() , parentElementTree);
-                    populateDictionary(valuePatternProperty ,childrenList.value_pattern ,parentElementTree);
+                    populateDictionary(isEnabledProperty, nodeTree.is_enabled.ToLower() , parentElementTree);
+                    populateDictionary(isOffScreenProperty, nodeTree.is_offscreen.ToLower() , parentElementTree);
+                    populateDictionary(valuePatternProperty ,nodeTree.value_pattern ,parentElementTree);
                 }
 
                 // This snapshot is taken from the index maps, not from elementToTreeCache. A tree with
@@ -205,10 +205,10 @@ namespace ZalsaNor
         public List<AutomationElementTree> WildCardFilterSearch(AdditionalProperty additionalProperty)
         {
             List<List<AutomationElementTree>> matchedValueList = new List<List<AutomationElementTree>>();
-            List<AutomationElementTree> uniqueSimilarAutomationElementTree = new List<AutomationElementTree>();
+            List<AutomationElementTree> matchedElementTrees = new List<AutomationElementTree>();
             // A property that no element had a non-empty value for during the last walk has no
             // index, so nothing matches it.
-            if (!propertyToElementTreeCacheMap.ContainsKey(additionalProperty.attribute ?? string.Empty)) return uniqueSimilarAutomationElementTree;
+            if (!propertyToElementTreeCacheMap.ContainsKey(additionalProperty.attribute ?? string.Empty)) return matchedElementTrees;
             if (additionalProperty.type == "startsWith")
             {
                 if (additionalProperty.attribute == automationIdProperty)
@@ -313,10 +313,10 @@ namespace ZalsaNor
             // matching key it was indexed under, which for a single property is one.
             foreach (var innerList in matchedValueList)
             {
-                uniqueSimilarAutomationElementTree.AddRange(innerList);
+                matchedElementTrees.AddRange(innerList);
             }
 
-            return uniqueSimilarAutomationElementTree;
+            return matchedElementTrees;
         }
         
         

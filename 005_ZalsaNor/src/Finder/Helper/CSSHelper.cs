@@ -13,14 +13,14 @@ namespace ZalsaNor.Finder.Helper
 
         private static Dictionary<string, int> propertyNameToIdMap = new Dictionary<string, int>()
        {
-            { CalbeFen.TaldabexConstants.ELEMENT_AUTOMATIONID, 30011 },
-            { CalbeFen.TaldabexConstants.ELEMENT_NAME, 30005 },
-            { CalbeFen.TaldabexConstants.ELEMENT_CLASSNAME, 30012 },
-            { CalbeFen.TaldabexConstants.ELEMENT_HELP_TEXT, 30013 },
-            { CalbeFen.TaldabexConstants.ELEMENT_IS_ENABLED, 30010 },
-            {CalbeFen.TaldabexConstants.ELEMENT_IS_OFFSCREEN, 30022},
-            { CalbeFen.TaldabexConstants.ELEMENT_VALUE_PATTERN, 30045 },
-            {CalbeFen.TaldabexConstants.ELEMENT_CONTROL_TYPE, 30003 },
+            { CalbeFen.TaldabexConstants.ELEMENT_AUTOMATIONID, UIA_PropertyIds.UIA_AutomationIdPropertyId },
+            { CalbeFen.TaldabexConstants.ELEMENT_NAME, UIA_PropertyIds.UIA_NamePropertyId },
+            { CalbeFen.TaldabexConstants.ELEMENT_CLASSNAME, UIA_PropertyIds.UIA_ClassNamePropertyId },
+            { CalbeFen.TaldabexConstants.ELEMENT_HELP_TEXT, UIA_PropertyIds.UIA_HelpTextPropertyId },
+            { CalbeFen.TaldabexConstants.ELEMENT_IS_ENABLED, UIA_PropertyIds.UIA_IsEnabledPropertyId },
+            {CalbeFen.TaldabexConstants.ELEMENT_IS_OFFSCREEN, UIA_PropertyIds.UIA_IsOffscreenPropertyId},
+            { CalbeFen.TaldabexConstants.ELEMENT_VALUE_PATTERN, UIA_PropertyIds.UIA_ValueValuePropertyId },
+            {CalbeFen.TaldabexConstants.ELEMENT_CONTROL_TYPE, UIA_PropertyIds.UIA_ControlTypePropertyId },
             { CalbeFen.TaldabexConstants.ELEMENT_STATE_FOCUSED, 30096 }
        };
 

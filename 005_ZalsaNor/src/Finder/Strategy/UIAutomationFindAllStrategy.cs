@@ -144,18 +144,18 @@ namespace ZalsaNor.Finder.Strategy
                 // Keys are compared case-sensitively against the lower-cased enum names, so an
                 // attribute spelled in upper case is ignored.
                 if (!supportedAttributes.ContainsKey(attribute.attribute) || !attribute.type.Equals("=")) continue;
-                var propertyIndex = supportedAttributes[attribute.attribute];
+                var propertyId = supportedAttributes[attribute.attribute];
                 if (attribute.attribute.Equals(PROPERTIES.is_enabled.ToString().ToLower()) ||
                     attribute.attribute.Equals(PROPERTIES.is_offscreen.ToString().ToLower()))
                 {
                     // UIA needs a real boolean here; anything other than "true" in any case, such
                     // as "1" or "yes", becomes false.
                     bool value = attribute.value.ToString().ToLower().Equals("true");
-                    defaultCssConditions.Add(automation.CreatePropertyCondition(propertyIndex, value));
+                    defaultCssConditions.Add(automation.CreatePropertyCondition(propertyId, value));
                 }
                 else
                     defaultCssConditions.Add(
-                        automation.CreatePropertyCondition(propertyIndex, attribute.value));
+                        automation.CreatePropertyCondition(propertyId, attribute.value));
             }
 
             return defaultCssConditions;
