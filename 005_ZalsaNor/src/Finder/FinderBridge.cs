@@ -176,7 +176,7 @@ namespace ZalsaNor.Finder
         {
             // Every reply from this bridge carries notification type 13; the receiver dispatches
             // on it.
-            response.notificationType = 13;
+            response.notificationType = (int)EventType.Finder;
             response.wnd_handle = System.Convert.ToInt32(request.wnd_handle);
             response.nativeMethod = request.nativeMethod;
             response.processId = request.processId;
