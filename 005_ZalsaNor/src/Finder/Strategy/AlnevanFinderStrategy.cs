@@ -82,8 +82,7 @@ namespace ZalsaNor.Finder.Strategy
         {
             var elements = new List<IUIAutomationElement>();
             // is_display_selector_flow is forced to true for the cache lookup and then restored.
-            // The restore on line 226 is skipped if the lookup throws, for example on
-            // cancellation.
+            // The restore below is skipped if the lookup throws, for example on cancellation.
             var is_display_selector_flow = request.is_display_selector_flow;
             if (!string.IsNullOrEmpty(request.value_pattern))
             {
