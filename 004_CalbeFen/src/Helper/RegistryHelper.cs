@@ -113,17 +113,17 @@ public static class RegistryHelper
     /// </summary>
     public static string GetDevDomain()
     {
-        string devDomian;
+        string devDomain;
         using var localKey = GetLocalKey();
         using RegistryKey? key = localKey.OpenSubKey(TaldabexSubKey);
         if (key != null)
         {
-            devDomian = Convert.ToString(key.GetValue("DevelopmentDomain"));
+            devDomain = Convert.ToString(key.GetValue("DevelopmentDomain"));
         }
         else
         {
             throw new ArgumentException("Registry entry for taldabex not found");
         }
-        return devDomian;
+        return devDomain;
     }
 }
