@@ -85,8 +85,8 @@ public static class RegistryHelper
     {
         // On a 64-bit OS the 64-bit view is used, so a 32-bit process still reads the native key
         // and not the WOW6432Node copy.
-        int localMachinePrecontext = Environment.Is64BitOperatingSystem ? (int)RegistryView.Registry64 : (int)RegistryView.Registry32;
-        return RegistryKey.OpenBaseKey(StartupConfiguration.Instance.CurrentRegistryHive, (RegistryView)localMachinePrecontext);
+        RegistryView registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+        return RegistryKey.OpenBaseKey(StartupConfiguration.Instance.CurrentRegistryHive, registryView);
     }
 
     /// <summary>
