@@ -173,9 +173,7 @@ namespace CalbeFen
                 return null;
             }
 
-            string jsonRequest = message.Substring(start, end - start + 1);
-
-           return jsonRequest;        
+            return message.Substring(start, end - start + 1);
         }
 
         /// <summary>
@@ -215,8 +213,7 @@ namespace CalbeFen
             double markupX = _mCurrPos.X;
             NativeMethods.LogicalToPhysicalPointForPerMonitorDPI(_MainHandle, out _mCurrPos);
             double dpiX = _mCurrPos.X;
-            double scalefactor = markupX / dpiX;
-            return scalefactor;
+            return markupX / dpiX;
         }
 
         /// <summary>
@@ -266,14 +263,14 @@ namespace CalbeFen
                 message = message
             };
 
-            string str = JsonConvert.SerializeObject((object)response1, Formatting.None);
+            string str = JsonConvert.SerializeObject(response1, Formatting.None);
             Logger.Log.DebugFormat("serialized:{0}", str);
             return str;
         }
 
         public static CalbeFen.Contract.ResponseV1 DummyResponseObj(int status, int stepId, string flowId, string message = "")
         {
-            var response1 = new CalbeFen.Contract.ResponseV1()
+            return new CalbeFen.Contract.ResponseV1()
             {
                 marksHierarchy = new System.Collections.Generic.List<MarksV1>(),
                 status = status,
@@ -281,8 +278,6 @@ namespace CalbeFen
                 flow_id = flowId,
                 message = message
             };
-
-            return response1;
         }
 
         public static Contract.Request DeserializeRequest(IntPtr hWnd, string utfString, string subString, UIAutomationClient.IUIAutomation automation, UIAutomationClient.IUIAutomationElement automationRootElement)
@@ -297,10 +292,7 @@ namespace CalbeFen
             }
             // The JSON is whatever comes after the prefix. The caller must pass a utfString that
             // starts with subString, or the JSON gets cut in the wrong place.
-            var res = JsonConvert.DeserializeObject<Request>(utfString.Substring(subString.Length));
-
-
-            return res;
+            return JsonConvert.DeserializeObject<Request>(utfString.Substring(subString.Length));
         }
 
         /// <summary>
@@ -491,17 +483,15 @@ namespace CalbeFen
                 // A process with no readable path, or no matching process, yields an empty string
                 // and not null.
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ExecutablePath FROM Win32_Process WHERE ProcessId = " + ProcessID.ToString());
-                string Result = "";
+                result = "";
                 foreach (ManagementObject obj in searcher.Get())
                 {
                     if (obj["ExecutablePath"] != null)
                     {
-                        Result = (string)obj["ExecutablePath"];
+                        result = (string)obj["ExecutablePath"];
                         break;
                     }
                 }
-                result =  Result;
-
             }
             catch (Exception e)
             {
