@@ -210,10 +210,10 @@ namespace CalbeFen
             NativeMethods.RECT rect;
             NativeMethods.GetWindowRect(_MainHandle, out rect);
             Point _mCurrPos = new Point((rect.Left + rect.Right) / 2, (rect.Top + rect.Bottom) / 2);
-            double markupX = _mCurrPos.X;
+            double logicalX = _mCurrPos.X;
             NativeMethods.LogicalToPhysicalPointForPerMonitorDPI(_MainHandle, out _mCurrPos);
-            double dpiX = _mCurrPos.X;
-            return markupX / dpiX;
+            double physicalX = _mCurrPos.X;
+            return logicalX / physicalX;
         }
 
         /// <summary>
@@ -230,13 +230,13 @@ namespace CalbeFen
                 Point _mCurrPos = new Point((rect.Left + rect.Right) / 2, (rect.Top + rect.Bottom) / 2);
                 // Flag 2 asks for the nearest monitor, so a window centre lying off every screen
                 // still resolves to one.
-                IntPtr _mTest = ScalingMethods.MonitorFromPoint(_mCurrPos, 2);
-                if (lastActiveMonitorHandle != _mTest) {
-                    lastActiveMonitorHandle = _mTest;
+                IntPtr monitorHandle = ScalingMethods.MonitorFromPoint(_mCurrPos, 2);
+                if (lastActiveMonitorHandle != monitorHandle) {
+                    lastActiveMonitorHandle = monitorHandle;
                 }
                
                 uint effectiveDpiY;
-                ScalingMethods.GetDpiForMonitor(_mTest, ScalingMethods.DpiType.MDT_EFFECTIVE_DPI, out effectiveDpiX, out effectiveDpiY);
+                ScalingMethods.GetDpiForMonitor(monitorHandle, ScalingMethods.DpiType.MDT_EFFECTIVE_DPI, out effectiveDpiX, out effectiveDpiY);
                 if (lastCapturedDPI != effectiveDpiX)
                 {
                     Logger.Log.DebugFormat("EFFECTIVE_DPI changed from {0} to {1}", lastCapturedDPI, effectiveDpiX);
@@ -253,7 +253,7 @@ namespace CalbeFen
             // Only a 500 status with no message gets the generic text. Other statuses keep the
             // message as passed, even when it is empty.
             message = status == 500 && string.IsNullOrEmpty(message) ? "Taldabex Player encountered an internal error. Please contact support for assistance" : message;
-            var response1 = new CalbeFen.Contract.ResponseV1()
+            var response = new CalbeFen.Contract.ResponseV1()
             {
                 desktop_picker_result = result,
                 marksHierarchy = new System.Collections.Generic.List<MarksV1>(),
@@ -263,7 +263,7 @@ namespace CalbeFen
                 message = message
             };
 
-            string str = JsonConvert.SerializeObject(response1, Formatting.None);
+            string str = JsonConvert.SerializeObject(response, Formatting.None);
             Logger.Log.DebugFormat("serialized:{0}", str);
             return str;
         }
@@ -305,12 +305,12 @@ namespace CalbeFen
             wp.length = Marshal.SizeOf(wp);
             NativeMethods.GetWindowPlacement(hwnd, ref wp);
 
-            NativeMethods.RECT temp;
-            NativeMethods.DwmGetWindowAttribute(hwnd, 9, out temp, Marshal.SizeOf(typeof(NativeMethods.RECT)));
-            rc.Left = temp.Left;
-            rc.Top = temp.Top;
-            rc.Right = temp.Right;
-            rc.Bottom = temp.Bottom;
+            NativeMethods.RECT frameBounds;
+            NativeMethods.DwmGetWindowAttribute(hwnd, 9, out frameBounds, Marshal.SizeOf(typeof(NativeMethods.RECT)));
+            rc.Left = frameBounds.Left;
+            rc.Top = frameBounds.Top;
+            rc.Right = frameBounds.Right;
+            rc.Bottom = frameBounds.Bottom;
 
             len = rc.Right - rc.Left;
             bre = rc.Bottom - rc.Top;
