@@ -252,7 +252,7 @@ namespace CalbeFen
         {
             // Only a 500 status with no message gets the generic text. Other statuses keep the
             // message as passed, even when it is empty.
-            message = status == 500 && string.IsNullOrEmpty(message) ? "Taldabex Player encountered an internal error. Please contact support for assistance" : message;
+            message = status == ResponseStatus.ERROR && string.IsNullOrEmpty(message) ? "Taldabex Player encountered an internal error. Please contact support for assistance" : message;
             var response = new CalbeFen.Contract.ResponseV1()
             {
                 desktop_picker_result = result,
@@ -470,7 +470,7 @@ namespace CalbeFen
             return responses;
         }
 
-        public static CalbeFen.Contract.ResponseV1 DummyResponseForMultiFind(MultiFindRequest request, int status = 500)
+        public static CalbeFen.Contract.ResponseV1 DummyResponseForMultiFind(MultiFindRequest request, int status = ResponseStatus.ERROR)
         {
             return DummyResponseObj(status, request.request.step, request.request.flow_id, "");
         }
