@@ -353,7 +353,7 @@ public class ElementTraversalPathExtractor
         try
         {
             // The window root is fetched again only when the picked window handle changes.
-            if (_cachedHandle == IntPtr.Zero || (IntPtr)_cachedHandle != CommonUtil.PickedElementWindowHandle)
+            if (_cachedHandle == IntPtr.Zero || _cachedHandle != CommonUtil.PickedElementWindowHandle)
             {
                 _traverseRootElement = AutomationUtil.GetRootElement(CommonUtil.PickedElementWindowHandle);
                 _cachedHandle = CommonUtil.PickedElementWindowHandle;
@@ -452,8 +452,7 @@ public class ElementTraversalPathExtractor
             }
             // After reversing, the innermost window node in the path is returned first.
             list.Reverse();
-            TraversedElement winElement = list.FirstOrDefault(e => e.ControlType == WINDOW_ELEMENT);
-            return winElement;
+            return list.FirstOrDefault(e => e.ControlType == WINDOW_ELEMENT);
         }
         catch (Exception ex)
         {
