@@ -302,9 +302,8 @@ namespace CalbeFen
             cacheRequest.AddProperty(UIA_PropertyIds.UIA_ControlTypePropertyId);
             cacheRequest.AddProperty(UIA_PropertyIds.UIA_BoundingRectanglePropertyId);
             IUIAutomationElement appElement = automation.ElementFromHandle(handle);
-            IUIAutomationElementArray elements = appElement.FindAllBuildCache(TreeScope.TreeScope_Descendants,
+            return appElement.FindAllBuildCache(TreeScope.TreeScope_Descendants,
                 automation.CreateAndConditionFromArray(conditions), cacheRequest);
-            return elements;
         }
 
         private IList<AllCategories> CreateCategoryInfo(string imagePath, IUIAutomationElementArray elements)
