@@ -109,8 +109,7 @@ namespace CalbeFen
             string[] runtime_id_list = element.GetRuntimeId().OfType<object>().Select(o => o.ToString()).ToArray();
 
 
-            // 30045 is passed as the pattern id when reading the element's value.
-            string value_pattern = CommonUtil.GetPatternValue(element, 30045);
+            string value_pattern = CommonUtil.GetPatternValue(element, UIA_PropertyIds.UIA_ValueValuePropertyId);
             // The selectors are kept as a JSON array of strings, e.g. ["#a","b > c"].
             string css_selector = cssSelector == null ? string.Empty : Newtonsoft.Json.JsonConvert.SerializeObject(cssSelector);
             string window_title_prop = CommonUtil.GetWindowTitle(winHandle);
