@@ -23,7 +23,7 @@ namespace CalbeFen.LoggerUtil
                 if (message.Trim().Length > 0)
                 {
                     TaldabexLogMessage taldabexMsg = new TaldabexLogMessage();
-                    taldabexMsg.notificationType = 19;
+                    taldabexMsg.notificationType = (int)Contract.RequestData.Message.sendlog;
                     taldabexMsg.message = message + " " + SoftwaresVersionInfo.GetVersions();
                     // Metrics are parsed from the raw rendered message, not the formatted one, so
                     // the timestamp and class prefix cannot match a schema key.
