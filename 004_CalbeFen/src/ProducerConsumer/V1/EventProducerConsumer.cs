@@ -35,7 +35,7 @@ namespace CalbeFen.ProducerConsumer.V1
         /// </summary>
         public bool Equals(Event<T> other)
         {
-            return other.TimeOfEvent == TimeOfEvent && (IntPtr)other.WinHandle == WinHandle && other.EventType == EventType;
+            return other.TimeOfEvent == TimeOfEvent && other.WinHandle == WinHandle && other.EventType == EventType;
         }
 
         public override string ToString()
@@ -284,11 +284,11 @@ namespace CalbeFen.ProducerConsumer.V1
                             // subNotificationType to switch on.
                             if (e is MouseEventSource)
                             {
-                                PutMouseHookEvent((MouseEventSource)(object)e);
+                                PutMouseHookEvent((MouseEventSource)e);
                             }
                             else
                             {
-                                var ef = (EventSource)(object)e;
+                                var ef = (EventSource)e;
 
                                 switch (ef.subNotificationType)
                                 {
