@@ -54,13 +54,13 @@ namespace CalbeFen.ProducerConsumer.V1
         /// <summary>
         /// Built once in the static constructor, so each T has exactly one shared instance.
         /// </summary>
-        private static readonly EventProducerConsumer<T> _winHookEventCollection;
+        private static readonly EventProducerConsumer<T> _instance;
         private Task _eventTask = null;
-        private Event<T> @event = null;
+        private Event<T> _lastEvent = null;
 
         static EventProducerConsumer()
         {
-            _winHookEventCollection = new EventProducerConsumer<T>();
+            _instance = new EventProducerConsumer<T>();
         }
 
         private EventProducerConsumer()
@@ -71,7 +71,7 @@ namespace CalbeFen.ProducerConsumer.V1
         {
             get
             {
-                return _winHookEventCollection;
+                return _instance;
             }
         }
 
@@ -91,11 +91,11 @@ namespace CalbeFen.ProducerConsumer.V1
                     // and event type as the last queued one; time is not compared.
                     if (evaluate == null)
                     {
-                        if (@event != null
-                            && info.WinHandle == @event.WinHandle
-                            && info.EventType == @event.EventType)
+                        if (_lastEvent != null
+                            && info.WinHandle == _lastEvent.WinHandle
+                            && info.EventType == _lastEvent.EventType)
                         {
-                            Logger.Log.DebugFormat("cached event {0} | received event {1}", @event.ToString(), info.ToString());
+                            Logger.Log.DebugFormat("cached event {0} | received event {1}", _lastEvent.ToString(), info.ToString());
                             return false;
                         }
                     }
@@ -110,7 +110,7 @@ namespace CalbeFen.ProducerConsumer.V1
 
                 _events.Add(info);
                 // Becomes the reference for the repeat check on the next add.
-                @event = info;
+                _lastEvent = info;
                 return true;
             }
             catch (Exception ex)
@@ -153,8 +153,8 @@ namespace CalbeFen.ProducerConsumer.V1
                                 {
                                     // Once the cached event is taken off the queue, the cache is
                                     // cleared so an identical later event is no longer dropped.
-                                    if (@event != null && e.Equals(@event))
-                                        @event = null;
+                                    if (_lastEvent != null && e.Equals(_lastEvent))
+                                        _lastEvent = null;
                                 }
 
                                 // Runs for every event, whether or not a custom action was given,
@@ -288,18 +288,18 @@ namespace CalbeFen.ProducerConsumer.V1
                             }
                             else
                             {
-                                var ef = (EventSource)e;
+                                var source = (EventSource)e;
 
-                                switch (ef.subNotificationType)
+                                switch (source.subNotificationType)
                                 {
                                     case SubNotificationType.WinHookEvent:
-                                        PutWinHookEvent(ef);
+                                        PutWinHookEvent(source);
                                         break;
                                     case SubNotificationType.MouseHookEvent:
-                                        PutMouseHookEvent(ef);
+                                        PutMouseHookEvent(source);
                                         break;
                                     default:
-                                        Logger.Log.ErrorFormat("SubNotificationType.{0} cannot be processed", ef.subNotificationType);
+                                        Logger.Log.ErrorFormat("SubNotificationType.{0} cannot be processed", source.subNotificationType);
                                         break;
                                 }
 
