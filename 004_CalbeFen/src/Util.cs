@@ -38,10 +38,10 @@ namespace CalbeFen
             // index one past the last child.
             for (int i = 0; i < children.Length; i++)
             {
-                var element1 = children.GetElement(i);
+                var child = children.GetElement(i);
                 // CompareElements returns a nonzero value for the same element. The check here
                 // accepts only 1.
-                if (automation.CompareElements(element, element1) == 1)
+                if (automation.CompareElements(element, child) == 1)
                 {
                     break;
                 }
@@ -110,10 +110,10 @@ namespace CalbeFen
                         // The parsed variable is shared across the lambda, and a failed TryParse
                         // sets it to 0. Entries that do not parse become 0, and the switch ignores
                         // them.
-                        var msgs = info.event_ids.Split(',').Select(x => { int.TryParse(x, out parsed); return parsed; }).ToArray();
+                        var eventIds = info.event_ids.Split(',').Select(x => { int.TryParse(x, out parsed); return parsed; }).ToArray();
                         var mouseUserEvents = new List<UserActions>();
                         var keyboardUserEvents = new List<UserActions>();
-                        foreach (int id in msgs)
+                        foreach (int id in eventIds)
                         {
                             // Only ids 1, 2 and 21 go to the mouse tracker, and 11, 12 and 13 to
                             // the keyboard tracker. Other ids are dropped silently, and duplicates
