@@ -120,16 +120,16 @@ namespace CalbeFen
                             // are passed on as they are.
                             switch (id)
                             {
-                                case 1:
-                                case 2:
-                                case 21:
+                                case (int)UserActions.CLICK:
+                                case (int)UserActions.HOVER:
+                                case (int)UserActions.RIGHTCLICK:
                                     {
                                         mouseUserEvents.Add((UserActions)id);
                                         break;
                                     }
-                                case 11:
-                                case 12:
-                                case 13:
+                                case (int)UserActions.KEYENTER:
+                                case (int)UserActions.KEYTAB:
+                                case (int)UserActions.KEYESC:
                                     {
                                         keyboardUserEvents.Add((UserActions)id);
                                         break;
