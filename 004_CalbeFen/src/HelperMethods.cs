@@ -44,9 +44,9 @@ namespace CalbeFen
         {
             // Class names longer than 255 characters are cut off, because the buffer holds 256
             // characters including the terminator.
-            StringBuilder windowTitleProperty = new StringBuilder(256);
-            Win32.NativeMethods.GetClassName(hWnd, windowTitleProperty, 256);
-            return windowTitleProperty.ToString();
+            StringBuilder className = new StringBuilder(256);
+            Win32.NativeMethods.GetClassName(hWnd, className, 256);
+            return className.ToString();
         }
 
         /// <summary>
@@ -106,13 +106,13 @@ namespace CalbeFen
             {
                 string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
-                string taldaBexPathFile = CommonUtil.GetTaldabexPropertiesFilePath();
+                string taldabexPathFile = CommonUtil.GetTaldabexPropertiesFilePath();
 
                 //Check whether taldabexpath.properties file is exist or not.
-                if (File.Exists(taldaBexPathFile))
+                if (File.Exists(taldabexPathFile))
                 {
                     // Taldabex.Properties file exists.
-                    path = File.ReadAllText(taldaBexPathFile).Trim();
+                    path = File.ReadAllText(taldabexPathFile).Trim();
                     // The properties file may point at the studio folder itself or at its parent.
                     // This makes the result end with "Taldabex Studio" either way.
                     if (!path.EndsWith("Taldabex Studio", StringComparison.OrdinalIgnoreCase))
@@ -295,12 +295,12 @@ namespace CalbeFen
         /// </summary>
         public static void GetServerUrls(string installPath, out string hostedPath, out string devDomain, out string autoUpdateUrl)
         {
-            var xmlReader = new System.Xml.XmlDocument();
-            xmlReader.Load(Path.Combine(installPath, "Taldabex Player", "ServerUrls.xml"));
+            var document = new System.Xml.XmlDocument();
+            document.Load(Path.Combine(installPath, "Taldabex Player", "ServerUrls.xml"));
 
-            hostedPath = GetHostedPath(xmlReader);
-            devDomain = GetDevDomain(xmlReader);
-            autoUpdateUrl = GetAutoUpdateUrl(xmlReader);
+            hostedPath = GetHostedPath(document);
+            devDomain = GetDevDomain(document);
+            autoUpdateUrl = GetAutoUpdateUrl(document);
         }
 
         private static string GetHostedPath(System.Xml.XmlDocument document)
