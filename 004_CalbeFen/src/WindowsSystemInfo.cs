@@ -66,15 +66,15 @@ namespace CalbeFen
 
             try
             {
-                ManagementObjectSearcher objectQuery = new ManagementObjectSearcher();
-                objectQuery.Query = new ObjectQuery("Select * From Win32_ComputerSystem");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher();
+                searcher.Query = new ObjectQuery("Select * From Win32_ComputerSystem");
                 // Win32_ComputerSystem normally has one instance; if there are several, the last
                 // one wins.
-                foreach (ManagementObject win32Processor in objectQuery.Get())
+                foreach (ManagementObject computerSystem in searcher.Get())
                 {
                     // Bytes to whole gigabytes with 1024^3 as the divisor, rounded half to even.
                     // For example, 17,045,651,456 bytes is about 15.87 and gives "16 GB".
-                    memoryProperties = string.Format("{0} GB", Math.Round((Convert.ToDouble(win32Processor["TotalPhysicalMemory"]) / (1024 * 1024 * 1024))));
+                    memoryProperties = string.Format("{0} GB", Math.Round((Convert.ToDouble(computerSystem["TotalPhysicalMemory"]) / (1024 * 1024 * 1024))));
                 }
             }
             catch (Exception e)
