@@ -86,13 +86,13 @@ namespace CalbeFen
 
         /// <summary>
         /// Divides the desktop's vertical resolution by the device's reported vertical resolution.
-        /// The names say width but both capabilities are vertical. 1620 over 1080 gives 1.5.
+        /// 1620 over 1080 gives 1.5.
         /// </summary>
         private float GetScaleFactorFromHdc(IntPtr hDc)
         {
-            var physicalWidth = GetDeviceCaps(hDc, (int)DeviceCap.Vertres);
-            var logicalWidth = GetDeviceCaps(hDc, (int)DeviceCap.DesktopVertres);
-            return (float)logicalWidth / physicalWidth;
+            var verticalResolution = GetDeviceCaps(hDc, (int)DeviceCap.Vertres);
+            var desktopVerticalResolution = GetDeviceCaps(hDc, (int)DeviceCap.DesktopVertres);
+            return (float)desktopVerticalResolution / verticalResolution;
         }
 
         private float GetDesktopScalingFactor()
