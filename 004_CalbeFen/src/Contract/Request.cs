@@ -93,8 +93,7 @@ namespace CalbeFen.Contract
                 items.Add("help_text=" + help_text);
 
             // Example: automation_id "ok" and name "Save" give "automation_id=ok, name=Save".
-            string result = string.Join(", ", items);
-            return result;
+            return string.Join(", ", items);
         }
 
         /// <summary>

@@ -104,7 +104,7 @@ namespace CalbeFen.LoggerUtil
 
 	private LoggingEventData CreateLoggingData(LoggingEvent source)
 	{
-		var loggingEventData = new LoggingEventData
+		return new LoggingEventData
 		{
 			LocationInfo = new LocationInfo(
 				source.LocationInformation.ClassName,
@@ -118,8 +118,6 @@ namespace CalbeFen.LoggerUtil
 			Message = DuplicateEventUtils.Extract(source),
 			TimeStampUtc = source.TimeStampUtc
 		};
-
-		return loggingEventData;
 	}
 }
 }
